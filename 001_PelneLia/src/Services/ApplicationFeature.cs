@@ -1,0 +1,21 @@
+using System.Web;
+using PelneLia.DataStructures;
+using PelneLia.Services;
+using PelneLia.Services.Rest;
+using PelneLia.Web;
+
+namespace PelneLia.Services
+{
+  #region ApplicationFeature
+
+  /// <summary>
+  /// Optional features an application can have. DynamicAccessControlList is 0 and is the default.
+  /// </summary>
+  public enum ApplicationFeature
+  {
+      DynamicAccessControlList,
+      DynamicControllerCustomization,
+      WorkflowRegister
+  }
+  #endregion
+  }
