@@ -10,7 +10,6 @@ using PelneLia.Services;
 using PelneLia;
 using PelneLia.Web;
 using PelneLia.Data;
-using PelneLia.Data.Schema;
 
 namespace PelneLia.Models
 {

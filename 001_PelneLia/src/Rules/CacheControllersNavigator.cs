@@ -7,6 +7,10 @@ namespace PelneLia.Rules {
             : base(true, xpath, null, null) {
         }
 
+        public CacheControllersNavigator(string xpath, FieldValue identifier)
+            : base(true, xpath, new FieldValue[] { identifier }, null) {
+        }
+
         public CacheControllersNavigator(string xpath, FieldValue[] identifier, string constraint)
             : base(true, xpath, identifier, constraint) {
         }

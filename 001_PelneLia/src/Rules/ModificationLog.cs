@@ -59,6 +59,11 @@ namespace PelneLia.Rules
       DeleteRefs,
       Configure,
       MoveRefs,
+      PasteAndMove,
+      PasteAndCopy,
+      MoveBefore,
+      CopyBefore,
+      CopyAfter,
   }
   #endregion
 }

@@ -34,8 +34,8 @@ namespace PelneLia.Rules
       foreach(var fileName in Directory.GetFiles(dir, "*.yaml"))
       {
         var objectName = Path.GetFileNameWithoutExtension(fileName);
-        // The ID is the file name without its extension, so "order.yaml" lists as "order".
-        list.Add(new {ID = objectName, Definitions = "{}"});
+        // The Name is the file name without its extension, so "order.yaml" lists as "order".
+        list.Add(new {Name = objectName, Definition = "{}"});
       }
 
       ResultSetArray = list.ToArray();

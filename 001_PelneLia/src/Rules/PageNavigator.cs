@@ -52,7 +52,7 @@ namespace PelneLia.Rules {
             }
             Navigator = Document.CreateNavigator();
             Resolver = new XmlNamespaceManager(Navigator.NameTable);
-            Resolver.AddNamespace("a", "urn:schemas-codeontime-com:data-aquarium-application");
+            Resolver.AddNamespace("a", "urn:schemas-velsalia-com:data-aquarium-application");
             if (identifier != null) {
                 // The page name goes straight into the query, so a name containing an apostrophe
                 // breaks the selection; without an identifier the first page is used.

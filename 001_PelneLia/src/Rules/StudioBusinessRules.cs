@@ -9,7 +9,6 @@ using YamlDotNet.RepresentationModel;
 
 using PelneLia.Data;
 using PelneLia.Models;
-using PelneLia.Security;
 using PelneLia.Handlers;
 using PelneLia.Services.Rest;
 using PelneLia.Services;

@@ -10,9 +10,7 @@ using System.Data;
 using PelneLia.Models;
 using PelneLia.Data;
 using PelneLia.Services;
-using PelneLia.Globalization;
 using PelneLia.Services.Rest;
-using PelneLia.Services.Net;
 using System.Web;
 using Newtonsoft.Json.Linq;
 using System.Linq;
@@ -506,7 +504,7 @@ namespace PelneLia.Rules {
                 newName = baseName + suffix++;
             }
             controller.Name = newName;
-            string xml = String.Format("<?xml version=\"1.0\" encoding=\"utf-8\"?>\r\n<dataController name=\"{0}\" xmlns=\"urn:schemas-codeontime-com:data-aquarium\" />", newName);
+            string xml = String.Format("<?xml version=\"1.0\" encoding=\"utf-8\"?>\r\n<dataController name=\"{0}\" xmlns=\"urn:schemas-velsalia-com:data-aquarium\" />", newName);
             ProjectsModel proj = ProjectsBusinessRules.FindProject();
             string controllersFolder = Path.Combine(proj.GetAppFolder(), "controllers");
             string controllerFile = Path.Combine(controllersFolder, newName + ".xml");

@@ -1,5 +1,4 @@
 using System.Web;
-using PelneLia.DataStructures;
 using PelneLia.Services;
 using PelneLia.Services.Rest;
 using PelneLia.Web;

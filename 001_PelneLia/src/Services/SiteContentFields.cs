@@ -1,6 +1,5 @@
 using PelneLia;
 using PelneLia.Services;
-using PelneLia.Services.Security;
 using System.Web;
 using System.Web.Configuration;
 using System.Runtime.CompilerServices;

@@ -5,9 +5,7 @@ using System.Web.UI.WebControls;
 using System.Web.UI.HtmlControls;
 using System.Web.UI;
 using System.Xml.XPath;
-using PelneLia.DataStructures;
 using PelneLia.Data;
-using PelneLia.Data.Schema;
 using PelneLia.Services;
 
 namespace PelneLia.Web

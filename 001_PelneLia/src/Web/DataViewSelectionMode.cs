@@ -5,7 +5,6 @@ using System.Web.UI.WebControls;
 using System.Web.UI.HtmlControls;
 using System.Web.UI;
 using System.Xml.XPath;
-using PelneLia.DataStructures;
 using PelneLia.Services;
 using PelneLia.Data;
 

@@ -4,9 +4,7 @@ using System.Web.UI.WebControls;
 using System.Web.UI.HtmlControls;
 using System.Web.UI;
 using System.Xml.XPath;
-using PelneLia.DataStructures;
 using PelneLia.Data;
-using PelneLia.Internationalization;
 using PelneLia.Services;
 using System.Runtime.CompilerServices;
 

@@ -5,9 +5,7 @@ using System.Web.Compilation;
 using System.Web.UI.WebControls;
 using System.Web.UI.HtmlControls;
 using System.Xml.XPath;
-using PelneLia.DataStructures;
 using PelneLia.Services;
-using PelneLia.Internationalization;
 using PelneLia.Web;
 
 namespace PelneLia.Web

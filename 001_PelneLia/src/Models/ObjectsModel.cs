@@ -1,0 +1,28 @@
+using System.IO;
+using System.Web;
+using PelneLia.Data;
+
+namespace PelneLia.Models
+{
+    /// <summary>
+    /// The model of a studio object: the file ~/config/studio/objects/{Name}.yaml.
+    /// </summary>
+    public class ObjectsModel : BusinessObjectModel
+    {
+        public string Name { get; set; }
+
+        /// <summary>
+        /// The definition blob; during a download it carries the output stream.
+        /// </summary>
+        public object Definition { get; set; }
+
+        /// <summary>
+        /// The YAML definition as JSON text.
+        /// </summary>
+        public string ReadDefinitionFieldValue()
+        {
+            string path = HttpContext.Current.Server.MapPath("~/config/studio/objects/" + Name + ".yaml");
+            return TextUtility.ParseYamlOrJson(File.ReadAllText(path)).ToString();
+        }
+    }
+}

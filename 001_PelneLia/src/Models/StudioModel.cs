@@ -1,0 +1,20 @@
+using PelneLia.Data;
+
+namespace PelneLia.Models
+{
+    /// <summary>
+    /// The model of the studio: its version.
+    /// </summary>
+    public class StudioModel : BusinessObjectModel
+    {
+        public string Version { get; set; }
+
+        public FieldValue this[StudioDataField field]
+        {
+            get
+            {
+                return GetFieldValue(field.ToString());
+            }
+        }
+    }
+}
