@@ -10,7 +10,14 @@ namespace PelneLia.Models
     {
         public string Id { get; set; }
 
-        public string TriggerField { get; set; }
+        private string _triggerField;
+
+        // Rename sets the trigger field in code before the update persists the modified fields.
+        public string TriggerField
+        {
+            get { return _triggerField; }
+            set { _triggerField = value; AssignFieldValue(new FieldValue("TriggerField", null, value)); }
+        }
 
         public string Where { get; set; }
 

@@ -9,7 +9,14 @@ namespace PelneLia.Models
     {
         public string Id { get; set; }
 
-        public string Scope { get; set; }
+        private string _scope;
+
+        // Insert sets the scope in code before it persists the modified properties.
+        public string Scope
+        {
+            get { return _scope; }
+            set { _scope = value; AssignFieldValue(new FieldValue("Scope", null, value)); }
+        }
 
         public string HeaderText { get; set; }
 

@@ -43,7 +43,14 @@ namespace PelneLia.Models
 
         public string WhenClientScript { get; set; }
 
-        public string Confirmation { get; set; }
+        private string _confirmation;
+
+        // Update rebuilds the confirmation in code before it persists it as modified.
+        public string Confirmation
+        {
+            get { return _confirmation; }
+            set { _confirmation = value; AssignFieldValue(new FieldValue("Confirmation", null, value)); }
+        }
 
         public string ConfirmSurvey { get; set; }
 

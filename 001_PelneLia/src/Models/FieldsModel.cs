@@ -15,9 +15,22 @@ namespace PelneLia.Models
 
         public bool? IsPrimaryKey { get; set; }
 
-        public bool? IsVirtual { get; set; }
+        private bool? _isVirtual;
 
-        public string Label { get; set; }
+        // The rules set IsVirtual and Label in code before they persist the modified properties.
+        public bool? IsVirtual
+        {
+            get { return _isVirtual; }
+            set { _isVirtual = value; AssignFieldValue(new FieldValue("IsVirtual", null, value)); }
+        }
+
+        private string _label;
+
+        public string Label
+        {
+            get { return _label; }
+            set { _label = value; AssignFieldValue(new FieldValue("Label", null, value)); }
+        }
 
         public bool? ShowInSummary { get; set; }
 

@@ -15,7 +15,14 @@ namespace PelneLia.Models
 
         public string CommandArgument { get; set; }
 
-        public string Phase { get; set; }
+        private string _phase;
+
+        // Insert sets the default phase in code before it persists the modified properties.
+        public string Phase
+        {
+            get { return _phase; }
+            set { _phase = value; AssignFieldValue(new FieldValue("Phase", null, value)); }
+        }
 
         public string Script { get; set; }
 

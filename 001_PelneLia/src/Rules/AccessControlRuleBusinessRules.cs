@@ -408,7 +408,7 @@ namespace PelneLia.Rules
                 foreach (JToken acrToken in arr)
                 {
                     var link = Convert.ToString(acrToken.SelectToken("_links.self.href"));
-                    var linkMatch = Regex.Match(link, "/access-control-rules/(?<RuleId>.+?)$");
+                    var linkMatch = Regex.Match(link, "/access-control-rule/(?<RuleId>.+?)$");
                     if (linkMatch.Success)
                     {
                         var idValue = linkMatch.Groups["RuleId"].Value;

@@ -9,6 +9,7 @@ using System.Xml.XPath;
 
 using PelneLia.Data;
 using PelneLia.Models;
+using PelneLia.Services.Rest;
 
 namespace PelneLia.Rules {
 
@@ -77,7 +78,8 @@ namespace PelneLia.Rules {
             }
             set {
                 _requiredNodes = value;
-                if (!String.IsNullOrEmpty(value))
+                // only a data controller gets them: a navigator of the collection starts elsewhere
+                if (!String.IsNullOrEmpty(value) && Navigator != null && Navigator.LocalName == "dataController")
                     foreach (string name in Regex.Split(value, @"\s*,\s*"))
                         EnsureElement(Navigator, name);
             }
@@ -130,9 +132,15 @@ namespace PelneLia.Rules {
         /// Calls the delegate at each match of XPath, then persists the changes.
         /// </summary>
         public void Run(ModifyXmlDelegate d) {
+            if (Navigator == null)
+                RESTfulResource.ThrowError(404, "invalid_path", "The resource '{0}' does not exist.", RESTfulResource.Current.SelfUrl);
             XPathNodeIterator matches = Iterator;
-            while (matches.MoveNext())
+            while (matches.MoveNext()) {
+                // a transaction started before Run names the owners of the match
+                if (Transaction != null)
+                    Transaction.AssignTarget(matches.Current);
                 d();
+            }
             Persist();
         }
 

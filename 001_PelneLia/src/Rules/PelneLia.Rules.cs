@@ -38,9 +38,9 @@ namespace PelneLia.Rules {
                 RulesModel rule = GetRule();
                 if (rule != null && !String.IsNullOrEmpty(rule.FileName))
                 {
-                    // The rule's file name is stored with forward slashes and converted to Windows
+                    // The rule's file name is stored with forward slashes and converted to the platform
                     // separators before joining.
-                    codeFile = System.IO.Path.Combine(project.GetRulesFolder(), rule.FileName.Replace("/", "\\"));
+                    codeFile = System.IO.Path.Combine(project.GetRulesFolder(), rule.FileName.Replace('/', System.IO.Path.DirectorySeparatorChar));
                 }
 
                 if (string.IsNullOrEmpty(codeFile) || !System.IO.File.Exists(codeFile))

@@ -54,6 +54,17 @@ namespace PelneLia.Services.Rest {
             }
           }
         }
+        else if (segment == "parent" && Identifier != null) {
+          // {collection}/{id}/parent[/{child}]: the items under {id}; "root" is the top level (no identifier)
+          if (Identifier == "root") {
+            _identifiers.Remove(ControllerName);
+          }
+          Identifier = null;
+          if (i + 1 < segments.Length && !(i + 2 == segments.Length && IsCommand(ControllerName, segments[i + 1]))) {
+            Identifier = segments[++i];
+            _identifiers[ControllerName] = Identifier;
+          }
+        }
         else if (i == segments.Length - 1 && ControllerName != null && IsCommand(ControllerName, segment)) {
           Command = segment;
           SelfUrl = path.Substring(0, path.Length - segment.Length - 1);
@@ -125,9 +136,25 @@ namespace PelneLia.Services.Rest {
     public FieldValue[] LookupNavigationIdentifier(string collectionName) {
       string id;
       if (_identifiers.TryGetValue(collectionName, out id)) {
-        return new FieldValue[] { new FieldValue(collectionName, id) };
+        return new FieldValue[] { new FieldValue(collectionName, ToKeyValue(collectionName, id)) };
       }
       return null;
+    }
+
+    /// <summary>
+    /// The identifier as its controller's Int32 key takes it (field items are named by position).
+    /// </summary>
+    private static object ToKeyValue(string collectionName, string id) {
+      int position;
+      string[] collection;
+      if (!Collections.TryGetValue(Regex.Replace(collectionName, @"(?<=[a-z0-9])([A-Z])", "-$1").ToLower(), out collection) || collection[1] == null || !int.TryParse(id, out position)) {
+        return id;
+      }
+      ControllerConfiguration config = DataControllerBase.CreateConfigurationInstance(typeof(RESTfulResource), collection[1]);
+      foreach (XPathNavigator field in config.Select("/c:dataController/c:fields/c:field[@isPrimaryKey='true' and @type='Int32']")) {
+        return position;
+      }
+      return id;
     }
 
     /// <summary>
@@ -172,7 +199,7 @@ namespace PelneLia.Services.Rest {
       }
       ControllerConfiguration config = DataControllerBase.CreateConfigurationInstance(typeof(RESTfulResource), controller);
       foreach (XPathNavigator rule in config.Select("/c:dataController/c:businessRules/c:rule")) {
-        if (name.Equals(rule.GetAttribute("commandName", string.Empty), StringComparison.OrdinalIgnoreCase)) {
+        if (Regex.IsMatch(name, "^(" + rule.GetAttribute("commandName", string.Empty) + ")$", RegexOptions.IgnoreCase)) {
           return true;
         }
       }

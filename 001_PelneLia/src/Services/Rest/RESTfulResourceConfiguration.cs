@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Web;
 using Newtonsoft.Json.Linq;
 
 namespace PelneLia.Services.Rest {
@@ -37,6 +38,8 @@ namespace PelneLia.Services.Rest {
     public static JObject CreateMeta(string description) {
       JObject meta = new JObject();
       meta["description"] = description;
+      // the answer of the request carries it as "_meta"
+      HttpContext.Current.Items["RESTfulResource_Meta"] = meta;
       return meta;
     }
   }

@@ -109,9 +109,9 @@ namespace PelneLia.Services.Rest {
 					}
 
 					_options.Parameters[valueToEval] = value;
-					
-					parameterName = valueToEval;
 				}
+
+				parameterName = valueToEval;
 			} else {
 				if (!valueToEval.Contains("%")) {
 					if (predicate == "contains") {

@@ -97,7 +97,12 @@ namespace PelneLia.Services.Rest {
           response.StatusCode = 204;
         }
         else {
-          WriteJson(response, 200, Read(service, resource));
+          JToken answer = Read(service, resource);
+          JObject meta = context.Items["RESTfulResource_Meta"] as JObject;
+          if (meta != null) {
+            answer["_meta"] = meta;
+          }
+          WriteJson(response, 200, answer);
         }
       }
       catch (Exception ex) {

@@ -1,0 +1,163 @@
+using System.IO;
+using System.Linq;
+using Newtonsoft.Json.Linq;
+using Xunit;
+
+namespace PelneLia.Tests
+{
+    [Collection("host")]
+    public class ModelsTests
+    {
+        const string Db = "/v2/projects/Sample/databases/0/db-entities";
+
+        readonly Host host;
+
+        public ModelsTests(Host host)
+        {
+            this.host = host;
+            // A model of our own (no details) next to the Sample's Orders model (with details).
+            File.WriteAllText(Path.Combine(host.Project, "app", "controllers", "MtStaff.model.xml"),
+                "<dataModel baseSchema=\"hr\" baseTable=\"Staff\" alias=\"S\" xmlns=\"urn:schemas-velsalia-com:data-model\"><columns/></dataModel>");
+            WriteStudioFile("hierarchies", "name: mt\nlevels:\n  - name: Region\n");
+            WriteStudioFile("objects", "name: mt\nproperties:\n  - name: Code\n    type: String\n");
+        }
+
+        void WriteStudioFile(string folder, string yaml)
+        {
+            File.WriteAllText(Path.Combine(host.Dir, "web", "config", "studio", folder, "mt.yaml"), yaml);
+        }
+
+        static JToken Find(JToken list, string key, string value)
+        {
+            return list["collection"].First(m => (string)m[key] == value);
+        }
+
+        [Fact]
+        public void ModelsListAndItemGiveSchemaTableAliasAndDetails()
+        {
+            var list = host.Json("GET", "/v2/projects/Sample/models");
+            Assert.Equal(200, list.Item1);
+            var mine = Find(list.Item2, "name", "MtStaff");
+            Assert.Equal("hr", (string)mine["baseSchema"]);
+            Assert.Equal("Staff", (string)mine["baseTable"]);
+            Assert.Equal("S", (string)mine["alias"]);
+            Assert.False((bool)mine["hasDetails"]);
+            Assert.True((bool)Find(list.Item2, "name", "Orders")["hasDetails"]);
+
+            var item = host.Json("GET", "/v2/projects/Sample/models/MtStaff");
+            Assert.Equal(200, item.Item1);
+            Assert.Equal("Staff", (string)item.Item2["baseTable"]);
+            Assert.Equal("/v2/projects/Sample/models/MtStaff", (string)item.Item2["_links"]["self"]["href"]);
+        }
+
+        [Fact]
+        public void UnknownModelOrNameAFileCannotHoldIs404()
+        {
+            var unknown = host.Json("GET", "/v2/projects/Sample/models/MtNone");
+            Assert.Equal(404, unknown.Item1);
+            Assert.Equal("The 'MtNone' model does not exist in the project.", (string)unknown.Item2["error"]["message"]);
+            Assert.Equal(404, host.Json("GET", "/v2/projects/Sample/models/Mt%3CStaff%7C").Item1);
+        }
+
+        [Fact]
+        public void ModelDefinitionDownloadsTheModelFile()
+        {
+            var response = host.Send("GET", "/v2/projects/Sample/models/MtStaff/definition");
+            Assert.Equal(200, (int)response.StatusCode);
+            Assert.Equal("MtStaff.model.xml", response.Content.Headers.ContentDisposition.FileName.Trim('"'));
+            Assert.Contains("baseTable=\"Staff\"", response.Content.ReadAsStringAsync().Result);
+        }
+
+        [Fact]
+        public void ModelWritesAnswerNotImplemented()
+        {
+            var insert = host.Json("POST", "/v2/projects/Sample/models", new { name = "MtNew" });
+            Assert.Equal(500, insert.Item1);
+            Assert.Equal("'Models' Insert is not implemented", (string)insert.Item2["error"]["message"]);
+            Assert.Equal("'Models' Update is not implemented", (string)host.Json("PATCH", "/v2/projects/Sample/models/MtStaff", new { alias = "X" }).Item2["error"]["message"]);
+            Assert.Equal("'Models' Delete is not implemented", (string)host.Json("DELETE", "/v2/projects/Sample/models/MtStaff").Item2["error"]["message"]);
+            Assert.True(File.Exists(Path.Combine(host.Project, "app", "controllers", "MtStaff.model.xml")));
+        }
+
+        [Fact]
+        public void DbEntitiesQualifyNamesOnlyAcrossSchemas()
+        {
+            var list = host.Json("GET", Db);
+            Assert.Equal(200, list.Item1);
+            Assert.Equal("dbo.Customers", (string)Find(list.Item2, "id", "Customers")["displayName"]);
+            Assert.Equal("sales.Orders", (string)Find(list.Item2, "id", "sales-Orders")["displayName"]);
+
+            var item = host.Json("GET", Db + "/sales-Orders");
+            Assert.Equal(200, item.Item1);
+            Assert.Equal("Orders", (string)item.Item2["displayName"]);
+            Assert.Equal("sales", (string)item.Item2["schema"]);
+
+            var unknown = host.Json("GET", Db + "/Orders");
+            Assert.Equal(404, unknown.Item1);
+            Assert.Equal("The 'Orders' entity does not exist in the '0' project database.", (string)unknown.Item2["error"]["message"]);
+        }
+
+        [Fact]
+        public void DbColumnsGiveKeyIdentityNullsLengthDefault()
+        {
+            var list = host.Json("GET", Db + "/sales-Orders/db-columns");
+            Assert.Equal(200, list.Item1);
+            Assert.Equal(new[] { "OrderID", "CustomerID", "OrderDate", "Notes" }, list.Item2["collection"].Select(c => (string)c["name"]));
+            var id = Find(list.Item2, "name", "OrderID");
+            Assert.True((bool)id["primaryKey"]);
+            Assert.True((bool)id["identity"]);
+            Assert.False((bool)id["allowNulls"]);
+            Assert.True((bool)Find(list.Item2, "name", "CustomerID")["allowNulls"]);
+            Assert.False((bool)Find(list.Item2, "name", "Notes")["allowQBE"]);
+
+            var item = host.Json("GET", Db + "/sales-Orders/db-columns/OrderDate");
+            Assert.Equal(200, item.Item1);
+            Assert.Equal("(getdate())", (string)item.Item2["default"]);
+            Assert.False((bool)item.Item2["primaryKey"]);
+            Assert.Equal(5, (int)host.Json("GET", Db + "/Customers/db-columns/CustomerID").Item2["length"]);
+
+            Assert.Equal(404, host.Json("GET", Db + "/sales-Orders/db-columns/Nope").Item1);
+        }
+
+        [Fact]
+        public void DbEntityAndColumnWritesChangeNothing()
+        {
+            var schema = host.ReadProjectFile("Database.Schema.xml");
+            var update = host.Json("PATCH", Db + "/Customers", new { name = "Clients" });
+            Assert.Equal(200, update.Item1);
+            Assert.Equal("Customers", (string)update.Item2["name"]);
+            Assert.Equal(204, host.Json("DELETE", Db + "/Customers/db-columns/City").Item1);
+            Assert.Equal(200, host.Json("POST", Db + "/Customers/db-columns", new { name = "Zip" }).Item1);
+            Assert.Equal(200, host.Json("GET", Db + "/Customers/db-columns/City").Item1);
+            Assert.Equal(404, host.Json("GET", Db + "/Customers/db-columns/Zip").Item1);
+            Assert.Equal(schema, host.ReadProjectFile("Database.Schema.xml"));
+        }
+
+        [Fact]
+        public void HierarchiesListAndDownloadAsJson()
+        {
+            var list = host.Json("GET", "/v2/hierarchies");
+            Assert.Equal(200, list.Item1);
+            Assert.Equal("/v2/hierarchies/mt", (string)Find(list.Item2, "name", "mt")["_links"]["self"]["href"]);
+            Assert.Equal(404, host.Json("GET", "/v2/hierarchies/mtnone").Item1);
+
+            var definition = host.Json("GET", "/v2/hierarchies/mt/definition");
+            Assert.Equal(200, definition.Item1);
+            Assert.Equal("Region", (string)definition.Item2["levels"][0]["name"]);
+        }
+
+        [Fact]
+        public void ObjectsListAndDownloadAsJson()
+        {
+            var list = host.Json("GET", "/v2/objects");
+            Assert.Equal(200, list.Item1);
+            Assert.Equal("/v2/objects/mt", (string)Find(list.Item2, "name", "mt")["_links"]["self"]["href"]);
+            Assert.Equal(404, host.Json("GET", "/v2/objects/mtnone").Item1);
+
+            var response = host.Send("GET", "/v2/objects/mt/definition");
+            Assert.Equal("application/json", response.Content.Headers.ContentType.MediaType);
+            Assert.Equal("mt.json", response.Content.Headers.ContentDisposition.FileName.Trim('"'));
+            Assert.Equal("String", (string)JToken.Parse(response.Content.ReadAsStringAsync().Result)["properties"][0]["type"]);
+        }
+    }
+}
