@@ -122,9 +122,8 @@ namespace PelneLia.Tests
             Assert.Empty(result["Errors"]);
             Assert.Equal("install", (string)StudioConfig()["action"]);
             Assert.Equal("a.zip", (string)StudioConfig()["args"]["file"]);
-            var bad = Error("execute", new { controller = "Installer", view = "grid1", args = InstallerExecute("x", "{bad") });
-            Assert.Equal(500, bad.Item1);
-            Assert.StartsWith("Unexpected end", bad.Item2);
+            var bad = host.Invoke("execute", new { controller = "Installer", view = "grid1", args = InstallerExecute("x", "{bad") });
+            Assert.StartsWith("Unexpected end", (string)bad["Errors"][0]);
             Assert.Equal("install", (string)StudioConfig()["action"]);
         }
 
@@ -143,6 +142,8 @@ namespace PelneLia.Tests
             Assert.Equal("repair", (string)StudioConfig()["action"]);
             Assert.Equal("Installer", (string)page["Controller"]);
             Assert.Equal(1, (int)page["TotalRowCount"]);
+            var error = host.Invoke("executeandgetpage", new { args = new { controller = "Installer", view = "grid1", commandName = "Delete" } });
+            Assert.Equal("'Installer' Delete is not implemented", (string)error["Errors"][0]);
         }
 
         [Fact]

@@ -73,8 +73,9 @@ namespace PelneLia.Data {
         }
 
         /// <summary>
-        /// Runs the controller's rules matching the command. Exceptions of the rules are not
-        /// caught. There is no database, so the default write (unless prevented) changes nothing.
+        /// Runs the controller's rules matching the command; the error of a rule goes into the
+        /// result's Errors, except a RESTfulResourceException, which the REST API answers with its
+        /// own status. There is no database, so the default write (unless prevented) changes nothing.
         /// </summary>
         public ActionResult Execute(string controller, string view, ActionArgs args) {
             ControllerConfiguration config = DataControllerBase.CreateConfigurationInstance(GetType(), controller);
@@ -83,7 +84,14 @@ namespace PelneLia.Data {
             if (args.View == null)
                 args.View = view;
             ActionResult result = new ActionResult();
-            BusinessRulesBase.Create(config).Run(config, args, result);
+            try {
+                BusinessRulesBase.Create(config).Run(config, args, result);
+            }
+            catch (Exception ex) {
+                if (ex is RESTfulResourceException)
+                    throw;
+                result.Errors.Add(ex.Message);
+            }
             return result;
         }
 

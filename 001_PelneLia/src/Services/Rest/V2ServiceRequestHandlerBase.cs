@@ -85,7 +85,8 @@ namespace PelneLia.Services.Rest {
         };
         ActionResult result = service.Execute(resource.ControllerName, resource.View, actionArgs);
         if (result.Errors.Count > 0) {
-          RESTfulResource.ThrowError("invalid_operation", string.Join("\n", result.Errors));
+          // the errors of the rules answer 500, as the exceptions they came from
+          throw new Exception(string.Join("\n", result.Errors));
         }
         if (resource.WasMoved) {
           response.AppendHeader("Location", resource.RawUrl);
