@@ -39,7 +39,7 @@ http {
   }
 }
 CONF
-(cd "$dir" && exec fastcgi-mono-server4 /applications=/:"$dir/web" /socket=tcp:127.0.0.1:$fcgi > "$dir/mono.log" 2>&1) &
+(cd "$dir" && MONO_IOMAP=all exec fastcgi-mono-server4 /applications=/:"$dir/web" /socket=tcp:127.0.0.1:$fcgi > "$dir/mono.log" 2>&1) &
 echo $! > "$dir/mono.pid"
 nginx -c "$dir/nginx/nginx.conf" -p "$dir/nginx" > "$dir/nginx/stdout.log" 2>&1 &
 echo $! > "$dir/nginx.pid"

@@ -376,7 +376,8 @@ namespace PelneLia.Tests
                 Thread.Sleep(100);
             var line = File.ReadAllText(log);
             Assert.Contains("-Develop " + host.Project, line);
-            Assert.Contains("-CodeFile " + Path.Combine(host.Project, "app", "rules", "Orders", "Orders.r100.cs"), line);
+            // the code joins the rule's file name with Windows separators (MONO_IOMAP finds it)
+            Assert.Contains("-CodeFile " + Path.Combine(host.Project, "app", "rules", "Orders\\Orders.r100.cs"), line);
             // r101 is a Sql rule without a code file
             Assert.Contains("code file does not exist", (string)Call("POST", Orders + "/rules/r101/startDevTool", null, 400)["error"]["message"]);
         }

@@ -435,7 +435,8 @@ namespace PelneLia.Tests
                 Assert.True((bool)Call("POST", UcUrl + "/AaPtDev/startDevTool")["success"]);
                 // the stand-in writes its command line when it runs
                 var log = Path.Combine(host.Dir, "builder", "velsalia.log");
-                var line = string.Format("-Develop {0} -CodeFile {1}", host.Project, file);
+                // the code joins the control's file name with Windows separators (MONO_IOMAP finds it)
+                var line = string.Format("-Develop {0} -CodeFile {1}", host.Project, Path.Combine(host.Project, "app", "controls\\AaPtDev.html"));
                 for (var i = 0; i < 50 && !(File.Exists(log) && File.ReadAllText(log).Contains(line)); i++)
                     System.Threading.Thread.Sleep(100);
                 Assert.Contains(line, File.ReadAllText(log));

@@ -38,9 +38,9 @@ namespace PelneLia.Rules {
                 RulesModel rule = GetRule();
                 if (rule != null && !String.IsNullOrEmpty(rule.FileName))
                 {
-                    // The rule's file name is stored with forward slashes and converted to the platform
+                    // The rule's file name is stored with forward slashes and converted to Windows
                     // separators before joining.
-                    codeFile = System.IO.Path.Combine(project.GetRulesFolder(), rule.FileName.Replace('/', System.IO.Path.DirectorySeparatorChar));
+                    codeFile = System.IO.Path.Combine(project.GetRulesFolder(), rule.FileName.Replace("/", "\\"));
                 }
 
                 if (string.IsNullOrEmpty(codeFile) || !System.IO.File.Exists(codeFile))

@@ -153,7 +153,7 @@ namespace PelneLia.Rules {
                 // any other control ends in the "does not exist" error.
                 UserControlsModel userControl = GetUserControl();
                 if (userControl != null && !String.IsNullOrEmpty(userControl.FileName))
-                    filePath = Path.Combine(project.GetAppFolder(), userControl.FileName.Replace('/', Path.DirectorySeparatorChar));
+                    filePath = Path.Combine(project.GetAppFolder(), userControl.FileName.Replace("/", "\\"));
                 if (String.IsNullOrEmpty(filePath) || !File.Exists(filePath))
                     throw new Exception("The code file does not exists.");
                 var process = new Process() {
