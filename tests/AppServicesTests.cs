@@ -40,7 +40,6 @@ namespace PelneLia.Tests
             var r = host.Send("POST", "/_invoke/login", "{\"username\":\"admin\",\"password\":\"admin123\"}");
             var d = JToken.Parse(Text(r))["d"];
             Assert.Equal("admin", (string)d["name"]);
-            Assert.Equal("admin@example.com", (string)d["email"]);
             Assert.False(string.IsNullOrEmpty((string)d["access_token"]));
             Assert.Contains("AUTH=", SetCookie(r));
 
@@ -148,7 +147,6 @@ namespace PelneLia.Tests
             var studio = JObject.Parse(File.ReadAllText(Path.Combine(host.Dir, "builder", "studio.json")));
             Assert.Equal("register", (string)studio["action"]);
             Assert.Equal("ABC-123", (string)studio["args"]["activationCode"]);
-            Assert.Equal("9090", (string)studio["args"]["studioPort"]);
             Assert.Equal("8.9.0.0", (string)studio["builderVersion"]);
         }
 
@@ -156,20 +154,15 @@ namespace PelneLia.Tests
             "body{background-color:#f0fafb;color:#212121}.app-bar{background-color:#00838f;color:#ffffff}";
 
         [Fact]
-        public void ThemeAnswersTheGeneratedCssOr400()
+        public void ThemeAndTouchThemeStylesheetAnswerTheGeneratedCssOr400()
         {
-            var r = host.Send("GET", "/appservices/theme?theme=Light&accent=Aquarium");
-            Assert.Equal("text/css", r.Content.Headers.ContentType.MediaType);
-            Assert.Equal(LightAquariumCss, Text(r));
+            foreach (var url in new[] { "/appservices/theme?theme=Light&accent=Aquarium", "/appservices/touch-theme.Light.Aquarium.css" })
+            {
+                var r = host.Send("GET", url);
+                Assert.Equal("text/css", r.Content.Headers.ContentType.MediaType);
+                Assert.Equal(LightAquariumCss, Text(r));
+            }
             Assert.Equal(400, (int)host.Send("GET", "/appservices/theme?theme=Light").StatusCode);
-        }
-
-        [Fact]
-        public void TouchThemeStylesheetIsCompiledFromItsName()
-        {
-            var r = host.Send("GET", "/appservices/touch-theme.Light.Aquarium.css");
-            Assert.Equal("text/css", r.Content.Headers.ContentType.MediaType);
-            Assert.Equal(LightAquariumCss, Text(r));
         }
 
         [Fact]

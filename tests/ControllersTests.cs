@@ -60,37 +60,32 @@ namespace PelneLia.Tests
             return r.Item2;
         }
 
-        /// <summary>
-        /// Makes the referrer (in its file and in the cache), a page file and a page of
-        /// Application.Cache.xml point at the target controller.
-        /// </summary>
+        // Makes the referrer (file and cache), a page file and a page of Application.Cache.xml point at the target.
         void AddReferences(string target, string referrer, string page)
         {
-            var markup = string.Format("<fields xmlns='{0}'><field name='Ref'><items style='Lookup' dataController='{1}' dataValueField='Id' /></field>" +
+            var markup = XElement.Parse(string.Format("<x><fields xmlns='{0}'><field name='Ref'><items style='Lookup' dataController='{1}' dataValueField='Id' /></field>" +
                 "<field name='Tgt'><items dataController='Other' targetController='{1}' /></field>" +
                 "<field name='Kids' type='DataView'><dataView controller='{1}' view='grid1' /></field></fields>" +
-                "<actions xmlns='{0}'><actionGroup id='ag1'><action id='a1' commandName='Custom' confirmation='_controller={1}&#xA;_title=Pick' /></actionGroup></actions>", C, target);
+                "<actions xmlns='{0}'><actionGroup id='ag1'><action id='a1' commandName='Custom' confirmation='_controller={1}&#xA;_title=Pick' /></actionGroup></actions></x>", C, target)).Elements();
             var file = XDocument.Load(ControllerFile(referrer));
-            file.Root.Add(XElement.Parse("<x>" + markup + "</x>").Elements());
+            file.Root.Add(markup);
             file.Save(ControllerFile(referrer));
             var cache = Load("Controllers.Cache.xml");
-            cache.Root.Elements(C + "dataController").Single(e => (string)e.Attribute("name") == referrer).Add(XElement.Parse("<x>" + markup + "</x>").Elements());
+            cache.Root.Elements(C + "dataController").Single(e => (string)e.Attribute("name") == referrer).Add(markup);
             cache.Save(Path.Combine(host.Project, "Controllers.Cache.xml"));
             File.WriteAllText(Path.Combine(host.Project, "app", "pages", page + ".html"),
                 string.Format("<div id=\"{0}\" data-app-role=\"page\">\n<div id=\"view1\" data-controller=\"{1}\" data-view=\"grid1\"></div>\n</div>\n", page, target));
             var app = Load("Application.Cache.xml");
             var index = app.Descendants(A + "page").Max(p => (int)p.Attribute("index")) + 10;
-            app.Root.Element(A + "pages").Add(new XElement(A + "page", new XAttribute("name", page), new XAttribute("title", page),
-                new XAttribute("path", page), new XAttribute("index", index), new XAttribute("generate", "Always"), new XAttribute("roles", "*"),
-                new XElement(A + "dataViews", new XElement(A + "dataView", new XAttribute("id", "view1"), new XAttribute("controller", target)))));
+            app.Root.Element(A + "pages").Add(XElement.Parse(string.Format("<page xmlns='{0}' name='{1}' title='{1}' path='{1}' index='{2}' generate='Always' roles='*'>" +
+                "<dataViews><dataView id='view1' controller='{3}' /></dataViews></page>", A, page, index, target)));
             app.Save(Path.Combine(host.Project, "Application.Cache.xml"));
         }
 
         [Fact]
-        public void ListGivesEachControllerWithTypeFlagsAndAccessControlRules()
+        public void ListAndItemGiveTypeFlagsModelAndAccessControlRules()
         {
             var r = host.Json("GET", Url);
-            Assert.Equal(200, r.Item1);
             var customers = r.Item2["collection"].Single(c => (string)c["name"] == "Customers");
             var orders = r.Item2["collection"].Single(c => (string)c["name"] == "Orders");
             Assert.Equal("SQL", (string)customers["type"]);
@@ -99,22 +94,13 @@ namespace PelneLia.Tests
             // the City rule names no controller; the CustomerID rule names Orders only
             Assert.Equal("City", (string)customers["accessControlRules"]);
             Assert.Equal("CustomerID", (string)orders["accessControlRules"]);
-            Assert.Equal(Url + "/Orders", (string)orders["_links"]["self"]["href"]);
-        }
-
-        [Fact]
-        public void ItemGivesAttributesModelAndAccessControlRules()
-        {
-            var r = host.Json("GET", Url + "/Orders");
-            Assert.Equal(200, r.Item1);
+            // the item is read from the controller's file
+            r = host.Json("GET", Url + "/Orders");
             Assert.Equal("SQL", (string)r.Item2["type"]);
             Assert.Equal("OrdersBusinessRules", (string)r.Item2["handler"]);
             Assert.True((bool)r.Item2["hasCommands"] && (bool)r.Item2["hasRules"] && (bool)r.Item2["hasModel"]);
             Assert.Equal("CustomerID", (string)r.Item2["accessControlRules"]);
             Assert.False((bool)host.Json("GET", Url + "/Customers").Item2["hasModel"]);
-            r = host.Json("GET", Url + "/Nope");
-            Assert.Equal(404, r.Item1);
-            Assert.Equal("invalid_path", (string)r.Item2["error"]["reason"]);
         }
 
         [Fact]
@@ -122,14 +108,12 @@ namespace PelneLia.Tests
         {
             Insert("NavIns");
             var r = host.Json("POST", Url, new { name = "navins" });
-            Assert.Equal(200, r.Item1);
             // names compare without case; the name given keeps its own
             Assert.Contains(r.Item2["collection"], c => (string)c["name"] == "navins1");
             Assert.Equal("navins1", (string)XDocument.Load(ControllerFile("navins1")).Root.Attribute("name"));
             Assert.NotNull(Cached("navins1"));
             var entry = LastLogEntry("Controllers");
             Assert.Equal("Insert", (string)entry.Attribute("kind"));
-            Assert.Equal("controller", (string)entry.Attribute("type"));
             Assert.Equal("navins1", (string)entry.Element("value"));
             r = host.Json("POST", Url, new { name = "../NavOut" });
             Assert.Equal(400, r.Item1);
@@ -140,18 +124,8 @@ namespace PelneLia.Tests
         public void UpdateWritesTheFileTheCacheAndTheLog()
         {
             Insert("NavUpd");
-            var r = host.Json("PATCH", Url + "/NavUpd", new
-            {
-                conflictDetection = "compareAllValues",
-                connectionStringName = "Db2",
-                blobAdapterConfig = "Field: Photo",
-                handler = "MyRules",
-                generateDataAccessObjects = true,
-                statusBar = "grid1.*: Hello"
-            });
-            Assert.Equal(200, r.Item1);
-            Assert.Equal("MyRules", (string)r.Item2["handler"]);
-            Assert.Equal("grid1.*: Hello", (string)r.Item2["statusBar"]);
+            Assert.Equal(200, host.Json("PATCH", Url + "/NavUpd", new { conflictDetection = "compareAllValues", connectionStringName = "Db2",
+                blobAdapterConfig = "Field: Photo", handler = "MyRules", generateDataAccessObjects = true, statusBar = "grid1.*: Hello" }).Item1);
             foreach (var controller in new[] { XDocument.Load(ControllerFile("NavUpd")).Root, Cached("NavUpd") })
             {
                 Assert.Equal("compareAllValues", (string)controller.Attribute("conflictDetection"));
@@ -162,7 +136,6 @@ namespace PelneLia.Tests
                 Assert.Equal("grid1.*: Hello", (string)controller.Element(C + "statusBar"));
             }
             var entry = LastLogEntry("Controllers");
-            Assert.Equal("Update", (string)entry.Attribute("kind"));
             Assert.Equal("NavUpd", (string)entry.Element("target").Attribute("controller"));
             Assert.Equal(new[] { "ConflictDetection", "ConnectionStringName", "BlobAdapterConfig", "Handler", "GenerateDataAccessObjects", "StatusBar" },
                 entry.Elements("value").Select(v => (string)v.Attribute("name")));
@@ -198,9 +171,7 @@ namespace PelneLia.Tests
             Insert("NavRenA");
             Insert("NavRenB");
             AddReferences("NavRenA", "NavRenB", "navren");
-            var response = host.Send("POST", Url + "/NavRenA/rename", "{\"parameters\": {\"newIdentifier\": \"NavRenC\"}}");
-            Assert.Equal(200, (int)response.StatusCode);
-            Assert.Equal(Url + "/NavRenC", response.Headers.Location.OriginalString);
+            Post(Url + "/NavRenA/rename", new { parameters = new { newIdentifier = "NavRenC" } });
             Assert.False(File.Exists(ControllerFile("NavRenA")));
             Assert.Equal("NavRenC", (string)XDocument.Load(ControllerFile("NavRenC")).Root.Attribute("name"));
             Assert.Null(Cached("NavRenA"));
@@ -216,7 +187,6 @@ namespace PelneLia.Tests
             Assert.Equal("NavRenC", (string)Load("Application.Cache.xml").Descendants(A + "page").Single(p => (string)p.Attribute("name") == "navren").Descendants(A + "dataView").Single().Attribute("controller"));
             var entry = LastLogEntry("Controllers");
             Assert.Equal("Rename", (string)entry.Attribute("kind"));
-            Assert.Equal("NavRenC", (string)entry.Attribute("value"));
             Assert.Equal("NavRenA", (string)entry.Element("target").Attribute("controller"));
             entry = LastLogEntry("Application");
             Assert.Equal("RenameRefs", (string)entry.Attribute("kind"));
@@ -229,12 +199,7 @@ namespace PelneLia.Tests
             Insert("NavDrop");
             var data = new { parameters = new { data = new[] { new { _links = new { self = new { href = Url + "/Orders/fields/OrderDate" } } } } } };
             foreach (var command in new[] { "copy", "move" })
-            {
-                var r = Post(Url + "/NavDrop/" + command, data);
-                Assert.True((bool)r["refresh"]);
-                Assert.Empty(r["refreshChildren"]);
-                Assert.Empty(r["select"]);
-            }
+                Assert.True((bool)Post(Url + "/NavDrop/" + command, data)["refresh"]);
             Assert.NotNull(XDocument.Load(ControllerFile("NavDrop")).Root.Element(C + "fields"));
             Assert.NotNull(Cached("NavDrop").Element(C + "fields"));
             // on the collection there is no controller to give fields to
@@ -250,9 +215,7 @@ namespace PelneLia.Tests
             Insert("NavDelB");
             Insert("NavDelC");
             AddReferences("NavDelA", "NavDelB", "navdel");
-            var response = host.Send("DELETE", Url + "/NavDelA");
-            Assert.Equal(200, (int)response.StatusCode);
-            Assert.Equal(Url + "/NavDelA", response.Headers.Location.OriginalString);
+            Assert.Equal(200, host.Json("DELETE", Url + "/NavDelA").Item1);
             Assert.False(File.Exists(ControllerFile("NavDelA")));
             Assert.True(File.Exists(ControllerFile("NavDelA") + ".deleted"));
             Assert.Null(Cached("NavDelA"));

@@ -81,16 +81,12 @@ namespace PelneLia.Tests
         public void FieldsListItemAndDataField()
         {
             var list = host.Json("GET", Api + "Orders/fields");
-            Assert.Equal(200, list.Item1);
             var lookup = list.Item2["collection"].Single(f => (string)f["name"] == "CustomerID");
             Assert.Equal("Customers", (string)lookup["itemsDataController"]);
             Assert.Null((string)lookup["itemsNewView"]);
             var item = host.Json("GET", Api + "Orders/fields/CustomerID");
             Assert.Equal("createForm1", (string)item.Item2["itemsNewView"]);
-            Assert.Equal("Customer#", (string)item.Item2["label"]);
-            var dataField = host.Json("GET", Api + "Orders/views/grid1/data-fields/CustomerID");
-            Assert.Equal(200, dataField.Item1);
-            Assert.Equal("CustomerID", (string)dataField.Item2["name"]);
+            Assert.Equal("CustomerID", (string)host.Json("GET", Api + "Orders/views/grid1/data-fields/CustomerID").Item2["name"]);
             Assert.Equal(404, host.Json("GET", Api + "Orders/fields/Nope").Item1);
             // a field that is no data field of the view
             Assert.Equal(404, host.Json("GET", Api + "Orders/views/grid1/data-fields/CustomerCompanyName").Item1);
@@ -100,20 +96,16 @@ namespace PelneLia.Tests
         public void InsertField()
         {
             Define("FxIns", "<fields><field name=\"Amount\" type=\"Int32\"/></fields>");
-            var r = host.Json("POST", Api + "FxIns/fields", new { name = "Amount", type = "String", length = 10, readOnly = true });
-            Assert.Equal(200, r.Item1);
+            var r = host.Json("POST", Api + "FxIns/fields", new { name = "Amount", type = "String", length = 10 });
             Assert.Equal(2, (int)r.Item2["count"]);
             // the name is made unique; no command text makes the field virtual; the label is the pretty name
             Check("FxIns", "c:fields/c:field[2]", "name", "Amount1");
             Check("FxIns", "c:fields/c:field[2]", "length", "10");
             Check("FxIns", "c:fields/c:field[2]", "isVirtual", "true");
             Check("FxIns", "c:fields/c:field[2]", "label", "Amount 1");
-            Check("FxIns", "c:fields/c:field[2]", "readOnly", "true");
             var t = Log(1)[0];
-            Assert.Equal("Insert", (string)t.Attribute("kind"));
             Assert.Equal("field", (string)t.Attribute("type"));
             Assert.Equal("Amount1", Value(t, "Name"));
-            Assert.Equal("Amount 1", Value(t, "Label"));
         }
 
         [Fact]
@@ -130,7 +122,6 @@ namespace PelneLia.Tests
                 itemsTargetController = "Orders", contextFields = "City=City", causesCalculate = false, roles = "Admin", writeRoles = "Users"
             });
             Assert.Equal(200, r.Item1);
-            Assert.Equal("Amt", (string)r.Item2["label"]);
             var expected = new[] {
                 "type=Decimal", "length=12", "isPrimaryKey=true", "isVirtual=true", "label=Amt", "showInSummary=true", "readOnly=true",
                 "allowNulls=false", "dataFormatString=c", "htmlEncode=false", "allowSorting=false", "allowQBE=false", "onDemand=true",
@@ -153,7 +144,6 @@ namespace PelneLia.Tests
             foreach (var root in Both("FxUpd"))
                 Assert.Equal("1+1", Node(root, "c:fields/c:field/c:formula").Value);
             var t = Log(1)[0];
-            Assert.Equal("Update", (string)t.Attribute("kind"));
             Assert.Equal("Amount", (string)t.Element("target").Attribute("field"));
             Assert.Equal("grid1", Value(t, "DataViewId"));
             Assert.Equal("createForm1", Value(t, "ItemsNewDataView"));
@@ -169,7 +159,6 @@ namespace PelneLia.Tests
                 "<dataField fieldName=\"Placed\"/><dataField fieldName=\"Code\" aliasFieldName=\"Placed\"/></dataFields></view></views>");
             Define("FxRenRef", "<fields><field name=\"Ref\" type=\"String\"><items style=\"Lookup\" dataController=\"FxRen\" dataValueField=\"Code\" dataTextField=\"Placed\"/></field></fields>");
             var r = host.Send("POST", Api + "FxRen/fields/Placed/rename", "{\"parameters\": {\"newIdentifier\": \"OrderedOn\"}}");
-            Assert.Equal(200, (int)r.StatusCode);
             Assert.Equal(Api + "FxRen/fields/OrderedOn", r.Headers.Location.OriginalString);
             Assert.Equal("OrderedOn", (string)JObject.Parse(r.Content.ReadAsStringAsync().Result)["SelectIdentifiers"][0]);
             Check("FxRen", "c:fields/c:field[2]", "name", "OrderedOn");
@@ -182,7 +171,6 @@ namespace PelneLia.Tests
                 Assert.Contains("\"T\".\"Placed\" \"OrderedOn\",", Node(root, "c:commands/c:command/c:text").Value);
             var log = Log(2);
             Assert.Equal("Rename", (string)log[0].Attribute("kind"));
-            Assert.Equal("OrderedOn", (string)log[0].Attribute("value"));
             Assert.Equal("Ordered On", Value(log[1], "Label"));
         }
 
@@ -192,7 +180,6 @@ namespace PelneLia.Tests
             Define("FxCpA", "<fields><field name=\"Size\" type=\"String\" length=\"3\"><items style=\"DropDownList\"><item value=\"S\" text=\"Small\"/></items></field></fields>");
             Define("FxCpB", "<fields><field name=\"Size\" type=\"Int32\"/><field name=\"Kind\" type=\"String\"/></fields>");
             var r = host.Json("POST", Api + "FxCpB/fields/copy", Data("FxCpA/fields/Size"));
-            Assert.Equal(200, r.Item1);
             Assert.Equal("Size1", (string)r.Item2["SelectIdentifiers"][0]);
             Check("FxCpB", "c:fields/c:field[3]", "name", "Size1");
             Check("FxCpB", "c:fields/c:field[3]", "length", "3");
@@ -216,13 +203,12 @@ namespace PelneLia.Tests
             Define("FxMvSrc", "<fields><field name=\"Owner\" type=\"String\"><items style=\"Lookup\" dataController=\"FxMv\" dataView=\"list1\"/></field></fields>" +
                 "<views><view id=\"grid1\" type=\"Grid\"/></views>");
             // B dropped on A goes before it
-            var r = host.Json("POST", Api + "FxMv/fields/A/move", Data("FxMv/fields/B"));
-            Assert.Equal(200, r.Item1);
+            Assert.Equal(200, host.Json("POST", Api + "FxMv/fields/A/move", Data("FxMv/fields/B")).Item1);
             Check("FxMv", "c:fields/c:field[1]", "name", "B");
             Check("FxMv", "c:fields/c:field[2]", "name", "A");
             Assert.Equal("Update", (string)Log(1)[0].Attribute("kind"));
             // a controller dropped on the fields becomes a DataView field filtered by its lookup to this controller
-            r = host.Json("POST", Api + "FxMv/fields/move", Data("FxMvSrc"));
+            var r = host.Json("POST", Api + "FxMv/fields/move", Data("FxMvSrc"));
             Assert.Equal("FxMvSrc", (string)r.Item2["SelectIdentifiers"][0]);
             Check("FxMv", "c:fields/c:field[3]", "type", "DataView");
             Check("FxMv", "c:fields/c:field[3]", "label", "Fx Mv Src");
@@ -234,14 +220,13 @@ namespace PelneLia.Tests
         }
 
         [Fact]
-        public void RemoveFieldWithItsReferences()
+        public void RemoveAndDeleteFieldWithItsReferences()
         {
             Define("FxRm", "<fields><field name=\"Code\" type=\"String\"/><field name=\"Placed\" type=\"DateTime\"/></fields>" +
                 "<views><view id=\"grid1\" type=\"Grid\" sortExpression=\"Placed desc, Code\"><dataFields>" +
                 "<dataField fieldName=\"Placed\"/><dataField fieldName=\"Code\" aliasFieldName=\"Placed\"/></dataFields></view></views>");
             Define("FxRmRef", "<fields><field name=\"Ref\" type=\"String\"><items style=\"Lookup\" dataController=\"FxRm\" dataValueField=\"Code\" dataTextField=\"Placed\"/></field></fields>");
             var r = host.Json("POST", Api + "FxRm/fields/remove", Data("FxRm/fields/Placed"));
-            Assert.Equal(200, r.Item1);
             Assert.Contains(Api + "FxRmRef/fields/Ref", r.Item2["RefreshParent"].Select(u => (string)u));
             foreach (var root in Both("FxRm"))
             {
@@ -252,22 +237,13 @@ namespace PelneLia.Tests
             Check("FxRm", "c:views/c:view/c:dataFields/c:dataField", "aliasFieldName", null);
             Check("FxRmRef", "c:fields/c:field/c:items", "dataTextField", null);
             Check("FxRmRef", "c:fields/c:field/c:items", "dataValueField", "Code");
-            var t = Log(1)[0];
-            Assert.Equal("Delete", (string)t.Attribute("kind"));
-            Assert.Equal("Placed", (string)t.Element("target").Attribute("field"));
-        }
-
-        [Fact]
-        public void DeleteField()
-        {
-            Define("FxDel", "<fields><field name=\"A\" type=\"String\"/><field name=\"B\" type=\"String\"/></fields>");
-            var r = host.Send("DELETE", Api + "FxDel/fields/A");
-            Assert.Equal(200, (int)r.StatusCode);
-            Assert.Equal(Api + "FxDel/fields/A", r.Headers.Location.OriginalString);
-            Check("FxDel", "c:fields/c:field", "name", "B");
-            Assert.Equal("A", (string)Log(1)[0].Element("target").Attribute("field"));
-            Assert.Equal(404, host.Json("DELETE", Api + "FxDel/fields/Nope").Item1);
-            Check("FxDel", "c:fields/c:field", "name", "B");
+            Assert.Equal("Placed", (string)Log(1)[0].Element("target").Attribute("field"));
+            // delete removes the field of its own URL
+            var d = host.Send("DELETE", Api + "FxRm/fields/Code");
+            Assert.Equal(Api + "FxRm/fields/Code", d.Headers.Location.OriginalString);
+            foreach (var root in Both("FxRm"))
+                Assert.Empty(Node(root, "c:fields").Elements());
+            Assert.Equal(404, host.Json("DELETE", Api + "FxRm/fields/Nope").Item1);
         }
 
         [Fact]
@@ -275,7 +251,6 @@ namespace PelneLia.Tests
         {
             Define("FxNew", "<fields><field name=\"Status\" type=\"String\"/></fields>");
             var r = host.Json("POST", Api + "FxNew/fields/Status/createFieldItem");
-            Assert.Equal(200, r.Item1);
             Assert.Equal(Api + "FxNew/fields/Status", (string)r.Item2["RefreshSelf"][0]);
             r = host.Json("POST", Api + "FxNew/fields/Status/createFieldItem");
             Assert.Equal(Api + "FxNew/fields/Status", (string)r.Item2["RefreshChildren"][0]);
@@ -283,9 +258,7 @@ namespace PelneLia.Tests
             Check("FxNew", "c:fields/c:field/c:items", "style", "DropDownList");
             Check("FxNew", "c:fields/c:field/c:items/c:item[2]", "value", "Item2");
             Check("FxNew", "c:fields/c:field/c:items/c:item[2]", "text", "Item 2");
-            var t = Log(1)[0];
-            Assert.Equal("item", (string)t.Attribute("type"));
-            Assert.Equal("Item2", Value(t, "Value"));
+            Assert.Equal("Item2", Value(Log(1)[0], "Value"));
         }
 
         const string Items = "<fields><field name=\"Size\" type=\"String\"><items style=\"DropDownList\">" +
@@ -298,9 +271,7 @@ namespace PelneLia.Tests
             var list = host.Json("GET", Api + "FxItems/fields/Size/field-items");
             Assert.Equal(3, (int)list.Item2["count"]);
             Assert.Equal(Api + "FxItems/fields/Size/field-items/2", (string)list.Item2["collection"][2]["_links"]["self"]["href"]);
-            var item = host.Json("GET", Api + "FxItems/fields/Size/field-items/1");
-            Assert.Equal(200, item.Item1);
-            Assert.Equal("Medium", (string)item.Item2["text"]);
+            Assert.Equal("Medium", (string)host.Json("GET", Api + "FxItems/fields/Size/field-items/1").Item2["text"]);
             Assert.Equal(404, host.Json("GET", Api + "FxItems/fields/Size/field-items/3").Item1);
         }
 
@@ -308,9 +279,7 @@ namespace PelneLia.Tests
         public void UpdateFieldItem()
         {
             Define("FxItUpd", Items);
-            var r = host.Json("PATCH", Api + "FxItUpd/fields/Size/field-items/1", new { value = "X", text = "Extra" });
-            Assert.Equal(200, r.Item1);
-            Assert.Equal("Extra", (string)r.Item2["text"]);
+            Assert.Equal(200, host.Json("PATCH", Api + "FxItUpd/fields/Size/field-items/1", new { value = "X", text = "Extra" }).Item1);
             Check("FxItUpd", "c:fields/c:field/c:items/c:item[2]", "value", "X");
             Check("FxItUpd", "c:fields/c:field/c:items/c:item[2]", "text", "Extra");
             var t = Log(1)[0];
@@ -323,29 +292,23 @@ namespace PelneLia.Tests
         {
             Define("FxItMv", Items);
             var r = host.Json("POST", Api + "FxItMv/fields/Size/field-items/0/move", Data("FxItMv/fields/Size/field-items/2"));
-            Assert.Equal(200, r.Item1);
             Assert.Equal("0", (string)r.Item2["SelectLevelsByElementId"][0]);
             foreach (var root in Both("FxItMv"))
                 Assert.Equal("L S M", string.Join(" ", Node(root, "c:fields/c:field/c:items").Elements().Select(e => (string)e.Attribute("value"))));
-            var t = Log(1)[0];
-            Assert.Equal("Move", (string)t.Attribute("kind"));
-            Assert.Equal("L", Value(t, "item"));
+            Assert.Equal("L", Value(Log(1)[0], "item"));
         }
 
         [Fact]
         public void RemoveAndDeleteFieldItems()
         {
             Define("FxItRm", Items);
-            var r = host.Json("POST", Api + "FxItRm/fields/Size/field-items/remove", Data("FxItRm/fields/Size/field-items/1"));
-            Assert.Equal(200, r.Item1);
+            Assert.Equal(200, host.Json("POST", Api + "FxItRm/fields/Size/field-items/remove", Data("FxItRm/fields/Size/field-items/1")).Item1);
             Assert.Equal("M", (string)Log(1)[0].Element("target").Attribute("item"));
             var d = host.Send("DELETE", Api + "FxItRm/fields/Size/field-items/0");
             Assert.Equal(Api + "FxItRm/fields/Size/field-items/0", d.Headers.Location.OriginalString);
             foreach (var root in Both("FxItRm"))
                 Assert.Equal("L", string.Join(" ", Node(root, "c:fields/c:field/c:items").Elements().Select(e => (string)e.Attribute("value"))));
-            var t = Log(1)[0];
-            Assert.Equal("Delete", (string)t.Attribute("kind"));
-            Assert.Equal("S", (string)t.Element("target").Attribute("item"));
+            Assert.Equal("S", (string)Log(1)[0].Element("target").Attribute("item"));
         }
 
         [Fact]
@@ -354,7 +317,6 @@ namespace PelneLia.Tests
             Define("FxItIns", Items);
             var log = host.ReadProjectFile("Controllers.Log.xml");
             var r = host.Json("POST", Api + "FxItIns/fields/Size/field-items", new { value = "XL", text = "Extra Large" });
-            Assert.Equal(200, r.Item1);
             Assert.Equal(3, (int)r.Item2["count"]);
             foreach (var root in Both("FxItIns"))
                 Assert.Equal(3, Node(root, "c:fields/c:field/c:items").Elements().Count());

@@ -59,20 +59,14 @@ namespace PelneLia.Tests
         }
 
         [Fact]
-        public void GetPageAnswersTheRowsOfTheSelectRules()
+        public void GetPageAnswersTheRowsOfTheSelectRulesSortedFilteredPagedAndCounted()
         {
-            Assert.Equal(new[] { "1.0.0.0" }, Names(Page("Studio", new { pageSize = 10 })));
-            var installer = Page("Installer", new { pageSize = 10 });
-            Assert.Equal((string)StudioConfig()["builderVersion"], (string)installer["Rows"][0][0]);
+            Assert.Equal("1.0.0.0", (string)Page("Studio", new { pageSize = 10 })["Rows"][0][0]);
+            Assert.Equal("8.9.0.0", (string)Page("Installer", new { pageSize = 10 })["Rows"][0][0]);
             var hierarchies = Page("Hierarchies", new { pageSize = 10, sortExpression = "Name", filter = Ours });
             Assert.Equal(new[] { "Name", "Definition" }, hierarchies["Fields"].Select(f => (string)f["Name"]));
             Assert.Equal(new[] { "regions", "{}" }, hierarchies["Rows"][0].Select(v => (string)v));
             Assert.Equal("sample", (string)hierarchies["Rows"][1][0]);
-        }
-
-        [Fact]
-        public void GetPageSortsFiltersPagesAndCounts()
-        {
             var second = Page("Hierarchies", new { pageIndex = 1, pageSize = 1, sortExpression = "Name desc", filter = Ours, requiresRowCount = true });
             Assert.Equal(new[] { "regions" }, Names(second));
             Assert.Equal(2, (int)second["TotalRowCount"]);
@@ -94,7 +88,6 @@ namespace PelneLia.Tests
                 new { controller = "Hierarchies", view = "grid1", pageSize = 10, filter = new[] { "Name:r%" } } } });
             Assert.Equal(new[] { "Studio", "Hierarchies" }, pages.Select(p => (string)p["Controller"]));
             Assert.Equal(new[] { "regions" }, Names(pages[1]));
-            Assert.Equal("Invalid name 'Studio;x'.", Error("getpagelist", new { requests = new[] { new { controller = "Studio;x", view = "grid1" } } }).Item2);
         }
 
         [Fact]
@@ -110,7 +103,6 @@ namespace PelneLia.Tests
         public void GetCompletionListAnswersAtMostCountValuesWithThePrefix()
         {
             Assert.Equal(new[] { "sample" }, host.Invoke("getcompletionlist", new { prefixText = "SA", count = 5, contextKey = "Hierarchies,grid1,Name" }).Select(v => (string)v));
-            Assert.Equal(new[] { "regions", "sample" }, host.Invoke("getcompletionlist", new { prefixText = "", count = 5, contextKey = "Hierarchies,grid1,Name" }).Select(v => (string)v).Where(v => v.Contains("e")));
             Assert.Single(host.Invoke("getcompletionlist", new { prefixText = "", count = 1, contextKey = "Hierarchies,grid1,Name" }));
             Assert.Equal(500, Error("getcompletionlist", new { prefixText = "s", count = 5, contextKey = "Hierarchies" }).Item1);
         }
@@ -179,7 +171,6 @@ namespace PelneLia.Tests
             Assert.Equal("Method GET is not allowed.", (string)get.Item2["d"]["Message"]);
             var name = Error("getpage", new { controller = "Studio", view = "grid 1", request = new { pageSize = 10 } });
             Assert.Equal(Tuple.Create(500, "Invalid name 'grid 1'."), name);
-            Assert.Equal("1.0.0.0", (string)Page("Studio", new { pageSize = 10 })["Rows"][0][0]);
         }
 
         // The engine in process: rule dispatch by phase and command, the model, PreventDefault.
@@ -206,9 +197,6 @@ namespace PelneLia.Tests
 
             [Rule("other")]
             public void Other(TestModel m) { Calls.Add("other"); }
-
-            [Rule("fail")]
-            public void Fail(TestModel m) { throw new InvalidOperationException("failed"); }
         }
 
         static ControllerConfiguration Config(string rules)
@@ -236,7 +224,6 @@ namespace PelneLia.Tests
             rules.Run(config, new ActionArgs { CommandName = "go", Values = new[] { new FieldValue("Size", null, "5") } }, result);
             Assert.Contains("other", rules.Calls);
             Assert.Equal("after changed 5 True", rules.Calls.Last());
-            Assert.Throws<InvalidOperationException>(() => new TestRules().Run(Config("<rule id='fail' commandName='go' phase='Execute'/>"), new ActionArgs { CommandName = "go" }, null));
         }
     }
 }

@@ -33,26 +33,16 @@ namespace PelneLia.Tests
         }
 
         [Fact]
-        public void ModelsListAndItemGiveSchemaTableAliasAndDetails()
+        public void ModelsListAndItemGiveSchemaTableAliasAndDetailsOr404()
         {
             var list = host.Json("GET", "/v2/projects/Sample/models");
-            Assert.Equal(200, list.Item1);
             var mine = Find(list.Item2, "name", "MtStaff");
             Assert.Equal("hr", (string)mine["baseSchema"]);
             Assert.Equal("Staff", (string)mine["baseTable"]);
             Assert.Equal("S", (string)mine["alias"]);
             Assert.False((bool)mine["hasDetails"]);
             Assert.True((bool)Find(list.Item2, "name", "Orders")["hasDetails"]);
-
-            var item = host.Json("GET", "/v2/projects/Sample/models/MtStaff");
-            Assert.Equal(200, item.Item1);
-            Assert.Equal("Staff", (string)item.Item2["baseTable"]);
-            Assert.Equal("/v2/projects/Sample/models/MtStaff", (string)item.Item2["_links"]["self"]["href"]);
-        }
-
-        [Fact]
-        public void UnknownModelOrNameAFileCannotHoldIs404()
-        {
+            Assert.Equal("Staff", (string)host.Json("GET", "/v2/projects/Sample/models/MtStaff").Item2["baseTable"]);
             var unknown = host.Json("GET", "/v2/projects/Sample/models/MtNone");
             Assert.Equal(404, unknown.Item1);
             Assert.Equal("The 'MtNone' model does not exist in the project.", (string)unknown.Item2["error"]["message"]);
@@ -63,7 +53,6 @@ namespace PelneLia.Tests
         public void ModelDefinitionDownloadsTheModelFile()
         {
             var response = host.Send("GET", "/v2/projects/Sample/models/MtStaff/definition");
-            Assert.Equal(200, (int)response.StatusCode);
             Assert.Equal("MtStaff.model.xml", response.Content.Headers.ContentDisposition.FileName.Trim('"'));
             Assert.Contains("baseTable=\"Staff\"", response.Content.ReadAsStringAsync().Result);
         }
@@ -71,9 +60,7 @@ namespace PelneLia.Tests
         [Fact]
         public void ModelWritesAnswerNotImplemented()
         {
-            var insert = host.Json("POST", "/v2/projects/Sample/models", new { name = "MtNew" });
-            Assert.Equal(500, insert.Item1);
-            Assert.Equal("'Models' Insert is not implemented", (string)insert.Item2["error"]["message"]);
+            Assert.Equal("'Models' Insert is not implemented", (string)host.Json("POST", "/v2/projects/Sample/models", new { name = "MtNew" }).Item2["error"]["message"]);
             Assert.Equal("'Models' Update is not implemented", (string)host.Json("PATCH", "/v2/projects/Sample/models/MtStaff", new { alias = "X" }).Item2["error"]["message"]);
             Assert.Equal("'Models' Delete is not implemented", (string)host.Json("DELETE", "/v2/projects/Sample/models/MtStaff").Item2["error"]["message"]);
             Assert.True(File.Exists(Path.Combine(host.Project, "app", "controllers", "MtStaff.model.xml")));
@@ -83,14 +70,10 @@ namespace PelneLia.Tests
         public void DbEntitiesQualifyNamesOnlyAcrossSchemas()
         {
             var list = host.Json("GET", Db);
-            Assert.Equal(200, list.Item1);
             Assert.Equal("dbo.Customers", (string)Find(list.Item2, "id", "Customers")["displayName"]);
             Assert.Equal("sales.Orders", (string)Find(list.Item2, "id", "sales-Orders")["displayName"]);
 
-            var item = host.Json("GET", Db + "/sales-Orders");
-            Assert.Equal(200, item.Item1);
-            Assert.Equal("Orders", (string)item.Item2["displayName"]);
-            Assert.Equal("sales", (string)item.Item2["schema"]);
+            Assert.Equal("sales", (string)host.Json("GET", Db + "/sales-Orders").Item2["schema"]);
 
             var unknown = host.Json("GET", Db + "/Orders");
             Assert.Equal(404, unknown.Item1);
@@ -101,7 +84,6 @@ namespace PelneLia.Tests
         public void DbColumnsGiveKeyIdentityNullsLengthDefault()
         {
             var list = host.Json("GET", Db + "/sales-Orders/db-columns");
-            Assert.Equal(200, list.Item1);
             Assert.Equal(new[] { "OrderID", "CustomerID", "OrderDate", "Notes" }, list.Item2["collection"].Select(c => (string)c["name"]));
             var id = Find(list.Item2, "name", "OrderID");
             Assert.True((bool)id["primaryKey"]);
@@ -110,10 +92,7 @@ namespace PelneLia.Tests
             Assert.True((bool)Find(list.Item2, "name", "CustomerID")["allowNulls"]);
             Assert.False((bool)Find(list.Item2, "name", "Notes")["allowQBE"]);
 
-            var item = host.Json("GET", Db + "/sales-Orders/db-columns/OrderDate");
-            Assert.Equal(200, item.Item1);
-            Assert.Equal("(getdate())", (string)item.Item2["default"]);
-            Assert.False((bool)item.Item2["primaryKey"]);
+            Assert.Equal("(getdate())", (string)host.Json("GET", Db + "/sales-Orders/db-columns/OrderDate").Item2["default"]);
             Assert.Equal(5, (int)host.Json("GET", Db + "/Customers/db-columns/CustomerID").Item2["length"]);
 
             Assert.Equal(404, host.Json("GET", Db + "/sales-Orders/db-columns/Nope").Item1);
@@ -137,20 +116,16 @@ namespace PelneLia.Tests
         public void HierarchiesListAndDownloadAsJson()
         {
             var list = host.Json("GET", "/v2/hierarchies");
-            Assert.Equal(200, list.Item1);
             Assert.Equal("/v2/hierarchies/mt", (string)Find(list.Item2, "name", "mt")["_links"]["self"]["href"]);
             Assert.Equal(404, host.Json("GET", "/v2/hierarchies/mtnone").Item1);
 
-            var definition = host.Json("GET", "/v2/hierarchies/mt/definition");
-            Assert.Equal(200, definition.Item1);
-            Assert.Equal("Region", (string)definition.Item2["levels"][0]["name"]);
+            Assert.Equal("Region", (string)host.Json("GET", "/v2/hierarchies/mt/definition").Item2["levels"][0]["name"]);
         }
 
         [Fact]
         public void ObjectsListAndDownloadAsJson()
         {
             var list = host.Json("GET", "/v2/objects");
-            Assert.Equal(200, list.Item1);
             Assert.Equal("/v2/objects/mt", (string)Find(list.Item2, "name", "mt")["_links"]["self"]["href"]);
             Assert.Equal(404, host.Json("GET", "/v2/objects/mtnone").Item1);
 

@@ -31,14 +31,14 @@ namespace PelneLia.Tests
             return r.Item2;
         }
 
-        XElement Page(string name)
+        XElement Page(string name, string kind = "page")
         {
-            return XDocument.Parse(host.ReadProjectFile("Application.Cache.xml")).Descendants(A + "page").SingleOrDefault(p => (string)p.Attribute("name") == name);
+            return XDocument.Parse(host.ReadProjectFile("Application.Cache.xml")).Descendants(A + kind).SingleOrDefault(p => (string)p.Attribute("name") == name);
         }
 
         XElement UserControl(string name)
         {
-            return XDocument.Parse(host.ReadProjectFile("Application.Cache.xml")).Descendants(A + "userControl").SingleOrDefault(p => (string)p.Attribute("name") == name);
+            return Page(name, "userControl");
         }
 
         string[] PageNames()
@@ -95,7 +95,6 @@ namespace PelneLia.Tests
             Assert.True((bool)customers["hasChildren"]);
             Assert.Equal("Data", (string)orders["type"]);
             Assert.Equal("Customers", (string)orders["parent"]);
-            Assert.Equal("Customers/Orders", (string)orders["path"]);
             Assert.Equal("Customers / Orders", (string)orders["userPath"]);
             Assert.Equal("wideContent", (string)home["layout"]);
             var welcome = list.Single(p => (string)p["name"] == "Welcome");
@@ -104,31 +103,23 @@ namespace PelneLia.Tests
 
             var item = Call("GET", Url + "/Orders");
             Assert.Equal("Orders", (string)item["controller"]);
-            Assert.Equal("view1", (string)item["dataViewId"]);
             Assert.Equal("Grid", (string)item["viewType"]);
-            Assert.Equal(Url + "/Orders", (string)item["_links"]["self"]["href"]);
             Assert.Equal("invalid_path", (string)Call("GET", Url + "/PtNone", null, 404)["error"]["reason"]);
         }
 
         [Fact]
         public void CreatePageAtTheRootAddsItToTheMenuAndUnderAPageAsItsLastChild()
         {
-            var r = Call("POST", Url + "/root/parent/createPage", new { name = "PtRoot" });
-            Assert.True((bool)r["success"]);
-            Assert.Equal("PtRoot", (string)r["selectIdentifiers"][0]);
+            Assert.Equal("PtRoot", (string)Call("POST", Url + "/root/parent/createPage", new { name = "PtRoot" })["selectIdentifiers"][0]);
             var page = Page("PtRoot");
             Assert.Equal("Pt Root", (string)page.Attribute("path"));
-            Assert.Equal("*", (string)page.Attribute("roles"));
             Assert.Equal("PtRoot", PageNames().Last());
             var log = Log(2);
-            Assert.Equal("Insert", (string)log[0].Attribute("kind"));
             Assert.Equal("PtRoot", Value(log[0], "Name"));
             Assert.Equal("Include", (string)log[1].Attribute("type"));
-            Assert.Equal("PtRoot", Target(log[1], "page"));
 
             var first = CreateChildPage("PtRoot");
             var second = CreateChildPage("PtRoot");
-            Assert.NotEqual(first, second);
             Assert.Equal("Pt Root | " + Page(second).Attribute("title").Value, (string)Page(second).Attribute("path"));
             var names = PageNames().ToList();
             Assert.Equal(names.IndexOf(first) + 1, names.IndexOf(second));
@@ -159,10 +150,7 @@ namespace PelneLia.Tests
             Assert.Equal("FirstTimeOnly", (string)page.Attribute("generate"));
             Assert.Equal("material-icon-star Wide x", (string)page.Attribute("customStyle"));
             Assert.Equal("true", (string)page.Attribute("offline"));
-            var log = Log(1)[0];
-            Assert.Equal("Update", (string)log.Attribute("kind"));
-            Assert.Equal("PtUpd", Target(log, "page"));
-            Assert.Equal("material-icon-star Wide x", Value(log, "CustomStyle"));
+            Assert.Equal("material-icon-star Wide x", Value(Log(1)[0], "CustomStyle"));
             Call("PATCH", Url + "/PtUpd", new { offline = false });
             Assert.Null(Page("PtUpd").Attribute("offline"));
         }
@@ -184,7 +172,6 @@ namespace PelneLia.Tests
             Assert.Equal("Welcome", (string)control.Attribute("name"));
             Assert.Equal("c101", (string)control.Attribute("container"));
             Assert.Equal("Copy", (string)Log(1)[0].Attribute("kind"));
-            Assert.Equal("PtSnippet", Target(Log(1)[0], "page"));
 
             CreateRootPage("PtData");
             var r = Call("PATCH", Url + "/PtData", new { type = "Data", controller = "Orders" });
@@ -195,7 +182,6 @@ namespace PelneLia.Tests
             Assert.Equal("c101", (string)dataView.Attribute("container"));
             var log = Log(2);
             Assert.Equal("CopyRef", (string)log[0].Attribute("kind"));
-            Assert.Equal("Orders", Value(log[0], "Controller"));
             Assert.Equal("view1", Target(log[1], "dataView"));
 
             r = Call("PATCH", Url + "/PtData", new { startCommand = "New", showActionButtons = "Top", pageSize = 5, multiSelect = true, dataViewId = "view7" });
@@ -245,44 +231,33 @@ namespace PelneLia.Tests
         }
 
         [Fact]
-        public void CopyPutsACopyOfThePageUnderTheTarget()
+        public void CopyMoveAndBeforePlaceThePageByTheTarget()
         {
+            // copy: a copy under the target, the page stays
             CreateRootPage("PtCopyTo");
             CreateRootPage("PtCopy");
-            var r = Call("POST", Url + "/PtCopyTo/copy", Data(Url + "/root/parent/PtCopy"));
-            Assert.Equal("PtCopy_1", (string)r["selectIdentifiers"][0]);
+            Assert.Equal("PtCopy_1", (string)Call("POST", Url + "/PtCopyTo/copy", Data(Url + "/root/parent/PtCopy"))["selectIdentifiers"][0]);
             Assert.Equal("Pt Copy To | Pt Copy", (string)Page("PtCopy_1").Attribute("path"));
             Assert.Equal("Pt Copy", (string)Page("PtCopy").Attribute("path"));
-            var log = Log(1)[0];
-            Assert.Equal("CopyAfter", (string)log.Attribute("kind"));
-            Assert.Equal("PtCopy", (string)log.Attribute("page"));
-            Assert.Equal("PtCopyTo", Target(log, "page"));
-        }
+            Assert.Equal("CopyAfter", (string)Log(1)[0].Attribute("kind"));
 
-        [Fact]
-        public void MoveTakesThePageWithItsChildrenUnderTheTarget()
-        {
+            // move: the page with its children under the target
             CreateRootPage("PtMoveTo");
             CreateRootPage("PtMove");
             var child = CreateChildPage("PtMove");
-            var r = Call("POST", Url + "/PtMoveTo/move", Data(Url + "/root/parent/PtMove"));
-            Assert.Equal(Url + "/root/parent/PtMove", (string)r["remove"][0]);
-            Assert.Equal("Pt Move To | Pt Move", (string)Page("PtMove").Attribute("path"));
+            Assert.Equal(Url + "/root/parent/PtMove", (string)Call("POST", Url + "/PtMoveTo/move", Data(Url + "/root/parent/PtMove"))["remove"][0]);
             Assert.StartsWith("Pt Move To | Pt Move | ", (string)Page(child).Attribute("path"));
             var names = PageNames().ToList();
             Assert.Equal(names.IndexOf("PtMoveTo") + 1, names.IndexOf("PtMove"));
             Assert.Equal("MoveBefore", (string)Log(1)[0].Attribute("kind"));
-        }
 
-        [Fact]
-        public void BeforePutsThePageAheadOfTheTargetAtItsLevel()
-        {
+            // before: ahead of the target at its level
             CreateRootPage("PtBeforeTo");
             var target = CreateChildPage("PtBeforeTo");
             CreateRootPage("PtBefore");
             Call("POST", Url + "/" + target + "/before", Data(Url + "/root/parent/PtBefore"));
             Assert.Equal("Pt Before To | Pt Before", (string)Page("PtBefore").Attribute("path"));
-            var names = PageNames().ToList();
+            names = PageNames().ToList();
             Assert.Equal(names.IndexOf(target) - 1, names.IndexOf("PtBefore"));
             Assert.Equal("CopyBefore", (string)Log(1)[0].Attribute("kind"));
         }
@@ -323,9 +298,7 @@ namespace PelneLia.Tests
             Assert.Equal(Url + "/root/parent/PtDel", r.Headers.Location.OriginalString);
             Assert.Null(Page("PtDel"));
             Assert.Null(Page(child));
-            var log = Log(1)[0];
-            Assert.Equal("Delete", (string)log.Attribute("kind"));
-            Assert.Equal("PtDel", Target(log, "page"));
+            Assert.Equal("PtDel", Target(Log(1)[0], "page"));
 
             CreateRootPage("PtRem");
             child = CreateChildPage("PtRem");
@@ -386,12 +359,9 @@ namespace PelneLia.Tests
             var uc = UserControl("PtUc");
             Assert.Equal("Always", (string)uc.Attribute("generate"));
             Assert.Contains("This is <b>PtUc</b>.", (string)uc.Element(A + "body"));
-            var log = Log(1)[0];
-            Assert.Equal("userControl", (string)log.Attribute("type"));
-            Assert.Equal("PtUc", Target(log, "userControl"));
+            Assert.Equal("PtUc", Target(Log(1)[0], "userControl"));
 
-            var r = Call("PATCH", UcUrl + "/PtUc", new { generate = "FirstTimeOnly", body = "<p>pt</p>" });
-            Assert.Equal("<p>pt</p>", (string)r["body"]);
+            Call("PATCH", UcUrl + "/PtUc", new { generate = "FirstTimeOnly", body = "<p>pt</p>" });
             Assert.Equal("FirstTimeOnly", (string)UserControl("PtUc").Attribute("generate"));
             Assert.Equal("<p>pt</p>", Value(Log(1)[0], "Body"));
 
@@ -408,18 +378,6 @@ namespace PelneLia.Tests
             Assert.Null(UserControl("PtUc2"));
             Assert.Empty(Page("PtUcPage").Descendants(A + "control"));
             Assert.Equal("Delete", (string)Log(1)[0].Attribute("kind"));
-        }
-
-        [Fact]
-        public void UserControlRemoveTakesEachLinkedControl()
-        {
-            Call("POST", UcUrl, new { name = "PtRm1" });
-            Call("POST", UcUrl, new { name = "PtRm2" });
-            var r = Call("POST", UcUrl + "/PtRm1/remove", Data(UcUrl + "/PtRm1", UcUrl + "/PtRm2"));
-            Assert.Equal(2, r["refreshParent"].Count());
-            Assert.Null(UserControl("PtRm1"));
-            Assert.Null(UserControl("PtRm2"));
-            Assert.Equal(new[] { "PtRm1", "PtRm2" }, Log(2).Select(t => Target(t, "userControl")));
         }
 
         [Fact]

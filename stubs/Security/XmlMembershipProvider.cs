@@ -1,9 +1,8 @@
 // Stand-in: a MembershipProvider over a small XML file of users, in place of the SQL Server
 // membership database the app would use. Passwords are kept as SHA256 hex of their UTF-8 text.
-// File (config attribute usersFile, default ~/App_Data/users.xml):
+// File ~/App_Data/users.xml:
 //   <users><user name="admin" password="{sha256 hex}" email="..."><role>Administrators</role></user></users>
 using System;
-using System.Collections.Specialized;
 using System.Linq;
 using System.Security.Cryptography;
 using System.Text;
@@ -15,26 +14,17 @@ namespace PelneLia.Stubs
 {
     public class XmlMembershipProvider : MembershipProvider
     {
-        private string _fileName;
-
-        public override void Initialize(string name, NameValueCollection config)
-        {
-            _fileName = XmlUsers.MapPath(config["usersFile"]);
-            config.Remove("usersFile");
-            base.Initialize(name, config);
-        }
-
         public override string ApplicationName { get; set; } = "/";
 
         public override bool ValidateUser(string username, string password)
         {
-            var user = XmlUsers.Find(_fileName, username);
+            var user = XmlUsers.Find(username);
             return user != null && password != null && (string)user.Attribute("password") == XmlUsers.Hash(password);
         }
 
         public override MembershipUser GetUser(string username, bool userIsOnline)
         {
-            var user = XmlUsers.Find(_fileName, username);
+            var user = XmlUsers.Find(username);
             if (user == null)
                 return null;
             var userName = (string)user.Attribute("name");
@@ -45,12 +35,6 @@ namespace PelneLia.Stubs
         public override MembershipUser GetUser(object providerUserKey, bool userIsOnline)
         {
             return GetUser(Convert.ToString(providerUserKey), userIsOnline);
-        }
-
-        public override string GetUserNameByEmail(string email)
-        {
-            var user = XmlUsers.Load(_fileName).Root.Elements("user").FirstOrDefault(u => string.Equals((string)u.Attribute("email"), email, StringComparison.OrdinalIgnoreCase));
-            return user == null ? null : (string)user.Attribute("name");
         }
 
         // The members below are not used by the app: the stand-in does not support them.
@@ -77,6 +61,7 @@ namespace PelneLia.Stubs
         public override MembershipUserCollection GetAllUsers(int pageIndex, int pageSize, out int totalRecords) { throw new NotSupportedException(); }
         public override int GetNumberOfUsersOnline() { throw new NotSupportedException(); }
         public override MembershipUserCollection FindUsersByName(string usernameToMatch, int pageIndex, int pageSize, out int totalRecords) { throw new NotSupportedException(); }
+        public override string GetUserNameByEmail(string email) { throw new NotSupportedException(); }
         public override MembershipUserCollection FindUsersByEmail(string emailToMatch, int pageIndex, int pageSize, out int totalRecords) { throw new NotSupportedException(); }
     }
 
@@ -85,21 +70,9 @@ namespace PelneLia.Stubs
     /// </summary>
     internal static class XmlUsers
     {
-        public static string MapPath(string path)
+        public static XElement Find(string userName)
         {
-            if (string.IsNullOrEmpty(path))
-                path = "~/App_Data/users.xml";
-            return path.StartsWith("~") ? HostingEnvironment.MapPath(path) : path;
-        }
-
-        public static XDocument Load(string fileName)
-        {
-            return XDocument.Load(fileName);
-        }
-
-        public static XElement Find(string fileName, string userName)
-        {
-            return Load(fileName).Root.Elements("user").FirstOrDefault(u => string.Equals((string)u.Attribute("name"), userName, StringComparison.OrdinalIgnoreCase));
+            return XDocument.Load(HostingEnvironment.MapPath("~/App_Data/users.xml")).Root.Elements("user").FirstOrDefault(u => string.Equals((string)u.Attribute("name"), userName, StringComparison.OrdinalIgnoreCase));
         }
 
         public static string Hash(string password)

@@ -82,7 +82,7 @@ namespace PelneLia.Data {
         /// </summary>
         public static BusinessRulesBase Create(ControllerConfiguration config) {
             string handler = config.Handler;
-            Type t = String.IsNullOrEmpty(handler) ? typeof(BusinessRules) : (typeof(BusinessRulesBase).Assembly.GetType(handler) ?? Type.GetType(handler, true));
+            Type t = String.IsNullOrEmpty(handler) ? typeof(BusinessRules) : typeof(BusinessRulesBase).Assembly.GetType(handler, true);
             return (BusinessRulesBase)Activator.CreateInstance(t);
         }
 
@@ -106,11 +106,11 @@ namespace PelneLia.Data {
                     foreach (MethodInfo m in GetType().GetMethods()) {
                         if (!m.GetCustomAttributes(typeof(RuleAttribute), true).Any(a => ((RuleAttribute)a).Id == id))
                             continue;
-                        ParameterInfo[] p = m.GetParameters();
-                        if (p.Length == 1 && !p[0].ParameterType.IsInstanceOfType(model))
-                            model = CreateModel(p[0].ParameterType, args.Values);
+                        Type t = m.GetParameters()[0].ParameterType;
+                        if (!t.IsInstanceOfType(model))
+                            model = CreateModel(t, args.Values);
                         try {
-                            m.Invoke(this, p.Length == 1 ? new[] { model } : null);
+                            m.Invoke(this, new[] { model });
                         }
                         catch (TargetInvocationException ex) {
                             ExceptionDispatchInfo.Capture(ex.InnerException).Throw();
@@ -164,8 +164,6 @@ namespace PelneLia.Data {
             Type t = Nullable.GetUnderlyingType(type) ?? type;
             if (t != type && value is string && ((string)value).Length == 0)
                 return null;
-            if (t.IsEnum)
-                return Enum.Parse(t, value.ToString(), true);
             return Convert.ChangeType(value, t, CultureInfo.InvariantCulture);
         }
     }

@@ -31,10 +31,6 @@ namespace PelneLia.Data {
             get { return _document.CreateNavigator(); }
         }
 
-        public XmlNamespaceManager Resolver {
-            get { return _resolver; }
-        }
-
         public string ControllerName {
             get { return (string)Navigator.Evaluate("string(/c:dataController/@name)", _resolver); }
         }
@@ -48,10 +44,6 @@ namespace PelneLia.Data {
         /// </summary>
         public XPathNodeIterator Select(string xpath, params object[] args) {
             return Navigator.Select(args.Length > 0 ? String.Format(xpath, args) : xpath, _resolver);
-        }
-
-        public XPathNavigator SelectSingleNode(string xpath, params object[] args) {
-            return Navigator.SelectSingleNode(args.Length > 0 ? String.Format(xpath, args) : xpath, _resolver);
         }
 
         /// <summary>

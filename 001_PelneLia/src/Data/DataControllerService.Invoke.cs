@@ -46,10 +46,6 @@ namespace PelneLia.Data {
                     response.StatusCode = 405;
                     throw new HttpException(405, string.Format("Method {0} is not allowed.", request.HttpMethod));
                 }
-                if (handler.RequiresAuthentication && !context.User.Identity.IsAuthenticated) {
-                    response.StatusCode = 401;
-                    throw new HttpException(401, "Unauthorized.");
-                }
                 var body = new StreamReader(request.InputStream, request.ContentEncoding).ReadToEnd();
                 if (request.InputStream.CanSeek)
                     request.InputStream.Position = 0;
@@ -59,10 +55,6 @@ namespace PelneLia.Data {
             catch (ThreadAbortException) {
                 // response.End() has completed the request
                 throw;
-            }
-            catch (ServiceRequestRedirectException ex) {
-                response.Redirect(ex.RedirectUrl, false);
-                return;
             }
             catch (Exception ex) {
                 if (response.StatusCode < 400)

@@ -18,15 +18,12 @@ namespace PelneLia.Data {
         public ViewPage GetPage(string controller, string view, PageRequest request) {
             ControllerConfiguration config = DataControllerBase.CreateConfigurationInstance(GetType(), controller);
             List<DataField> fields = GetFields(config);
-            List<IDictionary<string, object>> rows = SelectRows(config, controller, view, request.Filter);
+            List<IDictionary<string, object>> rows = SelectRows(config, controller, request.Filter);
             rows = Sort(rows, request.SortExpression);
             ViewPage page = new ViewPage() {
                 Controller = controller,
-                View = view,
                 Fields = fields,
-                PageIndex = request.PageIndex,
-                PageSize = request.PageSize,
-                SortExpression = request.SortExpression
+                PageIndex = request.PageIndex
             };
             if (request.RequiresRowCount)
                 page.TotalRowCount = rows.Count;
@@ -53,7 +50,7 @@ namespace PelneLia.Data {
         /// </summary>
         public object[] GetListOfValues(string controller, string view, DistinctValueRequest request) {
             ControllerConfiguration config = DataControllerBase.CreateConfigurationInstance(GetType(), controller);
-            IEnumerable<object> values = SelectRows(config, controller, view, request.Filter).Select(r => ValueOf(r, request.FieldName)).Distinct().OrderBy(v => v, Comparer<object>.Create(RowFilter.CompareValues));
+            IEnumerable<object> values = SelectRows(config, controller, request.Filter).Select(r => ValueOf(r, request.FieldName)).Distinct().OrderBy(v => v, Comparer<object>.Create(RowFilter.CompareValues));
             if (request.MaximumValueCount > 0)
                 values = values.Take(request.MaximumValueCount);
             return values.ToArray();
@@ -67,7 +64,7 @@ namespace PelneLia.Data {
             string[] context = contextKey.Split(',');
             string controller = ControllerUtilitiesBase.ValidateName(context[0]);
             ControllerConfiguration config = DataControllerBase.CreateConfigurationInstance(GetType(), controller);
-            return SelectRows(config, controller, context[1], null).Select(r => Convert.ToString(ValueOf(r, context[2])))
+            return SelectRows(config, controller, null).Select(r => Convert.ToString(ValueOf(r, context[2])))
                 .Where(v => !String.IsNullOrEmpty(v) && v.StartsWith(prefixText ?? String.Empty, StringComparison.OrdinalIgnoreCase))
                 .Distinct().OrderBy(v => v, StringComparer.OrdinalIgnoreCase).Take(count).ToArray();
         }
@@ -79,10 +76,6 @@ namespace PelneLia.Data {
         /// </summary>
         public ActionResult Execute(string controller, string view, ActionArgs args) {
             ControllerConfiguration config = DataControllerBase.CreateConfigurationInstance(GetType(), controller);
-            if (args.Controller == null)
-                args.Controller = controller;
-            if (args.View == null)
-                args.View = view;
             ActionResult result = new ActionResult();
             try {
                 BusinessRulesBase.Create(config).Run(config, args, result);
@@ -105,7 +98,6 @@ namespace PelneLia.Data {
             while (iterator.MoveNext())
                 fields.Add(new DataField() {
                     Name = iterator.Current.GetAttribute("name", String.Empty),
-                    Type = iterator.Current.GetAttribute("type", String.Empty),
                     IsPrimaryKey = iterator.Current.GetAttribute("isPrimaryKey", String.Empty) == "true"
                 });
             return fields;
@@ -117,14 +109,14 @@ namespace PelneLia.Data {
         }
 
         /// <summary>
-        /// The rows of the Select rules (ResultSet, ResultSetArray, ResultSetObject, else the model
-        /// the rules filled), narrowed to the REST item key, the filter that FilterBuilder stored in
-        /// the request items and the page request's filter.
+        /// The rows of the Select rules (ResultSet, ResultSetArray, else the model the rules filled),
+        /// narrowed to the REST item key, the filter that FilterBuilder stored in the request items
+        /// and the page request's filter.
         /// </summary>
-        private List<IDictionary<string, object>> SelectRows(ControllerConfiguration config, string controller, string view, string[] filter) {
+        private List<IDictionary<string, object>> SelectRows(ControllerConfiguration config, string controller, string[] filter) {
             List<DataField> fields = GetFields(config);
             BusinessRulesBase rules = BusinessRulesBase.Create(config);
-            object model = rules.Run(config, new ActionArgs() { Controller = controller, View = view, CommandName = "Select", Values = new FieldValue[0] }, null);
+            object model = rules.Run(config, new ActionArgs() { CommandName = "Select" }, null);
             List<IDictionary<string, object>> rows = new List<IDictionary<string, object>>();
             if (rules.ResultSet != null)
                 foreach (DataRow dr in rules.ResultSet.Rows) {
@@ -136,8 +128,6 @@ namespace PelneLia.Data {
             else if (rules.ResultSetArray != null)
                 foreach (object item in rules.ResultSetArray)
                     rows.Add(ToRow(item, fields));
-            else if (rules.ResultSetObject != null)
-                rows.Add(ToRow(rules.ResultSetObject, fields));
             else if (model != null)
                 rows.Add(ToRow(model, fields));
             DataField key = fields.FirstOrDefault(f => f.IsPrimaryKey);

@@ -41,8 +41,6 @@ namespace PelneLia.Data
 
         public bool Modified { get; set; }
 
-        public bool ReadOnly { get; set; }
-
         public object Value
         {
             get
@@ -54,11 +52,6 @@ namespace PelneLia.Data
                 NewValue = value;
                 Modified = true;
             }
-        }
-
-        public override string ToString()
-        {
-            return string.Format("{0}={1}", Name, Value);
         }
     }
 

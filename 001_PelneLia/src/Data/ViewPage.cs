@@ -56,8 +56,6 @@ namespace PelneLia.Data {
 
         public string Name { get; set; }
 
-        public string Type { get; set; }
-
         public bool IsPrimaryKey { get; set; }
     }
 
@@ -71,8 +69,6 @@ namespace PelneLia.Data {
         }
 
         public string Controller { get; set; }
-
-        public string View { get; set; }
 
         public List<DataField> Fields { get; set; }
 
@@ -88,18 +84,10 @@ namespace PelneLia.Data {
 
         public int PageIndex { get; set; }
 
-        public int PageSize { get; set; }
-
-        public string SortExpression { get; set; }
-
         public List<string> Errors { get; set; }
     }
 
     public class DistinctValueRequest {
-
-        public string Controller { get; set; }
-
-        public string View { get; set; }
 
         public string FieldName { get; set; }
 
@@ -120,8 +108,6 @@ namespace PelneLia.Data {
         public string CommandName { get; set; }
 
         public string CommandArgument { get; set; }
-
-        public string LastCommandName { get; set; }
 
         public FieldValue[] Values { get; set; }
 

@@ -10,16 +10,10 @@ namespace PelneLia.Handlers {
 
         private static Dictionary<string, BlobFactory> _handlers = new Dictionary<string, BlobFactory>(StringComparer.OrdinalIgnoreCase);
 
-        public string Key { get; private set; }
-
-        public string Controller { get; private set; }
-
         public string Field { get; private set; }
 
         public static void RegisterHandler(string key, string tableName, string fieldName, string[] keyFields, string text, string controller, string field) {
             _handlers[controller + "." + field] = new BlobFactory() {
-                Key = key,
-                Controller = controller,
                 Field = field
             };
         }

@@ -15,11 +15,6 @@ namespace PelneLia.Models
         public string Id { get; set; }
 
         /// <summary>
-        /// The schema blob; during a download it carries the output stream.
-        /// </summary>
-        public object Schema { get; set; }
-
-        /// <summary>
         /// The schema file as JSON: attributes and child elements become properties, repeated
         /// elements an array. An empty object when the project has no schema file.
         /// </summary>

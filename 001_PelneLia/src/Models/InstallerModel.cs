@@ -3,10 +3,9 @@ using PelneLia.Data;
 namespace PelneLia.Models
 {
     /// <summary>
-    /// The model of the installer: the builder's version.
+    /// The model of the installer.
     /// </summary>
     public class InstallerModel : BusinessObjectModel
     {
-        public string Version { get; set; }
     }
 }

@@ -15,7 +15,7 @@ namespace PelneLia.Models
         }
 
         /// <summary>
-        /// A model that the rules fill in code: each field set here counts as modified.
+        /// A model that the rules fill in code (CreatePage): Title and Roles set here count as modified.
         /// </summary>
         public PagesModel(PagesBusinessRules rules)
         {
@@ -50,45 +50,15 @@ namespace PelneLia.Models
 
         public string ViewType { get; set; }
 
-        private string _type;
+        public string Type { get; set; }
 
-        public string Type
-        {
-            get { return _type; }
-            set { _type = value; Changed("Type", value); }
-        }
+        public string Snippet { get; set; }
 
-        private string _snippet;
+        public string Template { get; set; }
 
-        public string Snippet
-        {
-            get { return _snippet; }
-            set { _snippet = value; Changed("Snippet", value); }
-        }
+        public string Url { get; set; }
 
-        private string _template;
-
-        public string Template
-        {
-            get { return _template; }
-            set { _template = value; Changed("Template", value); }
-        }
-
-        private string _url;
-
-        public string Url
-        {
-            get { return _url; }
-            set { _url = value; Changed("Url", value); }
-        }
-
-        private string _controller;
-
-        public string Controller
-        {
-            get { return _controller; }
-            set { _controller = value; Changed("Controller", value); }
-        }
+        public string Controller { get; set; }
 
         private string _title;
 
@@ -98,21 +68,9 @@ namespace PelneLia.Models
             set { _title = value; Changed("Title", value); }
         }
 
-        private string _description;
+        public string Description { get; set; }
 
-        public string Description
-        {
-            get { return _description; }
-            set { _description = value; Changed("Description", value); }
-        }
-
-        private string _about;
-
-        public string About
-        {
-            get { return _about; }
-            set { _about = value; Changed("About", value); }
-        }
+        public string About { get; set; }
 
         private string _roles;
 
@@ -122,101 +80,29 @@ namespace PelneLia.Models
             set { _roles = value; Changed("Roles", value); }
         }
 
-        private string _generate;
+        public string Generate { get; set; }
 
-        public string Generate
-        {
-            get { return _generate; }
-            set { _generate = value; Changed("Generate", value); }
-        }
+        public string View { get; set; }
 
-        private string _view;
+        public string DataViewId { get; set; }
 
-        public string View
-        {
-            get { return _view; }
-            set { _view = value; Changed("View", value); }
-        }
+        public string StartCommand { get; set; }
 
-        private string _dataViewId;
+        public string StartArgument { get; set; }
 
-        public string DataViewId
-        {
-            get { return _dataViewId; }
-            set { _dataViewId = value; Changed("DataViewId", value); }
-        }
+        public string ShowActionButtons { get; set; }
 
-        private string _startCommand;
+        public int? PageSize { get; set; }
 
-        public string StartCommand
-        {
-            get { return _startCommand; }
-            set { _startCommand = value; Changed("StartCommand", value); }
-        }
+        public bool? MultiSelect { get; set; }
 
-        private string _startArgument;
+        public string Icon { get; set; }
 
-        public string StartArgument
-        {
-            get { return _startArgument; }
-            set { _startArgument = value; Changed("StartArgument", value); }
-        }
+        public string Layout { get; set; }
 
-        private string _showActionButtons;
+        public string CustomCssClass { get; set; }
 
-        public string ShowActionButtons
-        {
-            get { return _showActionButtons; }
-            set { _showActionButtons = value; Changed("ShowActionButtons", value); }
-        }
-
-        private int? _pageSize;
-
-        public int? PageSize
-        {
-            get { return _pageSize; }
-            set { _pageSize = value; Changed("PageSize", value); }
-        }
-
-        private bool? _multiSelect;
-
-        public bool? MultiSelect
-        {
-            get { return _multiSelect; }
-            set { _multiSelect = value; Changed("MultiSelect", value); }
-        }
-
-        private string _icon;
-
-        public string Icon
-        {
-            get { return _icon; }
-            set { _icon = value; Changed("Icon", value); }
-        }
-
-        private string _layout;
-
-        public string Layout
-        {
-            get { return _layout; }
-            set { _layout = value; Changed("Layout", value); }
-        }
-
-        private string _customCssClass;
-
-        public string CustomCssClass
-        {
-            get { return _customCssClass; }
-            set { _customCssClass = value; Changed("CustomCssClass", value); }
-        }
-
-        private bool? _offline;
-
-        public bool? Offline
-        {
-            get { return _offline; }
-            set { _offline = value; Changed("Offline", value); }
-        }
+        public bool? Offline { get; set; }
 
         public FieldValue this[PagesDataField field]
         {

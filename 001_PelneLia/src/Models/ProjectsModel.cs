@@ -35,8 +35,6 @@ namespace PelneLia.Models
 
         public string Namespace { get; set; }
 
-        public FieldValue this[ProjectsDataField field] { get { return GetFieldValue(field.ToString()); } }
-
         /// <summary>
         /// The extension of the rules' code files in the project's language.
         /// </summary>

@@ -8,13 +8,5 @@ namespace PelneLia.Models
     public class StudioModel : BusinessObjectModel
     {
         public string Version { get; set; }
-
-        public FieldValue this[StudioDataField field]
-        {
-            get
-            {
-                return GetFieldValue(field.ToString());
-            }
-        }
     }
 }

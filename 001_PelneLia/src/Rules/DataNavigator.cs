@@ -31,7 +31,9 @@ namespace PelneLia.Rules {
             XPath = xpath;
             Identifier = identifier;
             Constraint = constraint;
-            Initialize();
+            // outside a project there is no document: the navigator has no matches
+            if (ProjectsBusinessRules.FindProject() != null)
+                Initialize();
         }
 
         /// <summary>
@@ -115,7 +117,7 @@ namespace PelneLia.Rules {
         public XPathNodeIterator Iterator {
             get {
                 if (_selections.Count == 0)
-                    _selections.Add(new NodeSetIterator(Navigator, Navigator.Select(XPath, Resolver)));
+                    _selections.Add(new NodeSetIterator(Navigator, Navigator == null ? null : Navigator.Select(XPath, Resolver)));
                 return _selections[_selections.Count - 1];
             }
         }
@@ -477,7 +479,7 @@ namespace PelneLia.Rules {
             public NodeSetIterator(XPathNavigator context, XPathNodeIterator nodes) {
                 _context = context;
                 _nodes = new List<XPathNavigator>();
-                while (nodes.MoveNext())
+                while (nodes != null && nodes.MoveNext())
                     _nodes.Add(nodes.Current.Clone());
             }
 

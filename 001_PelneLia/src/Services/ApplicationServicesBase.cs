@@ -33,8 +33,6 @@ namespace PelneLia.Services {
 		public static ApplicationServicesBase Current {
 			get {
 				var context = HttpContext.Current;
-				if (context == null)
-					return Create();
 				var services = (ApplicationServicesBase)context.Items["ApplicationServices_Current"];
 				if (services == null) {
 					services = Create();
@@ -62,13 +60,9 @@ namespace PelneLia.Services {
 		/// </summary>
 		public static void Error() {
 			var context = HttpContext.Current;
-			if (context == null || !IsServiceRequest(context.Request))
+			if (!IsServiceRequest(context.Request))
 				return;
 			var ex = context.Server.GetLastError();
-			if (ex == null)
-				return;
-			if (ex is HttpUnhandledException && ex.InnerException != null)
-				ex = ex.InnerException;
 			context.Server.ClearError();
 			var response = context.Response;
 			response.Clear();
@@ -235,10 +229,7 @@ namespace PelneLia.Services {
 		/// </summary>
 		public static bool IsTouchClient {
 			get {
-				var context = HttpContext.Current;
-				if (context == null)
-					return false;
-				var userAgent = context.Request.UserAgent;
+				var userAgent = HttpContext.Current.Request.UserAgent;
 				return !string.IsNullOrEmpty(userAgent) && _touchClientRegex.IsMatch(userAgent);
 			}
 		}
@@ -340,8 +331,7 @@ namespace PelneLia.Services {
 
 		public static bool EnableMinifiedCss {
 			get {
-				var context = HttpContext.Current;
-				return context == null || !context.IsDebuggingEnabled;
+				return !HttpContext.Current.IsDebuggingEnabled;
 			}
 		}
 

@@ -26,10 +26,6 @@ namespace PelneLia.Services.Rest {
     public RESTfulOperationResult(T1 value1) : base(value1) { }
   }
 
-  public class RESTfulOperationResult<T1, T2> : RESTfulOperationResult {
-    public RESTfulOperationResult(T1 value1, T2 value2) : base(value1, value2) { }
-  }
-
   public class RESTfulOperationResult<T1, T2, T3> : RESTfulOperationResult {
     public RESTfulOperationResult(T1 value1, T2 value2, T3 value3) : base(value1, value2, value3) { }
   }

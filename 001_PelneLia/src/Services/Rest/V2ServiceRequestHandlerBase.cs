@@ -78,8 +78,6 @@ namespace PelneLia.Services.Rest {
           }
         }
         ActionArgs actionArgs = new ActionArgs() {
-          Controller = resource.ControllerName,
-          View = resource.View,
           CommandName = commandName,
           Values = CreateValues(resource, ParseBody(context, (string)args["body"])).ToArray()
         };
@@ -138,10 +136,7 @@ namespace PelneLia.Services.Rest {
     /// {"count": n, "collection": [items]}.
     /// </summary>
     private JToken Read(DataControllerService service, RESTfulResource resource) {
-      PageRequest request = new PageRequest(0, 0, null, null) {
-        Controller = resource.ControllerName,
-        View = resource.View,
-        RequiresMetaData = true,
+      PageRequest request = new PageRequest() {
         RequiresRowCount = true
       };
       ViewPage page = service.GetPage(resource.ControllerName, resource.View, request);
@@ -151,7 +146,7 @@ namespace PelneLia.Services.Rest {
         string key = null;
         for (int i = 0; i < page.Fields.Count; i++) {
           string name = page.Fields[i].Name;
-          object value = row[i] is DBNull ? null : row[i];
+          object value = row[i];
           if (name == resource.KeyField) {
             key = Convert.ToString(value);
           }
@@ -187,8 +182,6 @@ namespace PelneLia.Services.Rest {
       List<FieldValue> values = CreateValues(resource, new JObject());
       values.Add(new FieldValue(resource.BlobField, null, response.OutputStream));
       ActionArgs actionArgs = new ActionArgs() {
-        Controller = resource.ControllerName,
-        View = resource.View,
         CommandName = "download" + resource.BlobField,
         Values = values.ToArray()
       };
