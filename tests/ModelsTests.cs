@@ -55,6 +55,7 @@ namespace PelneLia.Tests
             var response = host.Send("GET", "/v2/projects/Sample/models/MtStaff/definition");
             Assert.Equal("MtStaff.model.xml", response.Content.Headers.ContentDisposition.FileName.Trim('"'));
             Assert.Contains("baseTable=\"Staff\"", response.Content.ReadAsStringAsync().Result);
+            Assert.Equal(404, host.Json("GET", "/v2/projects/Sample/models/Nope/definition").Item1);
         }
 
         [Fact]

@@ -81,11 +81,7 @@ namespace PelneLia.Services.Rest {
           CommandName = commandName,
           Values = CreateValues(resource, ParseBody(context, (string)args["body"])).ToArray()
         };
-        ActionResult result = service.Execute(resource.ControllerName, resource.View, actionArgs);
-        if (result.Errors.Count > 0) {
-          // the errors of the rules answer 500, as the exceptions they came from
-          throw new Exception(string.Join("\n", result.Errors));
-        }
+        ActionResult result = Execute(service, resource, actionArgs);
         if (resource.WasMoved) {
           response.AppendHeader("Location", resource.RawUrl);
         }
@@ -178,14 +174,25 @@ namespace PelneLia.Services.Rest {
     /// <summary>
     /// Runs download{Field} with the field set to the output stream; the rule writes the blob.
     /// </summary>
+    private static ActionResult Execute(DataControllerService service, RESTfulResource resource, ActionArgs actionArgs) {
+      ActionResult result = service.Execute(resource.ControllerName, resource.View, actionArgs);
+      if (result.Errors.Count > 0) {
+        // the errors of the rules answer 500, as the exceptions they came from
+        throw new Exception(string.Join("\n", result.Errors));
+      }
+      return result;
+    }
+
     private void Download(DataControllerService service, RESTfulResource resource, HttpResponse response) {
+      // the item must exist (404 otherwise)
+      Read(service, resource);
       List<FieldValue> values = CreateValues(resource, new JObject());
       values.Add(new FieldValue(resource.BlobField, null, response.OutputStream));
       ActionArgs actionArgs = new ActionArgs() {
         CommandName = "download" + resource.BlobField,
         Values = values.ToArray()
       };
-      service.Execute(resource.ControllerName, resource.View, actionArgs);
+      Execute(service, resource, actionArgs);
       BlobHandlerInfo info = BlobHandlerInfo.Current;
       response.StatusCode = 200;
       response.ContentType = info.ContentType;
