@@ -31,8 +31,9 @@ namespace PelneLia.Rules {
             XPath = xpath;
             Identifier = identifier;
             Constraint = constraint;
+            Project = ProjectsBusinessRules.FindProject();
             // outside a project there is no document: the navigator has no matches
-            if (ProjectsBusinessRules.FindProject() != null)
+            if (Project != null)
                 Initialize();
         }
 
@@ -103,8 +104,10 @@ namespace PelneLia.Rules {
             }
         }
 
+        /// <summary>
+        /// Opens the document of the project; the kinds of navigator override it.
+        /// </summary>
         public virtual void Initialize() {
-            Project = ProjectsBusinessRules.FindProject();
         }
 
         public static DataNavigator Create(string controller, string xpath) {
