@@ -121,6 +121,17 @@ namespace PelneLia.Tests
         }
 
         [Fact]
+        public void InsertWithoutANameTakesTheDefaultNameFirst()
+        {
+            Assert.Equal(200, host.Json("POST", Url, new { name = "" }).Item1);
+            Assert.Equal(200, host.Json("POST", Url, new { }).Item1);
+            Assert.True(File.Exists(ControllerFile("Controller")) && File.Exists(ControllerFile("Controller1")));
+            Assert.False(File.Exists(ControllerFile("1")));
+            host.Json("DELETE", Url + "/Controller");
+            host.Json("DELETE", Url + "/Controller1");
+        }
+
+        [Fact]
         public void UpdateWritesTheFileTheCacheAndTheLog()
         {
             Insert("NavUpd");

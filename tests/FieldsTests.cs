@@ -122,6 +122,7 @@ namespace PelneLia.Tests
                 itemsTargetController = "Orders", contextFields = "City=City", causesCalculate = false, roles = "Admin", writeRoles = "Users"
             });
             Assert.Equal(200, r.Item1);
+            Assert.Equal("createForm1", (string)r.Item2["itemsNewView"]);
             var expected = new[] {
                 "type=Decimal", "length=12", "isPrimaryKey=true", "isVirtual=true", "label=Amt", "showInSummary=true", "readOnly=true",
                 "allowNulls=false", "dataFormatString=c", "htmlEncode=false", "allowSorting=false", "allowQBE=false", "onDemand=true",
@@ -129,7 +130,7 @@ namespace PelneLia.Tests
                 "roles=Admin", "writeRoles=Users",
                 "c:dataView/controller=Orders", "c:dataView/view=grid1", "c:dataView/filterFields=CustomerID", "c:dataView/filterSource=X",
                 "c:items/style=Lookup", "c:items/dataController=Customers", "c:items/dataView=grid1", "c:items/dataValueField=CustomerID",
-                "c:items/dataTextField=CompanyName", "c:items/copy=City=City", "c:items/newView=createForm1", "c:items/targetController=Orders"
+                "c:items/dataTextField=CompanyName", "c:items/copy=City=City", "c:items/newDataView=createForm1", "c:items/targetController=Orders"
             };
             foreach (var e in expected)
             {

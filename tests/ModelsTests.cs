@@ -50,6 +50,24 @@ namespace PelneLia.Tests
         }
 
         [Fact]
+        public void AProjectWithoutControllersHasNoModels()
+        {
+            var name = "MtBare" + System.Guid.NewGuid().ToString("N");
+            var dir = Path.Combine(host.Dir, "builder", "Projects", name);
+            Directory.CreateDirectory(dir);
+            File.Copy(Path.Combine(host.Project, "Project.Config.xml"), Path.Combine(dir, "Project.Config.xml"));
+            try
+            {
+                Assert.Equal(0, (int)host.Json("GET", "/v2/projects/" + name + "/models").Item2["count"]);
+                Assert.Equal(404, host.Json("GET", "/v2/projects/" + name + "/models/Orders").Item1);
+            }
+            finally
+            {
+                Directory.Delete(dir, true);
+            }
+        }
+
+        [Fact]
         public void ModelDefinitionDownloadsTheModelFile()
         {
             var response = host.Send("GET", "/v2/projects/Sample/models/MtStaff/definition");

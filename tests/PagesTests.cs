@@ -108,6 +108,33 @@ namespace PelneLia.Tests
         }
 
         [Fact]
+        public void TheTreeListsThePagesWhoseParentIsTheIdentifierAndAtTheRootThoseWithNone()
+        {
+            var root = Call("GET", Url + "/root/parent")["collection"];
+            Assert.Contains(root, p => (string)p["name"] == "Customers");
+            Assert.DoesNotContain(root, p => (string)p["name"] == "Orders" || p["parent"].Type != JTokenType.Null);
+            var under = Call("GET", Url + "/root/parent/Customers/parent")["collection"].Single();
+            Assert.Equal("Orders", (string)under["name"]);
+            Assert.Equal(Url + "/root/parent/Customers/parent/Orders", (string)under["_links"]["self"]["href"]);
+        }
+
+        [Fact]
+        public void DroppingAControllerOrAUserControlOntoAPageMakesADataOrSnippetPage()
+        {
+            CreateRootPage("PtDropData");
+            Assert.True((bool)Call("POST", Url + "/PtDropData/move", Data("/v2/projects/Sample/controllers/Orders"))["success"]);
+            var dataView = Page("PtDropData").Element(A + "dataViews").Element(A + "dataView");
+            Assert.Equal("Orders", (string)dataView.Attribute("controller"));
+            Assert.Equal("grid1", (string)dataView.Attribute("view"));
+            Assert.Equal("c101", (string)dataView.Attribute("container"));
+            Assert.Equal("Data", (string)Call("GET", Url + "/PtDropData")["type"]);
+
+            CreateRootPage("PtDropUc");
+            Call("POST", Url + "/PtDropUc/move", Data(UcUrl + "/Welcome"));
+            Assert.Equal("Welcome", (string)Page("PtDropUc").Element(A + "controls").Element(A + "control").Attribute("name"));
+        }
+
+        [Fact]
         public void CreatePageAtTheRootAddsItToTheMenuAndUnderAPageAsItsLastChild()
         {
             Assert.Equal("PtRoot", (string)Call("POST", Url + "/root/parent/createPage", new { name = "PtRoot" })["selectIdentifiers"][0]);

@@ -110,8 +110,8 @@ namespace PelneLia.Data {
 
         /// <summary>
         /// The rows of the Select rules (ResultSet, ResultSetArray, else the model the rules filled),
-        /// narrowed to the REST item key, the filter that FilterBuilder stored in the request items
-        /// and the page request's filter.
+        /// narrowed to the REST item key, the resource's Filter (a tree listing), the filter that
+        /// FilterBuilder stored in the request items and the page request's filter.
         /// </summary>
         private List<IDictionary<string, object>> SelectRows(ControllerConfiguration config, string controller, string[] filter) {
             List<DataField> fields = GetFields(config);
@@ -134,6 +134,9 @@ namespace PelneLia.Data {
             FieldValue[] identifier = RESTfulResource.Current.LookupNavigationIdentifier(config.ControllerName);
             if (identifier != null && key != null)
                 rows = rows.Where(r => Convert.ToString(ValueOf(r, key.Name)) == Convert.ToString(identifier[0].Value)).ToList();
+            if (config.ControllerName == RESTfulResource.Current.ControllerName)
+                foreach (FieldValue v in RESTfulResource.Current.Filter)
+                    rows = rows.Where(r => Convert.ToString(ValueOf(r, v.Name)) == Convert.ToString(v.Value)).ToList();
             string expression = HttpContext.Current.Items[controller + "_FilterExpression"] as string;
             if (!String.IsNullOrEmpty(expression)) {
                 Func<IDictionary<string, object>, bool> match = RowFilter.Parse(expression, HttpContext.Current.Items[controller + "_FilterParameters"] as IDictionary<string, object>);

@@ -1,3 +1,5 @@
+using System.Collections.Generic;
+using System.Runtime.CompilerServices;
 using PelneLia.Data;
 using PelneLia.Rules;
 
@@ -8,101 +10,88 @@ namespace PelneLia.Models
     /// </summary>
     public class PagesModel : BusinessObjectModel
     {
-        private bool _recordChanges;
+        private SortedDictionary<string, object> _properties = new SortedDictionary<string, object>();
 
         public PagesModel()
         {
         }
 
         /// <summary>
-        /// A model that the rules fill in code (CreatePage): Title and Roles set here count as modified.
+        /// A model that the rules fill in code (CreatePage).
         /// </summary>
         public PagesModel(PagesBusinessRules rules)
         {
-            _recordChanges = true;
         }
 
-        public string Name { get; set; }
+        public string Name { get { return Get<string>(); } set { Set(value); } }
 
-        public string UserPath { get; set; }
+        public string UserPath { get { return Get<string>(); } set { Set(value); } }
 
-        public string Style { get; set; }
+        public string Style { get { return Get<string>(); } set { Set(value); } }
 
-        public string CustomStyle { get; set; }
+        public string CustomStyle { get { return Get<string>(); } set { Set(value); } }
 
-        public int? Index { get; set; }
+        public int? Index { get { return Get<int?>(); } set { Set(value); } }
 
-        public bool? Kiosk { get; set; }
+        public bool? Kiosk { get { return Get<bool?>(); } set { Set(value); } }
 
-        public bool? HasContainers { get; set; }
+        public bool? HasContainers { get { return Get<bool?>(); } set { Set(value); } }
 
-        public bool? HasDataViews { get; set; }
+        public bool? HasDataViews { get { return Get<bool?>(); } set { Set(value); } }
 
-        public bool? HasControls { get; set; }
+        public bool? HasControls { get { return Get<bool?>(); } set { Set(value); } }
 
-        public bool? HasChildren { get; set; }
+        public bool? HasChildren { get { return Get<bool?>(); } set { Set(value); } }
 
-        public string Parent { get; set; }
+        public string Parent { get { return Get<string>(); } set { Set(value); } }
 
-        public string Text { get; set; }
+        public string Text { get { return Get<string>(); } set { Set(value); } }
 
-        public string Path { get; set; }
+        public string Path { get { return Get<string>(); } set { Set(value); } }
 
-        public string ViewType { get; set; }
+        public string ViewType { get { return Get<string>(); } set { Set(value); } }
 
-        public string Type { get; set; }
+        public string Type { get { return Get<string>(); } set { Set(value); } }
 
-        public string Snippet { get; set; }
+        public string Snippet { get { return Get<string>(); } set { Set(value); } }
 
-        public string Template { get; set; }
+        public string Template { get { return Get<string>(); } set { Set(value); } }
 
-        public string Url { get; set; }
+        public string Url { get { return Get<string>(); } set { Set(value); } }
 
-        public string Controller { get; set; }
+        public string Controller { get { return Get<string>(); } set { Set(value); } }
 
-        private string _title;
+        public string Title { get { return Get<string>(); } set { Set(value); } }
 
-        public string Title
-        {
-            get { return _title; }
-            set { _title = value; Changed("Title", value); }
-        }
+        public string Description { get { return Get<string>(); } set { Set(value); } }
 
-        public string Description { get; set; }
+        public string About { get { return Get<string>(); } set { Set(value); } }
 
-        public string About { get; set; }
+        public string Roles { get { return Get<string>(); } set { Set(value); } }
 
-        private string _roles;
+        public string Generate { get { return Get<string>(); } set { Set(value); } }
 
-        public string Roles
-        {
-            get { return _roles; }
-            set { _roles = value; Changed("Roles", value); }
-        }
+        public string View { get { return Get<string>(); } set { Set(value); } }
 
-        public string Generate { get; set; }
+        public string DataViewId { get { return Get<string>(); } set { Set(value); } }
 
-        public string View { get; set; }
+        public string StartCommand { get { return Get<string>(); } set { Set(value); } }
 
-        public string DataViewId { get; set; }
+        public string StartArgument { get { return Get<string>(); } set { Set(value); } }
 
-        public string StartCommand { get; set; }
+        public string ShowActionButtons { get { return Get<string>(); } set { Set(value); } }
 
-        public string StartArgument { get; set; }
+        public int? PageSize { get { return Get<int?>(); } set { Set(value); } }
 
-        public string ShowActionButtons { get; set; }
+        public bool? MultiSelect { get { return Get<bool?>(); } set { Set(value); } }
 
-        public int? PageSize { get; set; }
+        public string Icon { get { return Get<string>(); } set { Set(value); } }
 
-        public bool? MultiSelect { get; set; }
+        public string Layout { get { return Get<string>(); } set { Set(value); } }
 
-        public string Icon { get; set; }
+        public string CustomCssClass { get { return Get<string>(); } set { Set(value); } }
 
-        public string Layout { get; set; }
-
-        public string CustomCssClass { get; set; }
-
-        public bool? Offline { get; set; }
+        public bool? Offline { get { return Get<bool?>(); } set { Set(value); } }
 
         public FieldValue this[PagesDataField field]
         {
@@ -112,10 +101,21 @@ namespace PelneLia.Models
             }
         }
 
-        private void Changed(string name, object value)
+        private T Get<T>([CallerMemberName] string name = null)
         {
-            if (_recordChanges)
-                AssignFieldValue(new FieldValue(name, null, value));
+            object value;
+            return _properties.TryGetValue(name, out value) ? (T)value : default(T);
+        }
+
+        /// <summary>
+        /// A property set on the model marks its field modified: the rules set properties in code
+        /// (CreatePage, DropNodes) and persist the modified ones. The engine then gives each field
+        /// the value of the request.
+        /// </summary>
+        private void Set(object value, [CallerMemberName] string name = null)
+        {
+            _properties[name] = value;
+            AssignFieldValue(new FieldValue(name, null, value));
         }
     }
 }

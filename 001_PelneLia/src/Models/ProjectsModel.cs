@@ -56,9 +56,13 @@ namespace PelneLia.Models
             return System.IO.Path.Combine(GetFullPath(), "app");
         }
 
+        /// <summary>
+        /// The folder app/controllers, or null when the project has none.
+        /// </summary>
         public string GetControllersFolder()
         {
-            return System.IO.Path.Combine(GetAppFolder(), "controllers");
+            string folder = System.IO.Path.Combine(GetAppFolder(), "controllers");
+            return Directory.Exists(folder) ? folder : null;
         }
 
         public string GetRulesFolder()

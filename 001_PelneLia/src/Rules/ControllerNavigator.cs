@@ -57,7 +57,7 @@ namespace PelneLia.Rules {
             if (ReadCache)
                 FileName = Path.Combine(Project.GetFullPath(), "Controllers.Cache.xml");
             else
-                FileName = Path.Combine(Project.GetControllersFolder(), ControllerName + ".xml");
+                FileName = Path.Combine(Project.GetAppFolder(), "controllers", ControllerName + ".xml");
             Document = new XmlDocument();
             if (File.Exists(FileName))
                 Document.Load(FileName);

@@ -363,7 +363,7 @@ namespace PelneLia.Rules
             }
             if (field[FieldsDataField.ItemsNewView].Modified)
             {
-                nav.SetAttribute("items", "newView", field.ItemsNewView, "ItemsNewDataView");
+                nav.SetAttribute("items", "newDataView", field.ItemsNewView, "ItemsNewDataView");
             }
             if (field[FieldsDataField.ItemsTargetController].Modified)
             {

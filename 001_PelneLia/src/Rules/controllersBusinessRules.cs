@@ -489,15 +489,15 @@ namespace PelneLia.Rules {
             this.PreventDefault();
             List<ControllersModel> controllers = ControllersBusinessRules.AllControllers();
             string newName = controller.Name;
+            if (String.IsNullOrEmpty(newName)) {
+                newName = "Controller";
+            }
             string baseName = newName;
             int suffix = 1;
             Match baseNameMatch = Regex.Match(baseName, "^(?<BaseName>.+?)(?<Suffix>\\d+)$");
             if (baseNameMatch.Success) {
                 baseName = baseNameMatch.Groups["BaseName"].Value;
                 suffix = Convert.ToInt32(baseNameMatch.Groups["Suffix"].Value);
-            }
-            if (String.IsNullOrEmpty(newName)) {
-                newName = "Controller";
             }
             ControllersModel item;
             while ((item = controllers.Find(c => c.Name.Equals(newName, StringComparison.OrdinalIgnoreCase))) != null) {

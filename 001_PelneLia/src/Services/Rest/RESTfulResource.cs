@@ -56,7 +56,11 @@ namespace PelneLia.Services.Rest {
         }
         else if (segment == "parent" && Identifier != null) {
           // {collection}/{id}/parent[/{child}]: the items under {id}; "root" is the top level (no identifier)
-          if (Identifier == "root") {
+          if (i + 1 == segments.Length) {
+            // the listing: the items whose Parent is {id} (none for root)
+            _filter.Add(new FieldValue("Parent", Identifier == "root" ? null : Identifier));
+          }
+          if (Identifier == "root" || i + 1 == segments.Length) {
             _identifiers.Remove(ControllerName);
           }
           Identifier = null;
