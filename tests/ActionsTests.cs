@@ -402,6 +402,18 @@ namespace PelneLia.Tests
         }
 
         [Fact]
+        public void AccessControlRuleReadRightAfterAnUpdateSeesIt()
+        {
+            Call("POST", Acr, new { triggerField = "ActFresh", where = "1=1" });
+            for (var i = 0; i < 50; i++)
+            {
+                Assert.Equal("R" + i, (string)Call("PATCH", Acr + "/ActFresh", new { roles = "R" + i, access = "deny" })["roles"]);
+                Assert.Equal("R" + i, (string)Call("GET", Acr + "/ActFresh")["roles"]);
+            }
+            host.Send("DELETE", Acr + "/ActFresh");
+        }
+
+        [Fact]
         public void AccessControlRulesMoveRemoveAndDelete()
         {
             Call("POST", Acr, new { triggerField = "ActMove", where = "1=1" });

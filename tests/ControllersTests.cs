@@ -1,3 +1,4 @@
+using System;
 using System.IO;
 using System.Linq;
 using System.Xml.Linq;
@@ -163,6 +164,19 @@ namespace PelneLia.Tests
             host.Json("PATCH", Url + "/NavLog1", new { connectionStringName = "Db3" });
             log = Load("Controllers.Log.xml").Root.Elements("transaction").ToList();
             Assert.Equal(new[] { "NavLog1", "NavLog2", "NavLog1" }, log.Skip(log.Count - 3).Select(e => (string)e.Element("target").Attribute("controller")));
+        }
+
+        [Fact]
+        public void WritesThatChangeNothingAddNoLogEntry()
+        {
+            Func<string> logs = () => string.Concat(new[] { "Controllers", "Application" }.Select(l => Path.Combine(host.Project, l + ".Log.xml")).Select(f => File.Exists(f) ? File.ReadAllText(f) : ""));
+            var before = logs();
+            foreach (var path in new[] { Url + "/Orders/action-groups/None", Url + "/Orders/action-groups/ag1/actions/None", Url + "/Orders/rules/None",
+                Url + "/Orders/fields/None", Url + "/Orders/fields/CustomerID/field-items/9", "/v2/projects/Sample/pages/None", "/v2/projects/Sample/user-controls/None" })
+                Assert.Equal(404, host.Json("PATCH", path, new { }).Item1);
+            Assert.False((bool)Post("/v2/projects/Sample/pages/None/createPage", null)["success"]);
+            host.Send("DELETE", "/v2/projects/Sample/user-controls/None");
+            Assert.Equal(before, logs());
         }
 
         [Fact]

@@ -220,6 +220,15 @@ namespace PelneLia.Tests
         }
 
         [Fact]
+        public void EachDropBeforeAFieldIsALogEntryOfItsOwn()
+        {
+            Define("FxMv2", "<fields><field name=\"A\" type=\"String\"/><field name=\"B\" type=\"String\"/><field name=\"T\" type=\"String\"/></fields>");
+            host.Json("POST", Api + "FxMv2/fields/T/move", Data("FxMv2/fields/A"));
+            host.Json("POST", Api + "FxMv2/fields/T/move", Data("FxMv2/fields/B"));
+            Assert.Equal(new[] { "A", "B" }, Log(2).Select(t => Value(t, "field")));
+        }
+
+        [Fact]
         public void RemoveAndDeleteFieldWithItsReferences()
         {
             Define("FxRm", "<fields><field name=\"Code\" type=\"String\"/><field name=\"Placed\" type=\"DateTime\"/></fields>" +

@@ -210,6 +210,19 @@ namespace PelneLia.Tests
         }
 
         [Fact]
+        public void ARefusedUpdateLeavesNoTrace()
+        {
+            CreateRootPage("PtGhost");
+            CreateRootPage("PtGhostUrl");
+            Call("PATCH", Url + "/PtGhostUrl", new { url = "http://pt.example/ghost" });
+            Call("PATCH", Url + "/PtGhost", new { title = "Ghost", url = "http://pt.example/ghost" }, 400);
+            Assert.Equal("Pt Ghost", (string)Call("GET", Url + "/PtGhost")["title"]);
+            Call("PATCH", Url + "/PtGhostUrl", new { description = "D" });
+            Assert.Equal("Pt Ghost", (string)Page("PtGhost").Attribute("title"));
+            Assert.Equal(new[] { "Url", "Description" }, Log(1)[0].Elements("value").Select(v => (string)v.Attribute("name")));
+        }
+
+        [Fact]
         public void RenameChangesTheNameOrTheMenuTextAndRefusesATakenName()
         {
             CreateRootPage("PtRen");

@@ -110,6 +110,8 @@ namespace PelneLia.Models
         public void WriteSettingsFieldValue(string value)
         {
             File.WriteAllText(System.IO.Path.Combine(GetAppFolder(), "touch-settings.json"), value);
+            // the next read parses the file again (AccessControlRuleBusinessRules.AllRules)
+            System.Web.HttpContext.Current.Cache.Remove("touch-settings.json/access-control-rules");
         }
 
         /// <summary>

@@ -4,6 +4,7 @@ using System.Globalization;
 using System.IO;
 using System.Text;
 using System.Text.RegularExpressions;
+using System.Web;
 using System.Xml;
 using System.Xml.XPath;
 
@@ -134,7 +135,8 @@ namespace PelneLia.Rules {
         }
 
         /// <summary>
-        /// Calls the delegate at each match of XPath, then persists the changes.
+        /// Calls the delegate at each match of XPath, then persists the changes. When the delegate
+        /// throws, the cached document is dropped.
         /// </summary>
         public void Run(ModifyXmlDelegate d) {
             if (Navigator == null)
@@ -144,7 +146,14 @@ namespace PelneLia.Rules {
                 // a transaction started before Run names the owners of the match
                 if (Transaction != null)
                     Transaction.AssignTarget(matches.Current);
-                d();
+                try {
+                    d();
+                }
+                catch {
+                    // a refused write leaves no trace: the next read comes from the file
+                    HttpContext.Current.Cache.Remove(CacheKey);
+                    throw;
+                }
             }
             Persist();
         }
@@ -404,16 +413,19 @@ namespace PelneLia.Rules {
         }
 
         /// <summary>
-        /// Writes the changed document (pretty, UTF-8) and the log entries of the transactions.
+        /// Writes the changed document (pretty, UTF-8) and the log entries of its transactions; an
+        /// unchanged document writes neither.
         /// </summary>
         public void Persist() {
             if (Changed) {
-                File.WriteAllText(FileName, ToPrettyXml(Document.OuterXml), Encoding.UTF8);
+                // a file that the rule has moved aside (a deleted controller) stays deleted
+                if (File.Exists(FileName))
+                    File.WriteAllText(FileName, ToPrettyXml(Document.OuterXml), Encoding.UTF8);
                 Changed = false;
+                if (SupportsLogging)
+                    foreach (StudioTransaction t in _transactions)
+                        t.WriteTo(Path.Combine(Project.GetFullPath(), t.Log + ".Log.xml"));
             }
-            if (SupportsLogging)
-                foreach (StudioTransaction t in _transactions)
-                    t.WriteTo(Path.Combine(Project.GetFullPath(), t.Log + ".Log.xml"));
             _transactions.Clear();
         }
 
@@ -445,6 +457,8 @@ namespace PelneLia.Rules {
             if (t != null) {
                 t.AssignTarget(CurrentNode);
                 t.Values.AddRange(values);
+                // a structural change is an entry of its own: only entries that set property values merge
+                t.CanMerge = false;
             }
         }
 

@@ -195,6 +195,7 @@ namespace PelneLia.Rules {
                         }
                         if (File.Exists(controllerPath)) {
                             File.Move(controllerPath, deletedFile);
+                            nav.Changed = true;
                         }
                         nav.Transaction = new StudioTransaction() { Controller = true, Kind = LogTransactionKind.Delete };
                         nav.Transaction.Target["controller"] = controllerName;
@@ -517,6 +518,7 @@ namespace PelneLia.Rules {
             nav.Run(delegate() {
                 nav.Transaction = new StudioTransaction() { Log = StudioLog.Controllers, Kind = LogTransactionKind.Insert, KindAttributeName = "type", KindAttributeValue = "controller" };
                 nav.Transaction.Values.Add(new StudioLogValue { Name = "Name", Value = newName });
+                nav.Changed = true;
             });
             CacheControllersNavigator cacheNav = new CacheControllersNavigator(".", new FieldValue("Controller", "__new"));
             cacheNav.Run(delegate() {
