@@ -266,8 +266,8 @@ namespace PelneLia.Tests
         public void ActionInsertAddsNothing()
         {
             var g = InsertGroup("agAIns");
-            var r = Call("POST", Ctl + "/action-groups/" + g + "/actions", new { id = "aIns", commandName = "New" });
-            Assert.Equal(0, (int)r["count"]);
+            // the answer is the item written: there is none
+            Call("POST", Ctl + "/action-groups/" + g + "/actions", new { id = "aIns", commandName = "New" }, 404);
             foreach (var controller in Controller())
                 Assert.Empty(Group(controller, g).Elements(C + "action"));
         }

@@ -86,6 +86,8 @@ namespace PelneLia.Tests
             Assert.Equal(500, (int)r.StatusCode);
             Assert.Equal("application/json", r.Content.Headers.ContentType.MediaType);
             Assert.Equal("System.NullReferenceException", (string)JToken.Parse(Text(r))["ExceptionType"]);
+            // an HttpException keeps its code: the dispatcher's 405, which getidentity rethrows
+            Assert.Equal(405, (int)host.Send("PUT", "/_invoke/getidentity?force=false").StatusCode);
         }
 
         [Fact]
@@ -135,7 +137,7 @@ namespace PelneLia.Tests
         {
             Assert.Equal("Sample Survey", (string)host.Invoke("getsurvey", new { name = "sample" })["text"]);
             var r = host.Json("POST", "/_invoke/getsurvey", new { name = "nosuch" });
-            Assert.Equal(500, r.Item1);
+            Assert.Equal(404, r.Item1);
             Assert.Equal("Survey 'nosuch' does not exist.", (string)r.Item2["d"]["Message"]);
         }
 

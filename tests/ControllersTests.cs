@@ -109,7 +109,7 @@ namespace PelneLia.Tests
             Insert("NavIns");
             var r = host.Json("POST", Url, new { name = "navins" });
             // names compare without case; the name given keeps its own
-            Assert.Contains(r.Item2["collection"], c => (string)c["name"] == "navins1");
+            Assert.Equal("navins1", (string)r.Item2["name"]);
             Assert.Equal("navins1", (string)XDocument.Load(ControllerFile("navins1")).Root.Attribute("name"));
             Assert.NotNull(Cached("navins1"));
             var entry = LastLogEntry("Controllers");

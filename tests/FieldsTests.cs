@@ -97,7 +97,7 @@ namespace PelneLia.Tests
         {
             Define("FxIns", "<fields><field name=\"Amount\" type=\"Int32\"/></fields>");
             var r = host.Json("POST", Api + "FxIns/fields", new { name = "Amount", type = "String", length = 10 });
-            Assert.Equal(2, (int)r.Item2["count"]);
+            Assert.Equal("Amount1", (string)r.Item2["name"]);
             // the name is made unique; no command text makes the field virtual; the label is the pretty name
             Check("FxIns", "c:fields/c:field[2]", "name", "Amount1");
             Check("FxIns", "c:fields/c:field[2]", "length", "10");

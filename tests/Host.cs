@@ -92,6 +92,26 @@ namespace PelneLia.Tests
             return r.Item2["d"];
         }
 
+        /// <summary>
+        /// A second nginx (pid in Dir, so Dispose stops it) before the same fastcgi port that gives the
+        /// app REMOTE_ADDR 10.1.2.3, so that its requests do not look local.
+        /// </summary>
+        public string RemoteUrl()
+        {
+            var dir = Path.Combine(Dir, "remote");
+            var port = FreePort();
+            Directory.CreateDirectory(dir);
+            File.WriteAllText(Path.Combine(dir, "nginx.conf"), string.Format("daemon off; pid {0}.pid; events {{}} http {{ access_log off; " +
+                "client_body_temp_path {0}/b; fastcgi_temp_path {0}/f; proxy_temp_path {0}/p; uwsgi_temp_path {0}/u; scgi_temp_path {0}/s; " +
+                "server {{ listen 127.0.0.1:{1}; root {2}; location / {{ fastcgi_pass 127.0.0.1:{3}; include /etc/nginx/fastcgi_params; " +
+                "fastcgi_param REMOTE_ADDR 10.1.2.3; fastcgi_param PATH_INFO \"\"; fastcgi_param SCRIPT_FILENAME $document_root$fastcgi_script_name; }} }} }}",
+                dir, port, Path.Combine(Dir, "web"), new Uri(Url).Port + 1));
+            Process.Start(new ProcessStartInfo("nginx", string.Format("-e {0}/error.log -c {0}/nginx.conf -p {0}", dir)) { UseShellExecute = false });
+            for (var i = 0; i < 50 && !File.Exists(dir + ".pid"); i++)
+                System.Threading.Thread.Sleep(100);
+            return "http://127.0.0.1:" + port;
+        }
+
         public string ReadProjectFile(string relativePath)
         {
             return File.ReadAllText(Path.Combine(Project, relativePath));

@@ -49,6 +49,27 @@ namespace PelneLia.Tests
             Assert.Equal(404, host.Json("GET", "/v2/projects/Sample/models/Mt%3CStaff%7C").Item1);
         }
 
+        // The file name of a download and its text.
+        string[] Download(string path)
+        {
+            var response = host.Send("GET", "/v2/projects/Sample/" + path);
+            Assert.Equal(200, (int)response.StatusCode);
+            return new[] { response.Content.Headers.ContentDisposition.FileName.Trim('"'), response.Content.Headers.ContentType.MediaType, response.Content.ReadAsStringAsync().Result };
+        }
+
+        [Fact]
+        public void ProjectSettingsConfigAndDatabaseSchemaDownloadTheirFiles()
+        {
+            Assert.Equal(new[] { "touch-settings.json", "application/json", host.ReadProjectFile("app/touch-settings.json") }, Download("settings"));
+            Assert.Equal(new[] { "Project.Config.xml", "text/xml", host.ReadProjectFile("Project.Config.xml") }, Download("config"));
+            Assert.Equal(new[] { "0" }, host.Json("GET", "/v2/projects/Sample/databases").Item2["collection"].Select(d => (string)d["id"]));
+            var schema = Download("databases/0/schema");
+            Assert.Equal("Database.Schema.json", schema[0]);
+            Assert.Equal("Customers", (string)JObject.Parse(schema[2])["table"][0]["name"]);
+            // nothing downloads the registered Themes
+            Assert.Equal(404, host.Json("GET", "/v2/projects/Sample/themes").Item1);
+        }
+
         [Fact]
         public void ModelDefinitionDownloadsTheModelFile()
         {

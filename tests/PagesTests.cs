@@ -321,7 +321,7 @@ namespace PelneLia.Tests
 
             var before = host.ReadProjectFile("Application.Cache.xml");
             Assert.Equal("NewRow", (string)Call("PATCH", Url + "/Customers/containers/container1", new { flow = "Column" })["flow"]);
-            Call("POST", Url + "/Customers/containers", new { id = "PtC" });
+            Call("POST", Url + "/Customers/containers", new { id = "PtC" }, 404);
             Assert.Equal(204, (int)host.Send("DELETE", Url + "/Customers/containers/container1").StatusCode);
             Assert.Equal(before, host.ReadProjectFile("Application.Cache.xml"));
         }
@@ -336,7 +336,7 @@ namespace PelneLia.Tests
 
             var before = host.ReadProjectFile("Application.Cache.xml");
             Assert.Equal("Welcome", (string)Call("PATCH", path + "/control1", new { name = "PtX" })["name"]);
-            Call("POST", path, new { id = "PtX" });
+            Call("POST", path, new { id = "PtX" }, 404);
             Assert.Equal(204, (int)host.Send("DELETE", path + "/control1").StatusCode);
             Assert.Equal(before, host.ReadProjectFile("Application.Cache.xml"));
         }

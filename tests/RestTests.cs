@@ -79,6 +79,7 @@ namespace PelneLia.Tests
             Assert.Equal(new[] { "CustomerID" }, Filter("Label = 'Customer\\#'"));
             // A value with % is used as given, without added wildcards.
             Assert.Equal(new[] { "City" }, Filter("Name contains 'C%y'"));
+            Assert.Equal(new[] { "CompanyName", "Orders" }, Filter("Name in ('Orders', 'CompanyName')"));
         }
 
         [Fact]
@@ -87,10 +88,13 @@ namespace PelneLia.Tests
             foreach (var bad in new[] {
                 "Bogus contains 'x'|Unexpected field 'Bogus' is specified in the 'filter' parameter.",
                 "Name contains 'x|Unclosed single quote in the 'filter' parameter.",
-                "Name = @FltrExpParam0|Symbol '@' is not allowed in the 'filter' parameter." })
+                "Name = @FltrExpParam0|Symbol '@' is not allowed in the 'filter' parameter.",
+                // filters that the engine cannot evaluate
+                "Name =|The filter ends too early.", "Name has 'x'|Unknown operator 'has' in the filter." })
             {
                 var r = host.Json("GET", Fields + "?filter=" + Uri.EscapeDataString(bad.Split('|')[0]));
                 Assert.Equal(400, r.Item1);
+                Assert.Equal("invalid_argument", (string)r.Item2["error"]["reason"]);
                 Assert.Equal(bad.Split('|')[1], (string)r.Item2["error"]["message"]);
             }
         }
@@ -106,6 +110,36 @@ namespace PelneLia.Tests
             Assert.Equal(200, (int)deleted.StatusCode);
             Assert.Equal(Controllers + "/" + name, deleted.Headers.Location.OriginalString);
             Assert.Equal(404, host.Json("GET", Controllers + "/" + name).Item1);
+        }
+
+        [Fact]
+        public void WritesAnswerTheItemUnderTheKeyTheRulesGaveIt()
+        {
+            var ctl = Controllers + "/" + NewController();
+            var rule = "{\"id\": \"r1\", \"type\": \"Sql\", \"commandName\": \"Insert\", \"script\": \"select 1\"}";
+            host.Send("POST", ctl + "/rules", rule);
+            var r = host.Send("POST", ctl + "/rules", rule);
+            Assert.Equal(ctl + "/rules/r2", r.Headers.Location.OriginalString);
+            Assert.Equal(ctl + "/rules/r2", (string)Json(r)["_links"]["self"]["href"]);
+            host.Send("POST", ctl + "/action-groups", "{\"id\": \"agTools\"}");
+            var g = host.Json("PATCH", ctl + "/action-groups/agTools", new { id = "agNew" });
+            Assert.Equal("agNew", (string)g.Item2["id"]);
+            Assert.Equal(ctl + "/action-groups/agNew", (string)g.Item2["_links"]["self"]["href"]);
+        }
+
+        [Fact]
+        public void CommandsArePostAndWritesNameTheirItem()
+        {
+            var name = NewController();
+            var studio = File.ReadAllText(Path.Combine(host.Dir, "builder", "studio.json"));
+            var cache = host.ReadProjectFile("Controllers.Cache.xml");
+            Assert.Equal(405, host.Json("GET", Controllers + "/" + name + "/rename").Item1);
+            Assert.Equal("invalid_method", (string)host.Json("GET", "/v2/installer/execute").Item2["error"]["reason"]);
+            foreach (var method in new[] { "PATCH", "PUT", "DELETE" })
+                Assert.Equal(405, host.Json(method, Controllers, new { statusBar = "x" }).Item1);
+            Assert.Equal(studio, File.ReadAllText(Path.Combine(host.Dir, "builder", "studio.json")));
+            Assert.Equal(cache, host.ReadProjectFile("Controllers.Cache.xml"));
+            Assert.Equal(200, host.Json("GET", Controllers + "/" + name).Item1);
         }
 
         [Fact]
@@ -137,6 +171,17 @@ namespace PelneLia.Tests
         public void LocalRequestsAndTheStudioTokenPass()
         {
             Assert.Equal(200, (int)host.Send("GET", "/v2/installer", null, null, "Authorization", "Bearer velsalia-appstudio").StatusCode);
+        }
+
+        [Fact]
+        public void RemoteRequestsWithoutATokenAnswer401WithCorsHeaders()
+        {
+            var request = new HttpRequestMessage(HttpMethod.Get, host.RemoteUrl() + "/v2/studio");
+            request.Headers.Add("Origin", "http://example.com");
+            var r = host.Client.SendAsync(request).Result;
+            Assert.Equal(401, (int)r.StatusCode);
+            Assert.Equal("unauthorized", (string)Json(r)["error"]["reason"]);
+            Assert.Equal("http://example.com", r.Headers.GetValues("Access-Control-Allow-Origin").Single());
         }
 
         [Fact]
@@ -207,9 +252,9 @@ namespace PelneLia.Tests
         [Fact]
         public void InstallerWritesAreNotImplemented()
         {
-            Assert.Equal("'Installer' Update is not implemented", (string)host.Json("PATCH", "/v2/installer", "{}").Item2["error"]["message"]);
+            Assert.Equal("'Installer' Update is not implemented", (string)host.Json("PATCH", "/v2/installer/1", "{}").Item2["error"]["message"]);
             Assert.Equal("'Installer' Insert is not implemented", (string)host.Json("POST", "/v2/installer", "{}").Item2["error"]["message"]);
-            Assert.Equal("'Installer' Delete is not implemented", (string)host.Json("DELETE", "/v2/installer", "{}").Item2["error"]["message"]);
+            Assert.Equal("'Installer' Delete is not implemented", (string)host.Json("DELETE", "/v2/installer/1", "{}").Item2["error"]["message"]);
         }
     }
 }

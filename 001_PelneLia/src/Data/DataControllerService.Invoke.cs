@@ -57,7 +57,9 @@ namespace PelneLia.Data {
                 throw;
             }
             catch (Exception ex) {
-                if (response.StatusCode < 400)
+                if (ex is HttpException)
+                    response.StatusCode = ((HttpException)ex).GetHttpCode();
+                else if (response.StatusCode < 400)
                     response.StatusCode = 500;
                 result = handler.HandleException(args, ex);
             }

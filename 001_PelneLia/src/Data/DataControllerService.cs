@@ -70,7 +70,8 @@ namespace PelneLia.Data {
         }
 
         /// <summary>
-        /// Runs the controller's rules matching the command; the error of a rule goes into the
+        /// Runs the controller's rules matching the command; the key that they gave the model is the
+        /// action's (and in the result's Values when it changed). The error of a rule goes into the
         /// result's Errors, except a RESTfulResourceException, which the REST API answers with its
         /// own status. There is no database, so the default write (unless prevented) changes nothing.
         /// </summary>
@@ -78,7 +79,14 @@ namespace PelneLia.Data {
             ControllerConfiguration config = DataControllerBase.CreateConfigurationInstance(GetType(), controller);
             ActionResult result = new ActionResult();
             try {
-                BusinessRulesBase.Create(config).Run(config, args, result);
+                BusinessRulesBase rules = BusinessRulesBase.Create(config);
+                object model = rules.Run(config, args, result);
+                // the rules write the key they chose (a new item's, a unique one) back to the model
+                DataField key = GetFields(config).FirstOrDefault(f => f.IsPrimaryKey);
+                PropertyInfo p = model == null || key == null ? null : model.GetType().GetProperty(key.Name);
+                object id = p == null ? null : p.GetValue(model, null);
+                if (id != null && (args[key.Name] == null || Convert.ToString(args[key.Name].Value) != Convert.ToString(id)))
+                    rules.UpdateFieldValue(key.Name, id);
             }
             catch (Exception ex) {
                 if (ex is RESTfulResourceException)
@@ -136,7 +144,14 @@ namespace PelneLia.Data {
                 rows = rows.Where(r => Convert.ToString(ValueOf(r, key.Name)) == Convert.ToString(identifier[0].Value)).ToList();
             string expression = HttpContext.Current.Items[controller + "_FilterExpression"] as string;
             if (!String.IsNullOrEmpty(expression)) {
-                Func<IDictionary<string, object>, bool> match = RowFilter.Parse(expression, HttpContext.Current.Items[controller + "_FilterParameters"] as IDictionary<string, object>);
+                Func<IDictionary<string, object>, bool> match = null;
+                try {
+                    match = RowFilter.Parse(expression, HttpContext.Current.Items[controller + "_FilterParameters"] as IDictionary<string, object>);
+                }
+                catch (Exception ex) {
+                    // a filter that the engine cannot evaluate is the request's error
+                    RESTfulResource.ThrowError("invalid_argument", ex.Message);
+                }
                 rows = rows.Where(match).ToList();
             }
             if (filter != null)

@@ -9,7 +9,8 @@ namespace PelneLia.Data {
     /// <summary>
     /// Evaluates a filter expression as FilterBuilder writes it on rows in memory:
     /// "F like @p" (% any text, _ one character, in any case), "F = @p" (also &lt;&gt;, !=, &lt;, &gt;,
-    /// &lt;=, &gt;=), "F is [not] null", and, or, not, parentheses. Operands are @parameters or numbers.
+    /// &lt;=, &gt;=), "F in (@p, ...)" (equal to one of them), "F is [not] null", and, or, not, parentheses.
+    /// Operands are @parameters or numbers.
     /// </summary>
     public class RowFilter {
 
@@ -23,7 +24,7 @@ namespace PelneLia.Data {
 
         public static Func<IDictionary<string, object>, bool> Parse(string expression, IDictionary<string, object> parameters) {
             RowFilter filter = new RowFilter() {
-                _tokens = Regex.Matches(expression, @"@\w+|\w+(\.\w+)?|<>|!=|<=|>=|[=<>()]").Cast<Match>().Select(m => m.Value).ToList(),
+                _tokens = Regex.Matches(expression, @"@\w+|\w+(\.\w+)?|<>|!=|<=|>=|[=<>(),]").Cast<Match>().Select(m => m.Value).ToList(),
                 _parameters = parameters
             };
             Func<IDictionary<string, object>, bool> result = filter.Or();
@@ -88,11 +89,24 @@ namespace PelneLia.Data {
                 return row => (Value(row, field) == null) == !not;
             }
             string op = Next().ToLowerInvariant();
+            if (op == "in") {
+                Expect("(");
+                List<object> values = new List<object>();
+                do
+                    values.Add(Operand(Next()));
+                while (Take(","));
+                Expect(")");
+                return row => values.Any(v => Compare("=", Value(row, field), v));
+            }
             string operand = Next();
-            object value = operand.StartsWith("@") ? _parameters[operand] : operand;
+            object value = Operand(operand);
             if (op != "like" && !Operators.Contains(op))
                 throw new Exception(String.Format("Unknown operator '{0}' in the filter.", op));
             return row => Compare(op, Value(row, field), value);
+        }
+
+        private object Operand(string operand) {
+            return operand.StartsWith("@") ? _parameters[operand] : operand;
         }
 
         private static object Value(IDictionary<string, object> row, string field) {

@@ -110,6 +110,9 @@ namespace PelneLia.Models
         public void WriteSettingsFieldValue(string value)
         {
             File.WriteAllText(System.IO.Path.Combine(GetAppFolder(), "touch-settings.json"), value);
+            // the access control rules cached from the file go now, not when the file watcher sees
+            // the change, so that the answer to the write reads them anew
+            System.Web.HttpContext.Current.Cache.Remove("touch-settings.json/access-control-rules");
         }
 
         /// <summary>

@@ -4,6 +4,7 @@ using System.Configuration;
 using System.IO;
 
 using PelneLia.Data;
+using PelneLia.Handlers;
 using PelneLia.Models;
 using PelneLia.Services.Rest;
 
@@ -37,6 +38,16 @@ namespace PelneLia.Rules {
         [Rule("GetData")]
         public void GetDataImplementation(ProjectsModel instance) {
             ResultSetArray = AllProjects();
+        }
+
+        [Rule("downloadSettings")]
+        public void downloadSettingsImplementation(ProjectsModel instance) {
+            BlobHandlerInfo.Current.Write(SelectFieldValue("Settings"), FindProject().ReadSettingsFieldValue(), "application/json", "touch-settings.json");
+        }
+
+        [Rule("downloadConfig")]
+        public void downloadConfigImplementation(ProjectsModel instance) {
+            BlobHandlerInfo.Current.Write(SelectFieldValue("Config"), FindProject().ReadConfigFieldValue(), "text/xml", "Project.Config.xml");
         }
 
         /// <summary>

@@ -66,7 +66,7 @@ namespace PelneLia.Services {
 			context.Server.ClearError();
 			var response = context.Response;
 			response.Clear();
-			response.StatusCode = 500;
+			response.StatusCode = ex is HttpException ? ((HttpException)ex).GetHttpCode() : 500;
 			response.ContentType = "application/json";
 			response.Write(JsonConvert.SerializeObject(Current.HandleException(null, ex)));
 		}

@@ -11,8 +11,8 @@ namespace PelneLia.Services.Rest {
   /// The resource named by the request path, one per request. A path segment equal to a controller
   /// name in kebab case (or views, categories, data-fields) names a collection, and the segment
   /// after it is its identifier. The last controller named is the target. A final segment that
-  /// names a custom command of the target, or a blob field registered in BlobFactory, is that
-  /// command or field.
+  /// names a custom command of the target, or a blob field registered in BlobFactory that a rule
+  /// download{Field} of the target downloads, is that command or field.
   /// </summary>
   public class RESTfulResource : RESTfulResourceConfiguration {
 
@@ -69,7 +69,7 @@ namespace PelneLia.Services.Rest {
           Command = segment;
           SelfUrl = path.Substring(0, path.Length - segment.Length - 1);
         }
-        else if (i == segments.Length - 1 && ControllerName != null && BlobFactory.Find(ControllerName, ToPascalCase(segment)) != null) {
+        else if (i == segments.Length - 1 && ControllerName != null && BlobFactory.Find(ControllerName, ToPascalCase(segment)) != null && IsCommand(ControllerName, "download" + ToPascalCase(segment))) {
           BlobField = BlobFactory.Find(ControllerName, ToPascalCase(segment)).Field;
           SelfUrl = path.Substring(0, path.Length - segment.Length - 1);
         }
@@ -192,6 +192,20 @@ namespace PelneLia.Services.Rest {
     }
 
     public bool WasMoved { get; set; }
+
+    /// <summary>
+    /// Makes the item with the key (one that a write created or renamed) the target, at its Location.
+    /// </summary>
+    public void MoveTo(string id) {
+      if (id == Identifier) {
+        return;
+      }
+      SelfUrl = (Identifier == null ? SelfUrl : SelfUrl.Substring(0, SelfUrl.LastIndexOf('/'))) + "/" + id;
+      RawUrl = SelfUrl;
+      Identifier = id;
+      _identifiers[ControllerName] = id;
+      WasMoved = true;
+    }
 
     private static bool IsCommand(string controller, string name) {
       if (Regex.IsMatch(name, @"^(Select|Insert|Update|Delete)$", RegexOptions.IgnoreCase)) {

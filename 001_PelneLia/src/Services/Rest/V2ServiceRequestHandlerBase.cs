@@ -46,6 +46,8 @@ namespace PelneLia.Services.Rest {
       }
       try {
         if (!IsAuthorized(context)) {
+          // forms authentication would turn the 401 into a redirect to its login page
+          response.SuppressFormsAuthenticationRedirect = true;
           RESTfulResource.ThrowError(401, "unauthorized", "The request is not authorized.");
         }
         RESTfulResource resource = RESTfulResource.Current;
@@ -66,6 +68,10 @@ namespace PelneLia.Services.Rest {
           return null;
         }
         string commandName = resource.Command;
+        // commands are POST; an update or a delete names its item
+        if (method != "POST" && (commandName != null || resource.Identifier == null)) {
+          RESTfulResource.ThrowError(405, "invalid_method", "The method {0} is not allowed on '{1}'.", method, resource.RawUrl);
+        }
         if (commandName == null) {
           if (method == "POST") {
             commandName = "Insert";
@@ -82,6 +88,11 @@ namespace PelneLia.Services.Rest {
           Values = CreateValues(resource, ParseBody(context, (string)args["body"])).ToArray()
         };
         ActionResult result = Execute(service, resource, actionArgs);
+        FieldValue key = resource.KeyField != null ? actionArgs[resource.KeyField] : null;
+        if (resource.Command == null && method != "DELETE" && key != null && key.Value != null) {
+          // the answer is the item written, under the key that the rules gave it
+          resource.MoveTo(Convert.ToString(key.Value));
+        }
         if (resource.WasMoved) {
           response.AppendHeader("Location", resource.RawUrl);
         }
