@@ -149,6 +149,8 @@ namespace PelneLia.Tests
             var fromOrders = (string)Call("POST", Ctl + "/action-groups/copy", Data(Orders + "/action-groups/ag2"))["selectIdentifier"][0];
             var copy = (string)Call("POST", Ctl + "/action-groups/copy", Data(Ctl + "/action-groups/" + g1))["selectIdentifier"][0];
             Call("POST", Ctl + "/action-groups/" + g1 + "/move", Data(Ctl + "/action-groups/" + g2));
+            // a group moved onto itself stays
+            Call("POST", Ctl + "/action-groups/" + g1 + "/move", Data(Ctl + "/action-groups/" + g1));
             // an action copied and then moved from g1 into g2
             Call("POST", Ctl + "/action-groups/" + g2 + "/copy", Data(Ctl + "/action-groups/" + g1 + "/actions/" + a));
             Call("POST", Ctl + "/action-groups/" + copy + "/move", Data(Ctl + "/action-groups/" + g1 + "/actions/" + a));
@@ -235,17 +237,28 @@ namespace PelneLia.Tests
         }
 
         [Fact]
-        public void ActionCopyLeavesTheGroupAndMovePlacesBefore()
+        public void ActionCopyAndMovePlaceBeforeTheTarget()
         {
             var g = InsertGroup("agAMov");
             var a1 = CreateAction(g);
             var a2 = CreateAction(g);
             var self = Ctl + "/action-groups/" + g + "/actions/";
-            Assert.Empty(Call("POST", self + a1 + "/copy", Data(self + a2))["selectIdentifiers"]);
+            // a copy gets an id of its own
+            var copy = (string)Call("POST", self + a1 + "/copy", Data(self + a2))["selectIdentifiers"][0];
+            Assert.Equal("CopyBefore", (string)LastLogEntry().Attribute("kind"));
             Assert.Equal(a2, (string)Call("POST", self + a1 + "/move", Data(self + a2))["selectIdentifiers"][0]);
-            foreach (var controller in Controller())
-                Assert.Equal(new[] { a2, a1 }, Group(controller, g).Elements(C + "action").Select(e => (string)e.Attribute("id")));
+            // an action moved onto itself stays
+            Call("POST", self + a1 + "/move", Data(self + a1));
             Assert.Equal("Before", (string)LastLogEntry().Attribute("kind"));
+            // an action of another group leaves it
+            var g2 = InsertGroup("agAMov2");
+            var b = CreateAction(g2);
+            var moved = (string)Call("POST", self + a1 + "/move", Data(Ctl + "/action-groups/" + g2 + "/actions/" + b))["selectIdentifiers"][0];
+            foreach (var controller in Controller())
+            {
+                Assert.Equal(new[] { copy, a2, moved, a1 }, Group(controller, g).Elements(C + "action").Select(e => (string)e.Attribute("id")));
+                Assert.Empty(Group(controller, g2).Elements(C + "action"));
+            }
         }
 
         [Fact]
@@ -330,6 +343,8 @@ namespace PelneLia.Tests
             var fromOrders = (string)Call("POST", Ctl + "/rules/copy", Data(Orders + "/rules/r101"))[3][0];
             var copy = (string)Call("POST", Ctl + "/rules/copy", Data(Ctl + "/rules/rMov1"))[3][0];
             Call("POST", Ctl + "/rules/rMov1/move", Data(Ctl + "/rules/rMov2"));
+            // a rule moved onto itself stays
+            Call("POST", Ctl + "/rules/rMov2/move", Data(Ctl + "/rules/rMov2"));
             foreach (var controller in Controller())
             {
                 Assert.Equal("set @OrderDate = getdate()", Rule(controller, fromOrders).Value);
@@ -399,6 +414,21 @@ namespace PelneLia.Tests
             // $auto picks a user field that no rule uses yet
             Call("POST", Acr, new { triggerField = "$auto", where = "$auto" });
             Assert.StartsWith("@BusinessRules_User", (string)AccessRules().Last()["where"]);
+            // settings with a single rule written as an object are updated as a one-rule list
+            var file = Path.Combine(host.Project, "app", "touch-settings.json");
+            var settings = File.ReadAllText(file);
+            var single = JObject.Parse(settings);
+            single["server"]["accessControlRules"]["rules"] = single.SelectToken("server.accessControlRules.rules[0]");
+            File.WriteAllText(file, single.ToString());
+            try
+            {
+                Call("PATCH", Acr + "/" + single.SelectToken("server.accessControlRules.rules.triggerField"), new { roles = "Single" });
+                Assert.Equal("Single", (string)AccessRules().Single()["roles"]);
+            }
+            finally
+            {
+                File.WriteAllText(file, settings);
+            }
         }
 
         [Fact]
@@ -417,7 +447,8 @@ namespace PelneLia.Tests
         public void AccessControlRulesMoveRemoveAndDelete()
         {
             Call("POST", Acr, new { triggerField = "ActMove", where = "1=1" });
-            var r = Call("POST", Acr + "/CustomerID/move", Data(Acr + "/ActMove"));
+            // the target in the selection stays where it is
+            var r = Call("POST", Acr + "/CustomerID/move", Data(Acr + "/ActMove", Acr + "/CustomerID"));
             Assert.Equal("ActMove", (string)r["Parent"][0]);
             Assert.Equal(new[] { "ActMove", "CustomerID" }, AccessRules().Select(x => (string)x["triggerField"]).Take(2));
             Call("POST", Acr, new { triggerField = "ActDel", where = "1=1" });

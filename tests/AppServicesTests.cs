@@ -165,6 +165,19 @@ namespace PelneLia.Tests
                 Assert.Equal(LightAquariumCss, Text(r));
             }
             Assert.Equal(400, (int)host.Send("GET", "/appservices/theme?theme=Light").StatusCode);
+            // without the template the stylesheet is empty
+            var template = Path.Combine(host.Dir, "web", "css", "daf", "touch-theme.css");
+            File.Move(template, template + ".bak");
+            try
+            {
+                var r = host.Send("GET", "/appservices/theme?theme=NoTemplate&accent=NoTemplate");
+                Assert.Equal(200, (int)r.StatusCode);
+                Assert.Equal("", Text(r));
+            }
+            finally
+            {
+                File.Move(template + ".bak", template);
+            }
         }
 
         [Fact]

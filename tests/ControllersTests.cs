@@ -216,6 +216,10 @@ namespace PelneLia.Tests
             entry = LastLogEntry("Application");
             Assert.Equal("RenameRefs", (string)entry.Attribute("kind"));
             Assert.Equal(new[] { "NavRenA", "NavRenC" }, entry.Elements("value").Select(v => (string)v));
+            // a new name that leaves the controllers folder is refused, and nothing moves
+            Assert.Equal("invalid_argument", (string)Post(Url + "/NavRenB/rename", new { parameters = new { newIdentifier = "../NavRenOut" } }, 400)["error"]["reason"]);
+            Assert.True(File.Exists(ControllerFile("NavRenB")));
+            Assert.False(File.Exists(Path.Combine(host.Project, "app", "NavRenOut.xml")));
         }
 
         [Fact]
@@ -251,7 +255,7 @@ namespace PelneLia.Tests
                 Assert.Null(lookup.Attribute("style"));
                 Assert.Null(referrer.Descendants(C + "dataView").Single().Attribute("controller"));
             }
-            Assert.DoesNotContain("data-controller", host.ReadProjectFile("app/pages/navdel.html"));
+            Assert.Contains("<div id=\"view1\" data-view=\"grid1\"></div>", host.ReadProjectFile("app/pages/navdel.html"));
             Assert.Empty(Load("Application.Cache.xml").Descendants(A + "page").Single(p => (string)p.Attribute("name") == "navdel").Descendants(A + "dataView"));
             var entry = Load("Controllers.Log.xml").Root.Elements("transaction").Last(e => (string)e.Attribute("kind") == "Delete");
             Assert.Equal("NavDelA", (string)entry.Element("target").Attribute("controller"));

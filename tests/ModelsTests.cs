@@ -124,13 +124,15 @@ namespace PelneLia.Tests
         public void DbColumnsGiveKeyIdentityNullsLengthDefault()
         {
             var list = host.Json("GET", Db + "/sales-Orders/db-columns");
-            Assert.Equal(new[] { "OrderID", "CustomerID", "OrderDate", "Notes" }, list.Item2["collection"].Select(c => (string)c["name"]));
+            Assert.Equal(new[] { "OrderID", "CustomerID", "OrderDate", "Total", "Notes" }, list.Item2["collection"].Select(c => (string)c["name"]));
             var id = Find(list.Item2, "name", "OrderID");
             Assert.True((bool)id["primaryKey"]);
             Assert.True((bool)id["identity"]);
             Assert.False((bool)id["allowNulls"]);
             Assert.True((bool)Find(list.Item2, "name", "CustomerID")["allowNulls"]);
             Assert.False((bool)Find(list.Item2, "name", "Notes")["allowQBE"]);
+            Assert.True((bool)Find(list.Item2, "name", "Total")["computed"]);
+            Assert.False((bool)id["computed"]);
 
             Assert.Equal("(getdate())", (string)host.Json("GET", Db + "/sales-Orders/db-columns/OrderDate").Item2["default"]);
             Assert.Equal(5, (int)host.Json("GET", Db + "/Customers/db-columns/CustomerID").Item2["length"]);

@@ -300,6 +300,12 @@ namespace PelneLia.Tests
             names = PageNames().ToList();
             Assert.Equal(names.IndexOf(target) - 1, names.IndexOf("PtBefore"));
             Assert.Equal("CopyBefore", (string)Log(1)[0].Attribute("kind"));
+
+            // before a nested target: the path is made unique among the target's siblings
+            CreateRootPage("PtDup");
+            Call("POST", Url + "/PtBeforeTo/copy", Data(Url + "/root/parent/PtDup"));
+            Call("POST", Url + "/" + target + "/before", Data(Url + "/root/parent/PtDup"));
+            Assert.Equal("Pt Before To | Pt Dup 1", (string)Page("PtDup").Attribute("path"));
         }
 
         [Fact]
@@ -423,29 +429,29 @@ namespace PelneLia.Tests
         [Fact]
         public void StartDevToolStartsTheBuilderWithTheControlFileOrAnswersItsError()
         {
-            // the first user control by name is the one started
-            Call("POST", UcUrl, new { name = "AaPtDev" });
-            Call("PATCH", UcUrl + "/AaPtDev", new { generate = "FirstTimeOnly" });
-            var file = Path.Combine(host.Project, "app", "controls", "AaPtDev.html");
+            // the control that the request names is the one started, not the first by name
+            Call("POST", UcUrl, new { name = "ZzPtDev" });
+            Call("PATCH", UcUrl + "/ZzPtDev", new { generate = "FirstTimeOnly" });
+            var file = Path.Combine(host.Project, "app", "controls", "ZzPtDev.html");
             File.WriteAllText(file, "<div></div>");
             try
             {
-                Assert.True((bool)Call("POST", UcUrl + "/AaPtDev/startDevTool")["success"]);
+                Assert.True((bool)Call("POST", UcUrl + "/ZzPtDev/startDevTool")["success"]);
                 // the stand-in writes its command line when it runs
                 var log = Path.Combine(host.Dir, "builder", "velsalia.log");
                 // the code joins the control's file name with Windows separators (MONO_IOMAP finds it)
-                var line = string.Format("-Develop {0} -CodeFile {1}", host.Project, Path.Combine(host.Project, "app", "controls\\AaPtDev.html"));
+                var line = string.Format("-Develop {0} -CodeFile {1}", host.Project, Path.Combine(host.Project, "app", "controls\\ZzPtDev.html"));
                 for (var i = 0; i < 50 && !(File.Exists(log) && File.ReadAllText(log).Contains(line)); i++)
                     System.Threading.Thread.Sleep(100);
                 Assert.Contains(line, File.ReadAllText(log));
 
                 File.Delete(file);
-                var error = Call("POST", UcUrl + "/AaPtDev/startDevTool", null, 400);
+                var error = Call("POST", UcUrl + "/ZzPtDev/startDevTool", null, 400);
                 Assert.Equal("Unable to start the development tool. The code file does not exists.", (string)error["error"]["message"]);
             }
             finally
             {
-                Call("DELETE", UcUrl + "/AaPtDev");
+                Call("DELETE", UcUrl + "/ZzPtDev");
             }
         }
     }

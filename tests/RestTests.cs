@@ -171,26 +171,30 @@ namespace PelneLia.Tests
         public void LocalRequestsAndTheStudioTokenPass()
         {
             Assert.Equal(200, (int)host.Send("GET", "/v2/installer", null, null, "Authorization", "Bearer velsalia-appstudio").StatusCode);
+            // a request that a proxy on this machine forwarded is not local
+            Assert.Equal(401, (int)host.Send("GET", "/v2/installer", null, null, "X-Forwarded-For", "192.0.2.7").StatusCode);
         }
 
         [Fact]
         public void RemoteRequestsWithoutATokenAnswer401WithCorsHeaders()
         {
             var request = new HttpRequestMessage(HttpMethod.Get, host.RemoteUrl() + "/v2/studio");
-            request.Headers.Add("Origin", "http://example.com");
+            request.Headers.Add("Origin", "http://localhost:3000");
             var r = host.Client.SendAsync(request).Result;
             Assert.Equal(401, (int)r.StatusCode);
             Assert.Equal("unauthorized", (string)Json(r)["error"]["reason"]);
-            Assert.Equal("http://example.com", r.Headers.GetValues("Access-Control-Allow-Origin").Single());
+            Assert.Equal("http://localhost:3000", r.Headers.GetValues("Access-Control-Allow-Origin").Single());
         }
 
         [Fact]
         public void CorsHeadersAnswerAnOriginAndOptions()
         {
-            var r = host.Send("GET", "/v2/installer", null, null, "Origin", "http://example.com");
-            Assert.Equal("http://example.com", r.Headers.GetValues("Access-Control-Allow-Origin").Single());
+            var r = host.Send("GET", "/v2/installer", null, null, "Origin", "http://localhost:3000");
+            Assert.Equal("http://localhost:3000", r.Headers.GetValues("Access-Control-Allow-Origin").Single());
             Assert.False(host.Send("GET", "/v2/installer").Headers.Contains("Access-Control-Allow-Origin"));
-            r = host.Send("OPTIONS", "/v2/installer", null, null, "Origin", "http://example.com",
+            // only the pages of this host and of the local machine may read the answers
+            Assert.False(host.Send("GET", "/v2/installer", null, null, "Origin", "http://example.com").Headers.Contains("Access-Control-Allow-Origin"));
+            r = host.Send("OPTIONS", "/v2/installer", null, null, "Origin", "http://localhost:3000",
                 "Access-Control-Request-Headers", "authorization", "Access-Control-Request-Private-Network", "true");
             Assert.Equal("GET,POST,PUT,PATCH,DELETE,OPTIONS", r.Headers.GetValues("Access-Control-Allow-Methods").Single());
             Assert.Equal("authorization", r.Headers.GetValues("Access-Control-Allow-Headers").Single());

@@ -121,6 +121,22 @@ namespace PelneLia.Rules
             return rules;
         }
 
+        /// <summary>
+        /// The rules of the settings; a single rule written as an object becomes a one-element list,
+        /// as AllRules reads it.
+        /// </summary>
+        private static JArray RulesArray(JObject settings)
+        {
+            var node = settings.SelectToken("server.accessControlRules.rules");
+            if (node != null && !(node is JArray))
+            {
+                var list = new JArray(node);
+                node.Replace(list);
+                node = list;
+            }
+            return (JArray)node;
+        }
+
         [Rule("Update")]
         public void UpdateImplementation(AccessControlRuleModel rule)
         {
@@ -132,7 +148,7 @@ namespace PelneLia.Rules
 
             var settingsText = TextUtility.ParseYamlOrJson(project.ReadSettingsFieldValue());
 
-            var acrNode = (JArray)settingsText.SelectToken("server.accessControlRules.rules");
+            var acrNode = RulesArray(settingsText);
 
             if (acrNode != null)
             {
@@ -225,7 +241,7 @@ namespace PelneLia.Rules
 
             JObject propertiesNode = TextUtility.ParseYamlOrJson(project.ReadSettingsFieldValue());
 
-            var acrNode = (JArray)propertiesNode.SelectToken("server.accessControlRules.rules");
+            var acrNode = RulesArray(propertiesNode);
 
             if (acrNode != null)
             {
@@ -291,7 +307,7 @@ namespace PelneLia.Rules
             JToken acrNode = srvNode["accessControlRules"];
             if (acrNode == null) { acrNode = new JObject(); srvNode["accessControlRules"] = acrNode; }
 
-            var rulesIndex = (JArray)acrNode["rules"];
+            var rulesIndex = RulesArray(projectText);
             if (rulesIndex == null) { rulesIndex = new JArray(); acrNode["rules"] = rulesIndex; }
 
             var autoTriggerField = rule.TriggerField;
@@ -388,7 +404,7 @@ namespace PelneLia.Rules
 
             var settingsText = TextUtility.ParseYamlOrJson(project.ReadSettingsFieldValue());
 
-            var acrNode = (JArray)settingsText.SelectToken("server.accessControlRules.rules");
+            var acrNode = RulesArray(settingsText);
 
             if (acrNode != null)
             {
@@ -416,9 +432,9 @@ namespace PelneLia.Rules
                         movedItemsSelfLinks.Add(idValue);
 
                         // Each moved rule is taken out and reinserted just before the target rule;
-                        // moving the target onto itself makes IndexOf return -1.
+                        // the target itself stays where it is.
                         var currIdx = ruleOrder.IndexOf(idValue);
-                        if (currIdx != -1)
+                        if (currIdx != -1 && idValue != selfRuleId)
                         {
                             ruleOrder.RemoveAt(currIdx);
                             var targetIdx = ruleOrder.IndexOf(selfRuleId);
@@ -457,7 +473,8 @@ namespace PelneLia.Rules
                 // Each moved rule's link is replaced with the id it has at its new position.
                 for (int i = 0; i < movedItemsSelfLinks.Count; i++)
                 {
-                    movedItemsSelfLinks[i] = ruleOrder[targetIndexes[i]];
+                    if (targetIndexes[i] != -1)
+                        movedItemsSelfLinks[i] = ruleOrder[targetIndexes[i]];
                 }
             }
             RESTfulResult = new { IsValid = true, Self = oldSelfLinks, Parent = movedItemsSelfLinks };

@@ -80,7 +80,8 @@ namespace PelneLia.Rules
           string dataActionGroup = match.Groups["ActionGroup"].Value;
           string dataAction = match.Groups["Action"].Value;
           bool sameActionGroup = dataActionGroup.Equals(actionGroupIdentifier[0].Value);
-          if (dataController.Equals(controllerIdentifier[0].Value))
+          bool onItself = sameActionGroup && dataAction.Equals(nav.GetAttribute("id"));
+          if (dataController.Equals(controllerIdentifier[0].Value) && !(move && onItself))
           {
             string xml = string.Empty;
             // The search climbs to the owning dataController so it can find the dragged action in
@@ -93,11 +94,8 @@ namespace PelneLia.Rules
               xml = nav.OuterXml;
               if (move)
               {
-                if (sameActionGroup)
-                {
-                  // remove it from its place
-                  nav.Delete();
-                }
+                // remove it from its place
+                nav.Delete();
               }
             }
             // EndSelect comes before the insert so the navigator is back on the target action it
@@ -107,31 +105,27 @@ namespace PelneLia.Rules
             // paste it in its new place
             if (!string.IsNullOrEmpty(xml))
             {
-              // With move false (copy) the captured markup is never inserted, and items from a
-              // different group are not inserted either.
-              if (move)
+              // A copy, or an action from another group, gets an id that no action of the target
+              // group has.
+              string newAction = dataAction;
+              xml = nav.EnsureUniqueIdentifier(xml, ref newAction, "../c:action/@id", "a1");
+              var logvalues = new StudioLogValue[]{
+                new StudioLogValue { Name="controller", Value=dataController},
+                new StudioLogValue { Name="actionGroup", Value=dataActionGroup},
+                new StudioLogValue { Name="action", Value=dataAction},
+              };
+              nav.Transaction = new StudioTransaction
               {
-                if (sameActionGroup)
-                {
-                  var logvalues = new StudioLogValue[]{
-                    new StudioLogValue { Name="controller", Value=dataController},
-                    new StudioLogValue { Name="actionGroup", Value=dataActionGroup},
-                    new StudioLogValue { Name="action", Value=dataAction},
-                  };
-                  nav.Transaction = new StudioTransaction
-                  {
-                    Kind = LogTransactionKind.Before,
-                    Controller = true,
-                    ActionGroup = true,
-                    Action = true
-                  };
-                  // The transaction is set just before the insert so the log records a Before
-                  // entry naming the controller, group and action.
-                  nav.InsertBefore(xml, logvalues);
-                  selectIdentifiers.Add(dataAction);
-                  refreshParent.Add(dataUrl);
-                }
-              }
+                Kind = move ? LogTransactionKind.Before : LogTransactionKind.CopyBefore,
+                Controller = true,
+                ActionGroup = true,
+                Action = true
+              };
+              // The transaction is set just before the insert so the log records a Before
+              // (CopyBefore) entry naming the controller, group and action.
+              nav.InsertBefore(xml, logvalues);
+              selectIdentifiers.Add(newAction);
+              refreshParent.Add(dataUrl);
             }
           }
         }
@@ -192,11 +186,6 @@ namespace PelneLia.Rules
           if (dataController.Equals(controllerIdentifier[0].Value) && dataActionGroup.Equals(viewIdentifier[0].Value))
           {
             refreshParent.Add(dataUrl);
-            if (nav.SelectAndMoveNext("c:action[@id={0}]", XPathLiteral(dataAction)))
-            {
-              nav.Delete();
-            }
-            nav.EndSelect();
             // The delete transaction is recorded for every matching item, whether or not a node
             // was deleted.
             nav.Transaction = new StudioTransaction
@@ -207,6 +196,11 @@ namespace PelneLia.Rules
               Kind = LogTransactionKind.Delete
             };
             nav.Transaction.Target["action"] = dataAction;
+            if (nav.SelectAndMoveNext("c:action[@id={0}]", XPathLiteral(dataAction)))
+            {
+              nav.Delete();
+            }
+            nav.EndSelect();
             // Removing the resource the request itself points to marks it as moved so the response
             // does not refer back to it.
             if (dataUrl == Resource.SelfUrl)

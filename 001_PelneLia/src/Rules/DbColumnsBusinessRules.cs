@@ -133,9 +133,7 @@ namespace PelneLia.Rules
                             var onDemand = column["onDemand"];
                             model2.OnDemand = onDemand != null && true.Equals(Convert.ToBoolean(onDemand));
 
-                            // The property name is capitalized here, and JObject lookups are
-                            // case-sensitive.
-                            var computed = column["Computed"];
+                            var computed = column["computed"];
                             model2.Computed = computed != null && true.Equals(Convert.ToBoolean(computed));
 
                             var defaultValue = column["default"];

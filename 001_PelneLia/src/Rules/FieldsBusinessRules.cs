@@ -897,7 +897,7 @@ namespace PelneLia.Rules
                     string fieldItem = m.Groups["FieldItem"].Value;
                     var i = nav;
                     bool isCurrentController = controller.Equals(controllerIdentifier[0].Value);
-                    bool isCurrentField = isCurrentController && fieldName.Equals(fieldIdentifier[0].Value);
+                    bool isCurrentField = isCurrentController && fieldIdentifier != null && fieldName.Equals(fieldIdentifier[0].Value);
                     if (!isCurrentController)
                     {
                         i = new ControllerNavigator("c:fields", new FieldValue[] { new FieldValue("Controller", controller) }, null);

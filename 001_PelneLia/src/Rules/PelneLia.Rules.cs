@@ -63,6 +63,7 @@ namespace PelneLia.Rules {
                 {
                     RESTfulResult = new RESTfulOperationResult<string>("Failed to start visual studio.");
                 }
+                process.Dispose();
             }
             catch (Exception ex)
             {
@@ -399,6 +400,7 @@ namespace PelneLia.Rules {
                     string controllerName = m.Groups["Controller"].Value;
                     string ruleName = m.Groups["Rule"].Value;
                     bool sameController = controllerName.Equals(controllerIdentifier[0].Value);
+                    bool onItself = sameController && ruleIdentifier != null && ruleName.Equals(ruleIdentifier[0].Value);
                     string xml = null;
 
                     // Rules dropped from another controller are read through a separate navigator
@@ -418,7 +420,7 @@ namespace PelneLia.Rules {
                         // controller's own file; the source controller deletes its own copy.
                         if (move)
                         {
-                            if (sameController)
+                            if (sameController && !onItself)
                             {
                                 // remove the source element if it is in the current file
                                 // deleting from another file will be handled by another source controller

@@ -408,6 +408,7 @@ namespace PelneLia.Rules {
                         string controller = match.Groups["Controller"].Value;
                         string actionGroup = match.Groups["ActionGroup"].Value;
                         bool sameController = controller.Equals(controllerIdentifier[0].Value);
+                        bool onItself = sameController && actionGroupIdentifier != null && actionGroup.Equals(actionGroupIdentifier[0].Value);
                         string sourceMarkup = null;
                         ControllerNavigator sourceNav = nav;
                         if (!sameController) {
@@ -417,7 +418,7 @@ namespace PelneLia.Rules {
                         }
                         if (sourceNav.SelectAndMoveNext("ancestor-or-self::c:actions/c:actionGroup[@id='{0}']", actionGroup)) {
                             sourceMarkup = sourceNav.OuterXml;
-                            if (move) {
+                            if (move && !onItself) {
                                 sourceNav.Delete();
                             }
                         }

@@ -118,7 +118,7 @@ namespace PelneLia.Rules {
             if (String.IsNullOrEmpty(identifier))
                 identifier = "Snippet1";
 
-            string markup = String.Format("<userControl name=\"{0}\" xmlns=\"urn:schemas-velsalia-com:data-aquarium-application\"/>", identifier);
+            string markup = String.Format("<userControl name=\"{0}\" xmlns=\"urn:schemas-velsalia-com:data-aquarium-application\"/>", System.Security.SecurityElement.Escape(identifier));
             markup = nav.EnsureUniqueIdentifier(markup, ref identifier, "a:userControl/@name", "Snippet1");
 
             // Writes back the name actually used so the caller sees any suffix added to make it
@@ -171,6 +171,7 @@ namespace PelneLia.Rules {
                     RESTfulResult = new {
                         error = "Failed to start visual studio."
                     };
+                process.Dispose();
             }
             catch (Exception ex) {
                 // Any failure, the missing file included, reaches the client as one resource error
@@ -281,9 +282,12 @@ namespace PelneLia.Rules {
         }
 
         public static UserControlsModel GetUserControl() {
+            FieldValue[] identifier = RESTfulResource.Current.LookupNavigationIdentifier("UserControls");
             List<UserControlsModel> userControls = AllUserControls();
-            // The list is sorted by name, so this is the alphabetically first control, or null
-            // when there are none.
+            // The control that the request names; without a name the list is sorted by name, so
+            // this is the alphabetically first control, or null when there are none.
+            if (identifier != null)
+                userControls = userControls.FindAll(c => c.Name == Convert.ToString(identifier[0].Value));
             if (userControls.Count > 0)
                 return userControls[0];
             return null;

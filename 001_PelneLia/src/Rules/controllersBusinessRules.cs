@@ -20,6 +20,11 @@ namespace PelneLia.Rules {
         [Rule("rename")]
         public void renameImplementation(ControllersModel instance) {
             string newIdentifier = ReadNewIdentifier();
+            string controllersFolder = ProjectsBusinessRules.FindProject().GetControllersFolder();
+            if (controllersFolder != null && !IsInsideFolder(controllersFolder, Path.Combine(controllersFolder, newIdentifier + ".xml"))) {
+                RESTfulResource.ThrowError(400, "invalid_argument", "The controller name '{0}' is not valid.", newIdentifier);
+                return;
+            }
             string oldIdentifier = (string)Resource["Controllers"][0].Value;
             HashSet<string> refreshParent = new HashSet<string> { Resource.SelfUrl };
             ControllerNavigator nav = new ControllerNavigator(".");
@@ -120,7 +125,7 @@ namespace PelneLia.Rules {
                     int lastPosition = 0;
                     for (Match divMatch = Regex.Match(html, "\\<div.+?data\\-controller\\s*=\\s*\"" + oldIdentifier + "\".+?/?>"); divMatch.Success; divMatch = divMatch.NextMatch()) {
                         updatedHtml.Append(html.Substring(lastPosition, divMatch.Index - lastPosition));
-                        string controllerReference = String.Empty;
+                        string controllerReference = Regex.Replace(divMatch.Value, "\\s+data\\-controller\\s*=\\s*\"" + oldIdentifier + "\"", String.Empty);
                         if (!String.IsNullOrEmpty(newIdentifier)) {
                             controllerReference = Regex.Replace(divMatch.Value, "\\s+data\\-controller\\s*=\\s*\"" + oldIdentifier + "\"", String.IsNullOrEmpty(newIdentifier) ? String.Empty : " data-controller=\"" + newIdentifier + "\"");
                         }

@@ -134,7 +134,8 @@ namespace PelneLia.Services {
 				return true;
 			}
 
-			if (HttpContext.Current.Request.Cookies[".oauth2"] != null) {
+			var oauth2 = HttpContext.Current.Request.Cookies[".oauth2"];
+			if (oauth2 != null && Create().ValidateToken(oauth2.Value)) {
 				return true;
 			}
 
@@ -275,6 +276,9 @@ namespace PelneLia.Services {
 			var origin = request.Headers["Origin"];
 			if (!string.IsNullOrEmpty(origin)) {
 				var u = new Uri(origin);
+				// only the pages of this host and of the local machine may read the answers
+				if (!u.IsLoopback && !u.Host.Equals(request.Url.Host, StringComparison.OrdinalIgnoreCase))
+					return responseHeaders;
 				responseHeaders["Access-Control-Allow-Origin"] = origin;
 				responseHeaders["Access-Control-Allow-Methods"] = string.Join(",", Rest.V2ServiceRequestHandlerBase.SupportedMethods);
 				responseHeaders["Access-Control-Allow-Credentials"] = "true";
@@ -307,8 +311,8 @@ namespace PelneLia.Services {
 		}
 
 		bool CreateAppStudioUserIdentity() {
-			// local requests are signed in as a developer
-			if (HttpContext.Current.Request.IsLocal) {
+			// local requests are signed in as a developer; a request that a proxy forwarded is not local
+			if (HttpContext.Current.Request.IsLocal && string.IsNullOrEmpty(HttpContext.Current.Request.Headers["X-Forwarded-For"])) {
 				HttpContext.Current.User = new System.Security.Principal.GenericPrincipal(new FormsIdentity(new FormsAuthenticationTicket("appstudio", false, 10)), new string[] { "Developer" });
 				return true;
 			}

@@ -212,7 +212,7 @@ namespace PelneLia.Services
                 }
                 foreach (FieldValue argument in args.Values)
                 {
-                    if (argument.Name == field.GetAttribute("name", string.Empty))
+                    if (argument.Name == field.GetAttribute("name", string.Empty) && !fields.ContainsKey(argument.Name))
                     {
                         fields[argument.Name] = argument;
                         break;

@@ -178,7 +178,7 @@ namespace PelneLia.Services
 		public override string ToString()
 		{
 			// Update Material Design Icon fonts with correct weight
-			string css = ConfigureMaterialIconFont(_template);
+			string css = ConfigureMaterialIconFont(_template ?? string.Empty);
 
 			if (!string.IsNullOrEmpty(_template) && _theme != null && _accent != null)
 			{

@@ -14,8 +14,8 @@ namespace PelneLia.Web
   public enum MenuHoverStyle
   {
     Click = 1,
-    Auto = 1,
-    ClickAndStay = 1
+    Auto = 2,
+    ClickAndStay = 3
   }
   #endregion
 
