@@ -46,6 +46,8 @@ namespace PelneLia.Rules
                         }
                         catch (Exception)
                         {
+                            // the next call sees the manifest as changed and tries again
+                            File.Delete(currentManifestFilePath);
                         }
                     }
                 }
