@@ -506,8 +506,8 @@ namespace PelneLia.Rules {
 							string firstCopiedPageName = pageList[0];
 							string lastCopiedPageName = firstCopiedPageName;
 							// Source paths are made unique under the target (under its parent for
-							// Before) before anything is inserted. For Copy, no page is excluded from the check, so even the
-							// page's own path counts as a clash.
+							// Before) before anything is inserted. For Copy, no page is excluded
+							// from the check, so even the page's own path counts as a clash.
 							EnsureThatThereAreNoDuplicates(nav, (action == PageDropAction.Before && !targetRoot ? PathOfPageParent(targetPath) : targetPath), pathList, pathListOrder, action == PageDropAction.Copy);
 							// Before inserts ahead of the target page. Move and Copy insert after
 							// the target's last menu descendant that is not itself being dropped,

@@ -282,12 +282,9 @@ namespace PelneLia.Rules {
         }
 
         public static UserControlsModel GetUserControl() {
-            FieldValue[] identifier = RESTfulResource.Current.LookupNavigationIdentifier("UserControls");
             List<UserControlsModel> userControls = AllUserControls();
-            // The control that the request names; without a name the list is sorted by name, so
-            // this is the alphabetically first control, or null when there are none.
-            if (identifier != null)
-                userControls = userControls.FindAll(c => c.Name == Convert.ToString(identifier[0].Value));
+            // The list holds the control that the request names; without a name it is sorted by
+            // name, so this is the alphabetically first control, or null when there are none.
             if (userControls.Count > 0)
                 return userControls[0];
             return null;
@@ -295,9 +292,11 @@ namespace PelneLia.Rules {
 
         public static List<UserControlsModel> AllUserControls() {
             var list = new List<UserControlsModel>();
-            RESTfulResource.Current.LookupNavigationIdentifier("UserControls");
+            FieldValue[] identifier = RESTfulResource.Current.LookupNavigationIdentifier("UserControls");
             PageNavigator nav = new PageNavigator("/a:application/a:userControls/a:userControl");
             while (nav.MoveNext()) {
+                if (identifier != null && nav.GetAttribute("name") != Convert.ToString(identifier[0].Value))
+                    continue;
                 var userControl = new UserControlsModel() {
                     Name = nav.GetAttribute("name"),
                     Prefix = nav.GetAttribute("prefix"),
