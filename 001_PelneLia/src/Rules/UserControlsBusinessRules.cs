@@ -117,8 +117,12 @@ namespace PelneLia.Rules {
             // through the ref argument.
             if (String.IsNullOrEmpty(identifier))
                 identifier = "Snippet1";
+            // The name goes into the markup and into every XPath lookup of the control, so it
+            // must be an identifier, as rename requires.
+            if (!DataNavigator.IsValidIdentifier(identifier))
+                RESTfulResource.ThrowError(400, "invalid_argument", "The user control name '{0}' is not valid.", identifier);
 
-            string markup = String.Format("<userControl name=\"{0}\" xmlns=\"urn:schemas-velsalia-com:data-aquarium-application\"/>", System.Security.SecurityElement.Escape(identifier));
+            string markup = String.Format("<userControl name=\"{0}\" xmlns=\"urn:schemas-velsalia-com:data-aquarium-application\"/>", identifier);
             markup = nav.EnsureUniqueIdentifier(markup, ref identifier, "a:userControl/@name", "Snippet1");
 
             // Writes back the name actually used so the caller sees any suffix added to make it
