@@ -1,5 +1,4 @@
 using System;
-using System.Collections;
 using System.Collections.Generic;
 using System.Data;
 using System.Linq;
@@ -135,9 +134,9 @@ namespace PelneLia.Data {
                 }
             else if (rules.ResultSetArray != null)
                 foreach (object item in rules.ResultSetArray)
-                    rows.Add(ToRow(item, fields));
+                    rows.Add(ToRow(item));
             else if (model != null)
-                rows.Add(ToRow(model, fields));
+                rows.Add(ToRow(model));
             DataField key = fields.FirstOrDefault(f => f.IsPrimaryKey);
             FieldValue[] identifier = RESTfulResource.Current.LookupNavigationIdentifier(config.ControllerName);
             if (identifier != null && key != null)
@@ -171,22 +170,13 @@ namespace PelneLia.Data {
         }
 
         /// <summary>
-        /// An object's readable properties by name; an enumerable row (e.g. cn) gives its values to
-        /// the fields in their order.
+        /// An object's readable properties by name.
         /// </summary>
-        private static IDictionary<string, object> ToRow(object item, List<DataField> fields) {
+        private static IDictionary<string, object> ToRow(object item) {
             var row = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
-            IEnumerable values = item as IEnumerable;
-            if (values != null && !(item is string)) {
-                int i = 0;
-                foreach (object v in values)
-                    if (i < fields.Count)
-                        row[fields[i++].Name] = v;
-            }
-            else
-                foreach (PropertyInfo p in item.GetType().GetProperties(BindingFlags.Public | BindingFlags.Instance))
-                    if (p.CanRead && p.GetIndexParameters().Length == 0)
-                        row[p.Name] = p.GetValue(item, null);
+            foreach (PropertyInfo p in item.GetType().GetProperties(BindingFlags.Public | BindingFlags.Instance))
+                if (p.CanRead && p.GetIndexParameters().Length == 0)
+                    row[p.Name] = p.GetValue(item, null);
             return row;
         }
 

@@ -35,7 +35,7 @@ namespace PelneLia.Rules {
         var fileName = Path.GetFileNameWithoutExtension(file);
 
         // Each row holds the file name and an empty JSON object, not the file's contents.
-        results.Add(new cn<string, string>(fileName, "{}"));
+        results.Add(new { Name = fileName, Definition = "{}" });
       }
 
       this.ResultSetArray = results.ToArray();
