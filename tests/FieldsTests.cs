@@ -9,7 +9,7 @@ using Xunit;
 namespace PelneLia.Tests
 {
     /// <summary>
-    /// Fields and field items of a controller (Rules/FieldsBusinessRules.cs, Rules/PelneLia.Rules.FieldItemsBusinessRules.cs)
+    /// Fields and field items of a controller (Rules/FieldsBusinessRules.cs, Rules/FieldItemsBusinessRules.cs)
     /// on controllers of their own: each write shows in the controller file, Controllers.Cache.xml and Controllers.Log.xml.
     /// </summary>
     [Collection("host")]
