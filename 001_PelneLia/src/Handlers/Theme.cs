@@ -25,7 +25,7 @@ namespace PelneLia.Handlers {
             }
             // Created only for its side effect of loading the application styles before
             // generation.
-            var appServices = new ApplicationServices(); // initialize the app to ensure that app styles are loaded
+            new ApplicationServices(); // initialize the app to ensure that app styles are loaded
             string output = new StylesheetGenerator(theme, accent).ToString();
             context.Response.ContentType = "text/css";
             var cache = context.Response.Cache;

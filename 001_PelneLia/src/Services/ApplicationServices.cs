@@ -155,8 +155,7 @@ namespace PelneLia.Services {
 		}
 
 		public static string OAuthGetAuthorizationUrl(string provider, string state) {
-			string result = null;
-			return result;
+			return null;
 		}
 
 		// Cookie Management
@@ -267,7 +266,7 @@ namespace PelneLia.Services {
 
 		public override void RegisterServices() {
 			base.RegisterServices();
-			RequestHandlers.Add("appbuilderreg", new AppBuilderRegeServiceRequestHandler());
+			RequestHandlers.Add("appbuilderreg", new AppBuilderRegServiceRequestHandler());
 			RequestHandlers.Add("v2", new Rest.V2ServiceRequestHandler());
 		}
 

@@ -252,7 +252,7 @@ namespace PelneLia.Services
 
         public override object HandleRequest(DataControllerService service, JObject args)
         {
-            return service.Login((string)(args["username"]), (string)(args["password"]), Convert.ToBoolean((object)(args["createPersistentCookie"])));
+            return service.Login((string)(args["username"]), (string)(args["password"]), Convert.ToBoolean(args["createPersistentCookie"]));
         }
     }
 

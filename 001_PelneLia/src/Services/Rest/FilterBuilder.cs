@@ -72,7 +72,7 @@ namespace PelneLia.Services.Rest {
 
 		private string ReplaceBooleans(Match m) {
 			var name = m.Value;
-			var node = (XPathNavigator)null;
+			XPathNavigator node = null;
 
 			// A bare Boolean field becomes an explicit comparison with true.
 			if (_fieldMap.TryGetValue(name, out node) && node.GetAttribute("type", string.Empty) == "Boolean") {
@@ -91,7 +91,7 @@ namespace PelneLia.Services.Rest {
 				RESTfulResource.ThrowError(400, true, "invalid_argument", "Unexpected field '{0}' is specified in the '{1}' parameter.", fieldName, _options.FilterParam);
 			}
 			
-			var parameterName = (object)null;
+			object parameterName = null;
 			var valueExists   = _options.Parameters.TryGetValue(valueToEval, out parameterName);
 
 			if (valueExists) {

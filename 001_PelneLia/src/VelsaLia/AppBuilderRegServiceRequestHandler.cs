@@ -9,7 +9,7 @@ namespace PelneLia.VelsaLia {
 	/// Hands the product registration (the fields of ProductRegistrationDataField) to the builder
 	/// as the installer action "register". No key is made or checked here.
 	/// </summary>
-	public class AppBuilderRegeServiceRequestHandler : ServiceRequestHandler {
+	public class AppBuilderRegServiceRequestHandler : ServiceRequestHandler {
 
 		public override object HandleRequest(DataControllerService service, JObject args) {
 			var registration = new JObject();
