@@ -55,13 +55,13 @@ namespace PelneLia.Rules {
                 if (match.Success) {
                     string referencedController = match.Groups["Controller"].Value;
                     string referencedFieldName = match.Groups["FieldName"].Value;
-                    string referencedFieldItemValue = match.Groups["FieldItem"].Value;
+                    string referencedFieldItemIndex = match.Groups["FieldItem"].Value;
                     ControllerNavigator referencedFieldControllerNav = nav;
                     if (!referencedController.Equals(controllerIdentifier[0].Value)) {
                         referencedFieldControllerNav = new ControllerNavigator("c:fields", new FieldValue[] { new FieldValue("Controller", referencedController) }, null);
                         referencedFieldControllerNav.MoveNext();
                     }
-                    if (referencedFieldControllerNav.SelectAndMoveNext("ancestor::c:dataController/c:fields/c:field[@name='{0}']/c:items/c:item[{1}]", referencedFieldName, Convert.ToInt32(referencedFieldItemValue) + 1)) {
+                    if (referencedFieldControllerNav.SelectAndMoveNext("ancestor::c:dataController/c:fields/c:field[@name='{0}']/c:items/c:item[{1}]", referencedFieldName, Convert.ToInt32(referencedFieldItemIndex) + 1)) {
                         affectedLinks.Add(new string[] { referencedController, referencedFieldName, referencedFieldControllerNav.GetAttribute("value") });
                         refreshParent.Add(hrefValue);
                     }
@@ -142,20 +142,20 @@ namespace PelneLia.Rules {
                 if (match.Success) {
                     string referencedController = match.Groups["Controller"].Value;
                     string referencedFieldName = match.Groups["FieldName"].Value;
-                    string referencedFieldItemValue = match.Groups["FieldItem"].Value;
+                    string referencedFieldItemIndex = match.Groups["FieldItem"].Value;
                     ControllerNavigator referencedFieldControllerNav = nav;
-                    bool referencedField = referencedController.Equals(controllerIdentifier[0].Value);
-                    bool changedField = referencedField && referencedFieldName.Equals(fieldIdentifier[0].Value);
-                    if (!referencedField) {
+                    bool sameController = referencedController.Equals(controllerIdentifier[0].Value);
+                    bool sameField = sameController && referencedFieldName.Equals(fieldIdentifier[0].Value);
+                    if (!sameController) {
                         referencedFieldControllerNav = new ControllerNavigator("c:fields", new FieldValue[] { new FieldValue("Controller", referencedController) }, null);
                         referencedFieldControllerNav.MoveNext();
                     }
                     referencedFieldControllerNav.Select("ancestor::c:dataController/c:fields/c:field[@name='{0}']/c:items/c:item", referencedFieldName);
                     int pos = 0;
                     while (referencedFieldControllerNav.MoveNext()) {
-                        if (pos.ToString() == referencedFieldItemValue) {
+                        if (pos.ToString() == referencedFieldItemIndex) {
                             affectedLinks.Add(new string[] { referencedController, referencedFieldName, referencedFieldControllerNav.GetAttribute("value") });
-                            if (move && !changedField) {
+                            if (move && !sameField) {
                                 refreshParent.Add(hrefValue);
                             }
                             break;
@@ -177,22 +177,22 @@ namespace PelneLia.Rules {
                             string referencedFieldName = affectedLink[1];
                             string referencedFieldItemValue = affectedLink[2];
                             ControllerNavigator referencedFieldControllerNav = nav;
-                            bool referencedField = referencedController.Equals(controllerIdentifier[0].Value);
-                            if (!referencedField) {
+                            bool sameController = referencedController.Equals(controllerIdentifier[0].Value);
+                            if (!sameController) {
                                 referencedFieldControllerNav = new ControllerNavigator("c:fields", new FieldValue[] { new FieldValue("Controller", referencedController) }, null);
                                 referencedFieldControllerNav.MoveNext();
                             }
-                            string referencingField = string.Empty;
+                            string itemXml = string.Empty;
                             if (referencedFieldControllerNav.SelectAndMoveNext("ancestor::c:dataController/c:fields/c:field[@name='{0}']/c:items/c:item[@value='{1}']", referencedFieldName, referencedFieldItemValue)) {
-                                referencingField = referencedFieldControllerNav.OuterXml;
+                                itemXml = referencedFieldControllerNav.OuterXml;
                                 if (move) {
                                     referencedFieldControllerNav.Delete();
                                 }
                             }
                             referencedFieldControllerNav.EndSelect();
-                            if (!string.IsNullOrEmpty(referencingField)) {
+                            if (!string.IsNullOrEmpty(itemXml)) {
                                 nav.ConfigureFieldAsStaticLookup();
-                                nav.InsertBefore(referencingField);
+                                nav.InsertBefore(itemXml);
                                 // Configure logging event for field item move or copy
                                 nav.Transaction = new StudioTransaction() {
                                     Log = StudioLog.Controllers,
@@ -250,7 +250,7 @@ namespace PelneLia.Rules {
             while (nav.MoveNext()) {
                 if ((fieldItem.Id == pos++) && fieldItem.Id.HasValue) {
                     if (nav.Transaction != null) {
-                        nav.Transaction.ChangeTarget("item", Convert.ToString(nav.GetAttribute("value")));
+                        nav.Transaction.ChangeTarget("item", nav.GetAttribute("value"));
                     }
                     if (fieldItem[FieldItemsDataField.Value].Modified) {
                         nav.SetAttribute("value", fieldItem.Value, "Value");

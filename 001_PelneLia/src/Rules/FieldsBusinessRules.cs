@@ -26,12 +26,12 @@ namespace PelneLia.Rules
             string newIdentifier = ReadNewIdentifier();
 
             FieldValue[] controllerIdentifier = Resource["Controllers"];
-            FieldValue[] FieldsIndex = Resource["Fields"];
-            string oldIdentifier = (string)FieldsIndex[0].Value;
+            FieldValue[] fieldIdentifier = Resource["Fields"];
+            string oldIdentifier = (string)fieldIdentifier[0].Value;
 
             HashSet<string> refreshParent = new HashSet<string>();
 
-            ControllerNavigator nav = new ControllerNavigator("c:fields/c:field", FieldsIndex, "[@name='{0}']");
+            ControllerNavigator nav = new ControllerNavigator("c:fields/c:field", fieldIdentifier, "[@name='{0}']");
             nav.Run(() =>
             {
                 refreshParent.Add(ToControllerResourceUrl(nav));
@@ -91,8 +91,8 @@ namespace PelneLia.Rules
                 nav.EndSelect();
             });
             ReplaceLookupReferences((string)controllerIdentifier[0].Value, oldIdentifier, newIdentifier, refreshParent);
-            FieldsIndex[0].Value = oldIdentifier;
-            CacheControllersNavigator cacheNav = new CacheControllersNavigator("c:fields/c:field", FieldsIndex, "[@name='{0}']");
+            fieldIdentifier[0].Value = oldIdentifier;
+            CacheControllersNavigator cacheNav = new CacheControllersNavigator("c:fields/c:field", fieldIdentifier, "[@name='{0}']");
             cacheNav.Run(() =>
             {
                 bool updateLabel = cacheNav.GetAttribute("label") == PrettyText(oldIdentifier);
@@ -212,9 +212,9 @@ namespace PelneLia.Rules
         public void UpdateImplementation(FieldsModel field)
         {
             PreventDefault();
-            FieldValue[] FieldsIndex = Resource["Fields"];
+            FieldValue[] fieldIdentifier = Resource["Fields"];
 
-            ControllerNavigator nav = new ControllerNavigator("c:fields/c:field", FieldsIndex, "[@name='{0}']");
+            ControllerNavigator nav = new ControllerNavigator("c:fields/c:field", fieldIdentifier, "[@name='{0}']");
             nav.Transaction = new StudioTransaction
             {
                 Log = StudioLog.Controllers,
@@ -226,7 +226,7 @@ namespace PelneLia.Rules
             {
                 PersistModifiedProperties(nav, field);
             });
-            CacheControllersNavigator cacheNav = new CacheControllersNavigator("c:fields/c:field", FieldsIndex, "[@name='{0}']");
+            CacheControllersNavigator cacheNav = new CacheControllersNavigator("c:fields/c:field", fieldIdentifier, "[@name='{0}']");
             cacheNav.Run(() =>
             {
                 PersistModifiedProperties(cacheNav, field);
@@ -421,19 +421,19 @@ namespace PelneLia.Rules
             if (nav.SelectAndMoveNext("c:fields"))
             {
                 string name = field.Name;
-                string xpath = string.Empty;
+                string xml = string.Empty;
                 XmlDocument doc = new XmlDocument();
                 doc.LoadXml("<field xmlns=\"urn:schemas-velsalia-com:data-aquarium\"/>");
-                XPathNavigator attributes = doc.CreateNavigator().SelectSingleNode("/*");
-                attributes.CreateAttribute(string.Empty, "name", string.Empty, name);
+                XPathNavigator element = doc.CreateNavigator().SelectSingleNode("/*");
+                element.CreateAttribute(string.Empty, "name", string.Empty, name);
                 if (!String.IsNullOrEmpty(field.Type))
-                    attributes.CreateAttribute(string.Empty, "type", string.Empty, field.Type);
+                    element.CreateAttribute(string.Empty, "type", string.Empty, field.Type);
                 if (field.Type == "String" && field.Length > 0)
-                    attributes.CreateAttribute(string.Empty, "length", string.Empty, field.Length.ToString());
-                xpath = nav.EnsureUniqueIdentifier(attributes.OuterXml, ref name, "/c:dataController/c:fields/c:field/@name");
+                    element.CreateAttribute(string.Empty, "length", string.Empty, field.Length.ToString());
+                xml = nav.EnsureUniqueIdentifier(element.OuterXml, ref name, "/c:dataController/c:fields/c:field/@name");
                 field.Name = name;
                 field.Label = PrettyText(name);
-                nav.Append(xpath);
+                nav.Append(xml);
                 nav.Transaction = new StudioTransaction
                 {
                     Log = StudioLog.Controllers,
@@ -512,8 +512,7 @@ namespace PelneLia.Rules
                     nav.EndSelect();
                 }
                 string itemText = PrettyText(itemValue);
-                string xpath = "<item xmlns=\"urn:schemas-velsalia-com:data-aquarium\"/>";
-                nav.Append(xpath);
+                nav.Append("<item xmlns=\"urn:schemas-velsalia-com:data-aquarium\"/>");
                 if (nav.SelectAndMoveNext("c:item[last()]"))
                 {
                     nav.SetAttribute("value", itemValue);
@@ -716,38 +715,38 @@ namespace PelneLia.Rules
         {
             List<FieldsModel> list = new List<FieldsModel>();
             FieldValue[] fields = Resource["Fields"];
-            FieldValue[] fieldsDataField = Resource["DataFields"];
-            List<string> dataView = new List<string>();
+            FieldValue[] dataFieldIdentifier = Resource["DataFields"];
+            List<string> referencedFieldNames = new List<string>();
             ControllerNavigator nav = new ControllerNavigator("c:fields/c:field", fields, "[@name='{0}']");
             try
             {
-                if (fieldsDataField != null)
+                if (dataFieldIdentifier != null)
                 {
                     var viewIdentifier = Resource.LookupNavigationIdentifier("Views");
                     if (viewIdentifier != null)
                     {
-                        string xpath = String.Format("/c:dataController/c:views/c:view[@id='{0}']//c:dataField[@fieldName='{1}']", viewIdentifier[0].Value, fieldsDataField[0].Value);
+                        string xpath = String.Format("/c:dataController/c:views/c:view[@id='{0}']//c:dataField[@fieldName='{1}']", viewIdentifier[0].Value, dataFieldIdentifier[0].Value);
                         var n = nav.Navigator.Clone().SelectSingleNode(xpath, nav.Resolver);
                         if (n != null)
                         {
-                            dataView.Add(n.GetAttribute("fieldName", String.Empty));
+                            referencedFieldNames.Add(n.GetAttribute("fieldName", String.Empty));
                             var alias = n.GetAttribute("aliasFieldName", String.Empty);
                             if (!String.IsNullOrEmpty(alias))
-                                dataView.Add(alias);
-                            xpath = String.Format("/c:dataController/c:fields/c:field[@name='{0}']", fieldsDataField[0].Value);
+                                referencedFieldNames.Add(alias);
+                            xpath = String.Format("/c:dataController/c:fields/c:field[@name='{0}']", dataFieldIdentifier[0].Value);
                             var n2 = nav.Navigator.Clone().SelectSingleNode(xpath, nav.Resolver);
                             if (n2 != null)
                             {
                                 string sourceFields = n2.GetAttribute("sourceFields", String.Empty);
                                 if (!String.IsNullOrEmpty(sourceFields))
-                                    dataView.AddRange(Regex.Split(sourceFields, @"\s*,\s*"));
+                                    referencedFieldNames.AddRange(Regex.Split(sourceFields, @"\s*,\s*"));
                                 var copy = n2.SelectSingleNode("c:items/@copy", nav.Resolver);
                                 if (copy != null && !String.IsNullOrEmpty(copy.Value))
                                 {
                                     Match m = Regex.Match(copy.Value, @"\b(\w+)\s*=");
                                     while (m.Success)
                                     {
-                                        dataView.Add(m.Groups[1].Value);
+                                        referencedFieldNames.Add(m.Groups[1].Value);
                                         m = m.NextMatch();
                                     }
                                 }
@@ -758,7 +757,7 @@ namespace PelneLia.Rules
                 while (nav.MoveNext())
                 {
                     string name = nav.GetAttribute("name");
-                    if (fieldsDataField == null || dataView.Contains(name))
+                    if (dataFieldIdentifier == null || referencedFieldNames.Contains(name))
                     {
                         FieldsModel item = new FieldsModel
                         {
@@ -871,7 +870,7 @@ namespace PelneLia.Rules
             };
             cacheNav.Run(() =>
             {
-                DropNodes((ControllerNavigator)cacheNav, move, controllerIdentifier, fieldIdentifier, data, selectIdentifiers, refreshParent, refreshChildren);
+                DropNodes(cacheNav, move, controllerIdentifier, fieldIdentifier, data, selectIdentifiers, refreshParent, refreshChildren);
             });
             RESTfulResult = new
             {
