@@ -39,13 +39,13 @@ namespace PelneLia.Rules {
 		public void renameImplementation(PagesModel instance) {
 			string newIdentifier = ReadNewIdentifier();
 			string identifierType = ReadIdentifierType();
-			FieldValue[] pageIdentifierJArray = Resource["Pages"];
-			string oldIdentifier = (string) pageIdentifierJArray[0].Value;
+			FieldValue[] pageIdentifier = Resource["Pages"];
+			string oldIdentifier = (string) pageIdentifier[0].Value;
 			// The current resource is always refreshed, even when the change is refused with a
 			// message.
 			HashSet<string> refreshSelf = new HashSet<string>(new string[] { Resource.SelfUrl });
 			string message = null;
-			PageNavigator pageNav = new PageNavigator("/a:application/a:pages/a:page", pageIdentifierJArray, "[@name='{0}']");
+			PageNavigator pageNav = new PageNavigator("/a:application/a:pages/a:page", pageIdentifier, "[@name='{0}']");
 			pageNav.Run(() => {
 				message = ChangePageIdentifier(pageNav, oldIdentifier, newIdentifier, identifierType);
 				if (!string.IsNullOrEmpty(message)) {
@@ -57,7 +57,7 @@ namespace PelneLia.Rules {
 			// A text change never alters the page name, so the row to select is the original name
 			// from the resource.
 			if (identifierType == "text") {
-				newIdentifier = Convert.ToString(pageIdentifierJArray[0].Value);
+				newIdentifier = Convert.ToString(pageIdentifier[0].Value);
 			}
 			RESTfulResult = new {
 				refreshParent = true,
@@ -209,7 +209,7 @@ namespace PelneLia.Rules {
 		/// </summary>
 		[Rule("moveUp")]
 		public void moveUpImplementation(PagesModel instance) {
-			FieldValue[] pageIdentifierJArray = Resource["Pages"];
+			FieldValue[] pageIdentifier = Resource["Pages"];
 		}
 
 		/// <summary>
@@ -237,7 +237,7 @@ namespace PelneLia.Rules {
 		[Rule("remove")]
 		public void removeImplementation(PagesModel instance) {
 			JArray data = ReadGenericDataParameter();
-			FieldValue[] pageIdentifierJArray = Resource["Pages"];
+			FieldValue[] pageIdentifier = Resource["Pages"];
 			HashSet<string> refreshParent = new HashSet<string>();
 			HashSet<string> remove = new HashSet<string>();
 			PageNavigator nav = new PageNavigator("/a:application/a:pages");
@@ -342,13 +342,12 @@ namespace PelneLia.Rules {
 			List<string> pageList = new List<string>(new string[] { page.Name });
 			string path = nav.GetAttribute("path");
 			if (!string.IsNullOrEmpty(path)) {
-				string pathParent = PathOfPageParent(path);
 				// collect the child pages
-				pathParent = NormalizePagePath(path, false);
+				string prefix = NormalizePagePath(path, false);
 				nav.Select("following-sibling::a:page");
 				while (nav.MoveNext()) {
 					string siblingPath = NormalizePagePath(nav.GetAttribute("path"), true);
-					if (!siblingPath.StartsWith(pathParent)) {
+					if (!siblingPath.StartsWith(prefix)) {
 						break;
 					}
 					pageList.Add(nav.GetAttribute("name"));
@@ -435,7 +434,7 @@ namespace PelneLia.Rules {
 			};
 		}
 
-		public void DropNodes(PageNavigator nav, PagesModel target, PageDropAction action, FieldValue[] pageIdentifierJArray, JArray data, HashSet<string> selectIdentifiers, HashSet<string> refreshParent, HashSet<string> refreshChildren, HashSet<string> refreshSelf, HashSet<string> remove) {
+		public void DropNodes(PageNavigator nav, PagesModel target, PageDropAction action, FieldValue[] pageIdentifier, JArray data, HashSet<string> selectIdentifiers, HashSet<string> refreshParent, HashSet<string> refreshChildren, HashSet<string> refreshSelf, HashSet<string> remove) {
 			string selfUrl = Resource.SelfUrl;
 			string targetPath = nav.GetAttribute("path");
 			string targetPathNormalized = (string.IsNullOrEmpty(targetPath) ? string.Empty : NormalizePagePath(targetPath, false));
@@ -773,7 +772,7 @@ namespace PelneLia.Rules {
 		}
 
 		private void EnsureThatThereAreNoDuplicates(DataNavigator nav, string expectedParentPath, SortedDictionary<string, string> pathList, List<string> pathListOrder, bool ignoreSelf) {
-			SortedDictionary<string, string> debug = new SortedDictionary<string, string>();
+			SortedDictionary<string, string> changedPaths = new SortedDictionary<string, string>();
 			SortedDictionary<string, string> calculatedPath = new SortedDictionary<string, string>();
 			foreach (string pageName in pathListOrder) {
 				// split path to segments and modify the first segment
@@ -794,12 +793,12 @@ namespace PelneLia.Rules {
 					for (int index = 1; index < pathSegments.Length; index++) {
 						pathValue.AppendFormat(" | {0}", pathSegments[index]);
 					}
-					debug.Add(pageName, pathValue.ToString());
+					changedPaths.Add(pageName, pathValue.ToString());
 				}
 			}
 			// update original collection with unique path values
-			foreach (string sourcePageName in debug.Keys) {
-				pathList[sourcePageName] = debug[sourcePageName];
+			foreach (string sourcePageName in changedPaths.Keys) {
+				pathList[sourcePageName] = changedPaths[sourcePageName];
 			}
 		}
 
@@ -841,7 +840,7 @@ namespace PelneLia.Rules {
 		}
 
 		protected void PersistModifiedProperties(DataNavigator nav, PagesModel page) {
-			bool duplicateDataViews = false;
+			bool startInEditMode = false;
 			if (page[PagesDataField.Type].Modified) {
 				switch (page.Type) {
 					case "Snippet":
@@ -977,7 +976,7 @@ namespace PelneLia.Rules {
 										// action buttons.
 										if (!nav2.SelectAndMoveNext("//c:command")) {
 											if (nav2.SelectAndMoveNext("//c:view[@id='{0}' and @type='Form']", page.View)) {
-												duplicateDataViews = true;
+												startInEditMode = true;
 											}
 											nav2.EndSelect();
 										}
@@ -985,7 +984,7 @@ namespace PelneLia.Rules {
 									} catch (Exception) {
 										// ignore
 									}
-									if (duplicateDataViews) {
+									if (startInEditMode) {
 										nav.SetAttribute("startCommandName", "Edit");
 										nav.SetAttribute("showActionButtons", "None");
 									}
@@ -998,7 +997,7 @@ namespace PelneLia.Rules {
 	                            nav.Transaction = new StudioTransaction() { Log = StudioLog.Application, Kind = LogTransactionKind.Update, Page = true, DataView = true };
 	                            nav.Transaction.Target["dataView"] = dataViewId;
 								nav.Transaction.AddValue("View", page.View);
-								if (duplicateDataViews) {
+								if (startInEditMode) {
 									nav.Transaction.AddValue("StartCommandName", "Edit");
 									nav.Transaction.AddValue("ShowActionButtons", "None");
 								}
@@ -1136,8 +1135,6 @@ namespace PelneLia.Rules {
 				return result;
 			}
 			result = new List<PagesModel>();
-			RESTfulResource.Current.LookupNavigationIdentifier("Pages");
-			RESTfulResource.Current.Filter.Find(fv => fv.Name == "Name");
 			PageNavigator nav = new PageNavigator("/a:application/a:pages/a:page");
 			SortedDictionary<string, string> pathList = new SortedDictionary<string, string>();
 			SortedDictionary<string, int> pathSize = new SortedDictionary<string, int>();
@@ -1412,8 +1409,8 @@ namespace PelneLia.Rules {
 			string uri = Resource.SelfUrl;
 			// Creating at root uses the requested name. Creating under a page always starts from
 			// "Page1", and EnsureUniqueIdentifier makes it unique.
-			bool selectedTransaction = Regex.IsMatch(uri, @"/pages/root/parent$");
-			string generatedPageName = (selectedTransaction ? page.Name : null);
+			bool createAtRoot = Regex.IsMatch(uri, @"/pages/root/parent$");
+			string generatedPageName = (createAtRoot ? page.Name : null);
 			if (string.IsNullOrEmpty(generatedPageName)) {
 				generatedPageName = "Page1";
 			}
@@ -1421,7 +1418,7 @@ namespace PelneLia.Rules {
 			xml = nav.EnsureUniqueIdentifier(xml, ref generatedPageName, "a:page/@name", "Page1");
 			PagesModel pageProperties = new PagesModel(this) { Name = generatedPageName, Title = PrettyText(generatedPageName), Roles = "*" };
 			nav.Transaction.AddValue("Name", pageProperties.Name);
-			if (selectedTransaction) {
+			if (createAtRoot) {
 				nav.Append(xml);
 				_targetPage = pageProperties.Name;
 				_includeInMenu = true;
@@ -1442,7 +1439,7 @@ namespace PelneLia.Rules {
 			}
 			if (nav.SelectAndMoveNext("a:page[@name='{0}']", pageProperties.Name)) {
 				selectIdentifiers.Add(pageProperties.Name);
-				if (!selectedTransaction) {
+				if (!createAtRoot) {
 					nav.SetAttribute("path", pageProperties.Path);
 				}
 				// fix index of sibling nodes

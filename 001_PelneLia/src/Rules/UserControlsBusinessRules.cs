@@ -270,14 +270,14 @@ namespace PelneLia.Rules {
             });
         }
 
-        protected void PersistModifiedProperties(DataNavigator nav, UserControlsModel page) {
+        protected void PersistModifiedProperties(DataNavigator nav, UserControlsModel userControl) {
             // Only fields changed in the request are written; Prefix and Name are never touched
             // here.
-            if (page[UserControlsDataField.Generate].Modified)
-                nav.SetAttribute("generate", page.Generate, "Generate");
+            if (userControl[UserControlsDataField.Generate].Modified)
+                nav.SetAttribute("generate", userControl.Generate, "Generate");
             // body
-            if (page[UserControlsDataField.Body].Modified)
-                nav.SetElement("body", page.Body, "Body");
+            if (userControl[UserControlsDataField.Body].Modified)
+                nav.SetElement("body", userControl.Body, "Body");
         }
 
         [Rule("GetData")]
