@@ -307,8 +307,8 @@ namespace PelneLia.Rules
             JToken acrNode = srvNode["accessControlRules"];
             if (acrNode == null) { acrNode = new JObject(); srvNode["accessControlRules"] = acrNode; }
 
-            var rulesIndex = RulesArray(projectText);
-            if (rulesIndex == null) { rulesIndex = new JArray(); acrNode["rules"] = rulesIndex; }
+            var rules = RulesArray(projectText);
+            if (rules == null) { rules = new JArray(); acrNode["rules"] = rules; }
 
             var autoTriggerField = rule.TriggerField;
             var autoWhere = rule.Where;
@@ -317,7 +317,7 @@ namespace PelneLia.Rules
             // chosen alongside.
             if (autoTriggerField == "$auto")
             {
-                JToken userIdItem = rulesIndex.FirstOrDefault(item => Convert.ToString(item["triggerField"]).ToLower() == "userid");
+                JToken userIdItem = rules.FirstOrDefault(item => Convert.ToString(item["triggerField"]).ToLower() == "userid");
                 if (userIdItem == null)
                 {
                     autoTriggerField = "UserID";
@@ -325,7 +325,7 @@ namespace PelneLia.Rules
                 }
                 else
                 {
-                    JToken userNameItem = rulesIndex.FirstOrDefault(item => Convert.ToString(item["triggerField"]).ToLower() == "username");
+                    JToken userNameItem = rules.FirstOrDefault(item => Convert.ToString(item["triggerField"]).ToLower() == "username");
                     if (userNameItem == null)
                     {
                         autoTriggerField = "UserName";
@@ -333,7 +333,7 @@ namespace PelneLia.Rules
                     }
                     else
                     {
-                        JToken userEmailItem = rulesIndex.FirstOrDefault(item => Convert.ToString(item["triggerField"]).ToLower() == "useremail");
+                        JToken userEmailItem = rules.FirstOrDefault(item => Convert.ToString(item["triggerField"]).ToLower() == "useremail");
                         if (userEmailItem == null)
                         {
                             autoTriggerField = "UserEmail";
@@ -345,7 +345,7 @@ namespace PelneLia.Rules
                             autoTriggerField = "Field" + j;
                             // Starts at Field1 and increments until the name is unused, compared
                             // case-insensitively like the user field checks above.
-                            while (rulesIndex.FirstOrDefault(item => Convert.ToString(item["triggerField"]).ToLower() == autoTriggerField.ToLower()) != null)
+                            while (rules.FirstOrDefault(item => Convert.ToString(item["triggerField"]).ToLower() == autoTriggerField.ToLower()) != null)
                             {
                                 autoTriggerField = "Field" + (j++);
                             }
@@ -365,7 +365,7 @@ namespace PelneLia.Rules
             var assignedIds = new HashSet<string>();
             // Ids of existing rules are replayed in order so the new rule, appended last, gets the
             // same id a later read will give it.
-            foreach (var ruleNode in rulesIndex)
+            foreach (var ruleNode in rules)
             {
                 ProjectsModel.ToApiKey((string)ruleNode["triggerField"], assignedIds);
             }
@@ -378,7 +378,7 @@ namespace PelneLia.Rules
 
             // Only trigger field and filter are stored on insert; on read, a missing enabled means
             // enabled and a missing access means allow.
-            rulesIndex.Add(newPropertyNode);
+            rules.Add(newPropertyNode);
 
             project.WriteSettingsFieldValue(projectText.ToString());
         }
@@ -444,9 +444,9 @@ namespace PelneLia.Rules
                 }
 
                 JArray newOrderArray = new JArray();
-                foreach (var ruleWasInSortedOrderOrNot in ruleOrder)
+                foreach (var ruleId in ruleOrder)
                 {
-                    newOrderArray.Add(order[ruleWasInSortedOrderOrNot]);
+                    newOrderArray.Add(order[ruleId]);
                 }
 
                 settingsText["server"]["accessControlRules"]["rules"] = newOrderArray;

@@ -172,7 +172,7 @@ namespace PelneLia.Rules
     /// Only items whose controller and group both match the resource are removed; the URL is added
     /// to the refresh set even when no matching node is found.
     /// </summary>
-    protected void RemoveAction(DataNavigator nav, FieldValue[] controllerIdentifier, FieldValue[] viewIdentifier, JArray data, HashSet<string> refreshParent)
+    protected void RemoveAction(DataNavigator nav, FieldValue[] controllerIdentifier, FieldValue[] actionGroupIdentifier, JArray data, HashSet<string> refreshParent)
     {
       foreach (var item in data)
       {
@@ -183,7 +183,7 @@ namespace PelneLia.Rules
           string dataController = match.Groups["Controller"].Value;
           string dataActionGroup = match.Groups["ActionGroup"].Value;
           string dataAction = match.Groups["Action"].Value;
-          if (dataController.Equals(controllerIdentifier[0].Value) && dataActionGroup.Equals(viewIdentifier[0].Value))
+          if (dataController.Equals(controllerIdentifier[0].Value) && dataActionGroup.Equals(actionGroupIdentifier[0].Value))
           {
             refreshParent.Add(dataUrl);
             // The delete transaction is recorded for every matching item, whether or not a node

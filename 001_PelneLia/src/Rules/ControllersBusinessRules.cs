@@ -322,10 +322,10 @@ namespace PelneLia.Rules {
                                         hasCommands = true;
                                     }
                                     bool hasRules = false;
-                                    Match rules2 = Regex.Match(xml, "<businessRules.*?>([\\s\\S]+?)</businessRules>");
-                                    if (rules2.Success)
+                                    Match businessRules = Regex.Match(xml, "<businessRules.*?>([\\s\\S]+?)</businessRules>");
+                                    if (businessRules.Success)
                                     {
-                                        if (Regex.IsMatch(rules2.Groups[1].Value, " <rule\\b.*?>"))
+                                        if (Regex.IsMatch(businessRules.Groups[1].Value, " <rule\\b.*?>"))
                                         {
                                             hasRules = true;
                                         }

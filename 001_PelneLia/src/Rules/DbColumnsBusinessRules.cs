@@ -50,16 +50,16 @@ namespace PelneLia.Rules
             // Get the schema, which has a table object:
             DatabasesModel model = new DatabasesModel() { Id = "0" };
             JObject schema = model.ReadSchemaFieldValusAsJson();
-            JToken objJSON = schema.SelectToken("table");
-            if (objJSON != null)
+            JToken schemaTables = schema.SelectToken("table");
+            if (schemaTables != null)
             {
                 // A table with a single element may be stored as one object rather than an array,
                 // so it is wrapped to let the loop below treat both forms alike.
-                if (objJSON is JObject)
-                    objJSON = new JArray(objJSON);
+                if (schemaTables is JObject)
+                    schemaTables = new JArray(schemaTables);
 
                 HashSet<string> tableNames = new HashSet<string>();
-                foreach (var table in objJSON)
+                foreach (var table in schemaTables)
                 {
                     string name = (string) table["name"];
                     string schemaName = (string) table["schema"];
@@ -101,7 +101,7 @@ namespace PelneLia.Rules
                         // one whose key matches.
                         if (columns == null || columnApiKey.Equals(columns[0].Value))
                         {
-                            DbColumnsModel model2 = new DbColumnsModel()
+                            DbColumnsModel columnModel = new DbColumnsModel()
                             {
                                 Id = columnApiKey,
                                 Name = columnName,
@@ -112,35 +112,35 @@ namespace PelneLia.Rules
 
                             var length = column["length"];
                             if (length != null)
-                                model2.Length = Convert.ToInt32(length);
+                                columnModel.Length = Convert.ToInt32(length);
 
                             var identity = column["identity"];
                             // Identity, ReadOnly, OnDemand and Computed are false unless the
                             // schema holds a true value.
-                            model2.Identity = identity != null && true.Equals(Convert.ToBoolean(identity));
+                            columnModel.Identity = identity != null && true.Equals(Convert.ToBoolean(identity));
 
                             var allowNulls = column["allowNulls"];
                             // AllowNulls and AllowQBE are true unless the schema explicitly holds
                             // false.
-                            model2.AllowNulls = allowNulls == null || !false.Equals(Convert.ToBoolean(allowNulls));
+                            columnModel.AllowNulls = allowNulls == null || !false.Equals(Convert.ToBoolean(allowNulls));
 
                             var readOnly = column["readOnly"];
-                            model2.ReadOnly = readOnly != null && true.Equals(Convert.ToBoolean(readOnly));
+                            columnModel.ReadOnly = readOnly != null && true.Equals(Convert.ToBoolean(readOnly));
 
                             var allowQBE = column["allowQBE"];
-                            model2.AllowQBE = allowQBE == null || !false.Equals(Convert.ToBoolean(allowQBE));
+                            columnModel.AllowQBE = allowQBE == null || !false.Equals(Convert.ToBoolean(allowQBE));
 
                             var onDemand = column["onDemand"];
-                            model2.OnDemand = onDemand != null && true.Equals(Convert.ToBoolean(onDemand));
+                            columnModel.OnDemand = onDemand != null && true.Equals(Convert.ToBoolean(onDemand));
 
                             var computed = column["computed"];
-                            model2.Computed = computed != null && true.Equals(Convert.ToBoolean(computed));
+                            columnModel.Computed = computed != null && true.Equals(Convert.ToBoolean(computed));
 
                             var defaultValue = column["default"];
                             if (defaultValue != null)
-                                model2.Default = (string) defaultValue;
+                                columnModel.Default = (string) defaultValue;
 
-                            result.Add(model2);
+                            result.Add(columnModel);
                         }
                     }
 

@@ -34,7 +34,7 @@ namespace PelneLia.Rules
             {
                 return Entities;
             }
-            var ProjectIdentifier = RESTfulResource.Current.LookupNavigationIdentifier("Databases");
+            var DatabaseIdentifier = RESTfulResource.Current.LookupNavigationIdentifier("Databases");
             var EntityIdentifier = RESTfulResource.Current.LookupNavigationIdentifier("DbEntities");
 
             DatabasesModel Database = new DatabasesModel {Id = "0"};
@@ -86,7 +86,7 @@ namespace PelneLia.Rules
             }
             if (Entities.Count == 0 && EntityIdentifier != null) //only consider this an error if the URL is specific to something that doesn't exist
             {
-                RESTfulResource.ThrowError(404, "invalid_path", "The '{0}' entity does not exist in the '{1}' project database.", EntityIdentifier[0].Value, ProjectIdentifier[0].Value);
+                RESTfulResource.ThrowError(404, "invalid_path", "The '{0}' entity does not exist in the '{1}' project database.", EntityIdentifier[0].Value, DatabaseIdentifier[0].Value);
             }
             return Entities;
         }

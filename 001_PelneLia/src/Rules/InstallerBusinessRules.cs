@@ -150,10 +150,10 @@ namespace PelneLia.Rules
                 {
                     throw new Exception("The file name is not valid.");
                 }
-                string tempPath = Path.GetDirectoryName(destinationPath);
-                if (!Directory.Exists(tempPath))
+                string destinationFolder = Path.GetDirectoryName(destinationPath);
+                if (!Directory.Exists(destinationFolder))
                 {
-                    Directory.CreateDirectory(tempPath);
+                    Directory.CreateDirectory(destinationFolder);
                 }
 
                 System.Web.HttpContext.Current.Request.Files["parameters.data"].SaveAs(destinationPath);

@@ -23,18 +23,18 @@ namespace PelneLia.Rules
 
         public static List<ModelsModel> AllModels()
         {
-            List<ModelsModel> files = new List<ModelsModel>();
+            List<ModelsModel> models = new List<ModelsModel>();
             ProjectsModel project = ProjectsBusinessRules.FindProject();
             if (project == null)
             {
-                return files;
+                return models;
             }
 
             string controllersFolder = project.GetControllersFolder();
 
             if (controllersFolder == null)
             {
-                return files;
+                return models;
             }
 
             // override the filter if given explicit identifier
@@ -51,9 +51,9 @@ namespace PelneLia.Rules
                 pattern = string.Concat(identifier[0].Value, ".model.xml");
             }
 
-            string[] controllerFiles = validIdentifier ? System.IO.Directory.GetFiles(controllersFolder, pattern) : new string[0];
+            string[] modelFiles = validIdentifier ? System.IO.Directory.GetFiles(controllersFolder, pattern) : new string[0];
             {
-                foreach (string fileName in controllerFiles)
+                foreach (string fileName in modelFiles)
                 {
                     try
                     {
@@ -82,7 +82,7 @@ namespace PelneLia.Rules
                             // detail element.
                             model.HasDetails = node != null;
 
-                            files.Add(model);
+                            models.Add(model);
                         }
                     }
                     catch (Exception)
@@ -91,9 +91,9 @@ namespace PelneLia.Rules
                 }
             }
 
-            if (files.Count == 0 && identifier != null)
+            if (models.Count == 0 && identifier != null)
                 PelneLia.Services.Rest.RESTfulResource.ThrowError(404, "invalid_path", "The '{0}' model does not exist in the project.", identifier[0].Value);
-            return files;
+            return models;
         }
         
         [PelneLia.Data.Rule("Update")]
@@ -105,7 +105,7 @@ namespace PelneLia.Rules
         }
 
         [PelneLia.Data.Rule("downloadDefinition")]
-        public void downloadJsonImplementation(ModelsModel model)
+        public void downloadDefinitionImplementation(ModelsModel model)
         {
             PreventDefault();
             // The definition field holds the output stream during a download; the text is written

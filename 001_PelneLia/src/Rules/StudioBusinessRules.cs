@@ -426,10 +426,10 @@ namespace PelneLia.Rules {
                         if (!String.IsNullOrEmpty(sourceMarkup)) {
                             if (actionGroupIdentifier == null) {
                                 refreshChildren.Add(Resource.SelfUrl);
-                                string actionGroupIdentifier2 = actionGroup;
+                                string newActionGroupIdentifier = actionGroup;
                                 if (!move)
-                                    sourceMarkup = nav.EnsureUniqueIdentifier(sourceMarkup, ref actionGroupIdentifier2, "c:actionGroup/@id", "ag100");
-                                selectIdentifiers.Add(actionGroupIdentifier2);
+                                    sourceMarkup = nav.EnsureUniqueIdentifier(sourceMarkup, ref newActionGroupIdentifier, "c:actionGroup/@id", "ag100");
+                                selectIdentifiers.Add(newActionGroupIdentifier);
                                 nav.Transaction = new StudioTransaction {
                                     Kind = move ? LogTransactionKind.PasteAndMove : LogTransactionKind.PasteAndCopy,
                                     Controller = true
@@ -439,15 +439,15 @@ namespace PelneLia.Rules {
                                     new StudioLogValue { Name = "actionGroup", Value = actionGroup }
                                 };
                                 nav.Append(sourceMarkup, values);
-                                if (nav.SelectAndMoveNext("ancestor-or-self::c:actions/c:actionGroup[@id='{0}']", actionGroupIdentifier2)) {
+                                if (nav.SelectAndMoveNext("ancestor-or-self::c:actions/c:actionGroup[@id='{0}']", newActionGroupIdentifier)) {
                                     string scope = nav.GetAttribute("scope");
                                     if (scope != "ActionBar") {
-                                        bool sameScopeExists = nav.SelectAndMoveNext("ancestor-or-self::c:actions/c:actionGroup[@scope='{0}' and @id!='{1}']", scope, actionGroupIdentifier2);
+                                        bool sameScopeExists = nav.SelectAndMoveNext("ancestor-or-self::c:actions/c:actionGroup[@scope='{0}' and @id!='{1}']", scope, newActionGroupIdentifier);
                                         nav.EndSelect();
                                         if (sameScopeExists) {
                                             nav.SetAttribute("scope", "ActionBar");
                                             if (String.IsNullOrEmpty(nav.GetAttribute("headerText")))
-                                                nav.SetAttribute("headerText", actionGroupIdentifier2);
+                                                nav.SetAttribute("headerText", newActionGroupIdentifier);
                                         }
                                     }
                                 }
