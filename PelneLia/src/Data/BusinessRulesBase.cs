@@ -26,7 +26,7 @@ namespace PelneLia.Data {
         public DataTable ResultSet { get; set; }
 
         /// <summary>
-        /// Rows as objects whose property names are field names (or values in field order).
+        /// Rows as objects whose property names are field names.
         /// </summary>
         public IEnumerable ResultSetArray { get; set; }
 
